@@ -44,9 +44,9 @@ namespace UnityEngine
             if (obj is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToArray()) DestroyImmediate(child.gameObject);
-                foreach (var c in go.components.ToArray()) DestroyImmediate(c);
-                go.destroyed = true;
+                foreach (var c in go.components.Skip(1).Reverse().ToArray()) DestroyImmediate(c);
                 go.transform.SetParent(null);
+                go.destroyed = go.transform.destroyed = true;
                 GameObject.all.Remove(go);
                 return;
             }
