@@ -1,7 +1,14 @@
 // Stand-in for MonoMod.RuntimeDetour: Hook and ILHook, as other mods install them on game
-// methods. Each Hook announces itself through the static OnDetour event before it applies.
+// methods. Each Hook announces itself through the static OnDetour event, then sends every call
+// of its method to its target, with an orig delegate that runs the next hook inward or, last, the
+// method itself. Harmony does the detouring here.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
+using HarmonyLib;
 using MonoMod.Cil;
 
 namespace MonoMod.RuntimeDetour
@@ -12,8 +19,13 @@ namespace MonoMod.RuntimeDetour
         // calls to and that method's target; a handler returning false cancels the hook.
         public static event Func<Hook, MethodBase, MethodBase, object, bool> OnDetour;
 
+        private static readonly Harmony harmony = new Harmony("MonoMod.RuntimeDetour");
+        private static readonly Dictionary<MethodBase, List<Hook>> chains = new Dictionary<MethodBase, List<Hook>>();
+        [ThreadStatic] private static MethodBase bypass;
+
         public MethodBase Method { get; }
         public MethodBase Target { get; }
+        private readonly object target;
         public bool IsApplied { get; private set; }
 
         public Hook(MethodBase from, MethodInfo to) : this(from, to, null) { }
@@ -24,12 +36,85 @@ namespace MonoMod.RuntimeDetour
         {
             Method = from;
             Target = to;
+            this.target = target;
             foreach (Func<Hook, MethodBase, MethodBase, object, bool> handler in OnDetour?.GetInvocationList() ?? new Delegate[0])
                 if (!handler(this, from, to, target)) return;
+            Apply();
+        }
+
+        public void Apply()
+        {
+            if (IsApplied) return;
+            lock (chains)
+            {
+                if (!chains.TryGetValue(Method, out var chain))
+                {
+                    chains[Method] = chain = new List<Hook>();
+                    var returns = Method is MethodInfo m && m.ReturnType != typeof(void);
+                    harmony.Patch(Method, prefix: new HarmonyMethod(typeof(Hook).GetMethod(returns ? nameof(Prefix) : nameof(VoidPrefix), BindingFlags.NonPublic | BindingFlags.Static)));
+                }
+                chain.Add(this);
+            }
             IsApplied = true;
         }
 
-        public void Dispose() => IsApplied = false;
+        public void Undo()
+        {
+            lock (chains) chains[Method].Remove(this);
+            IsApplied = false;
+        }
+
+        public void Dispose() => Undo();
+
+        private static bool VoidPrefix(MethodBase __originalMethod, object __instance, object[] __args)
+        {
+            object result = null;
+            return Prefix(__originalMethod, __instance, __args, ref result);
+        }
+
+        // The newest hook runs first.
+        private static bool Prefix(MethodBase __originalMethod, object __instance, object[] __args, ref object __result)
+        {
+            if (bypass == __originalMethod) { bypass = null; return true; }
+            Hook[] chain;
+            lock (chains) chain = chains[__originalMethod].ToArray();
+            if (chain.Length == 0) return true;
+            var all = __originalMethod.IsStatic ? __args : new[] { __instance }.Concat(__args).ToArray();
+            __result = Call(chain, chain.Length - 1, all);
+            return false;
+        }
+
+        private static object Call(Hook[] chain, int index, object[] args)
+        {
+            var hook = chain[index];
+            Func<object[], object> next = a => index > 0 ? Call(chain, index - 1, a) : Original(hook.Method, a);
+            var orig = Orig(hook.Target.GetParameters()[0].ParameterType, next);
+            return Invoke(hook.Target, hook.target, new object[] { orig }.Concat(args).ToArray());
+        }
+
+        private static object Original(MethodBase method, object[] args)
+        {
+            bypass = method;
+            try { return method.IsStatic ? Invoke(method, null, args) : Invoke(method, args[0], args.Skip(1).ToArray()); }
+            finally { bypass = null; }
+        }
+
+        private static object Invoke(MethodBase method, object self, object[] args)
+        {
+            try { return method.Invoke(self, args); }
+            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
+        }
+
+        // A delegate of the hook's orig type that hands its arguments on.
+        private static Delegate Orig(Type type, Func<object[], object> next)
+        {
+            var invoke = type.GetMethod("Invoke");
+            var ps = invoke.GetParameters().Select(p => Expression.Parameter(p.ParameterType, p.Name)).ToArray();
+            Expression call = Expression.Invoke(Expression.Constant(next),
+                Expression.NewArrayInit(typeof(object), ps.Select(p => Expression.Convert(p, typeof(object)))));
+            var body = invoke.ReturnType == typeof(void) ? call : Expression.Convert(call, invoke.ReturnType);
+            return Expression.Lambda(type, body, ps).Compile();
+        }
     }
 
     public class ILHook : IDisposable
