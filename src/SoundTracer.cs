@@ -181,7 +181,7 @@ namespace CompatShield
                 {
                     Entry e = kv.Value;
                     // Matching entries are removed even when they have no playing id or the stop
-                    // throws; only calls that returned normally add to the count.
+                    // throws; only calls that returned normally are counted and logged.
                     if (e.instanceId == instanceId && IsLoopName(e.name))
                     {
                         gone.Add(kv.Key);
@@ -190,7 +190,7 @@ namespace CompatShield
                             if (StopPlaying != null)
                             {
                                 uint id = e.playingId;
-                                try { StopPlaying(id); stopped++; } catch { }
+                                try { StopPlaying(id); stopped++; } catch { continue; }
                                 // Each distinct sound name is logged at most once, and no more
                                 // than 8 names are ever logged.
                                 if (guardLogged.Count < 8 && guardLogged.Add(e.name))

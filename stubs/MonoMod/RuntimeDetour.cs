@@ -1,12 +1,13 @@
 // Stand-in for MonoMod.RuntimeDetour: Hook and ILHook, as other mods install them on game
 // methods. Each Hook announces itself through the static OnDetour event, then sends every call
 // of its method to its target, with an orig delegate that runs the next hook inward or, last, the
-// method itself. Harmony does the detouring here.
+// method's own body. Harmony does the detouring here.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Runtime.ExceptionServices;
 using HarmonyLib;
 using MonoMod.Cil;
@@ -21,7 +22,10 @@ namespace MonoMod.RuntimeDetour
 
         private static readonly Harmony harmony = new Harmony("MonoMod.RuntimeDetour");
         private static readonly Dictionary<MethodBase, List<Hook>> chains = new Dictionary<MethodBase, List<Hook>>();
-        [ThreadStatic] private static MethodBase bypass;
+        // Copies of the hooked methods' own bodies, without any patch or hook, for the last orig.
+        private static readonly Dictionary<MethodBase, MethodInfo> originals = new Dictionary<MethodBase, MethodInfo>();
+        private static readonly ModuleBuilder module = AssemblyBuilder.DefineDynamicAssembly(
+            new AssemblyName("HookOriginals"), AssemblyBuilderAccess.Run).DefineDynamicModule("HookOriginals");
 
         public MethodBase Method { get; }
         public MethodBase Target { get; }
@@ -75,7 +79,6 @@ namespace MonoMod.RuntimeDetour
         // The newest hook runs first.
         private static bool Prefix(MethodBase __originalMethod, object __instance, object[] __args, ref object __result)
         {
-            if (bypass == __originalMethod) { bypass = null; return true; }
             Hook[] chain;
             lock (chains) chain = chains[__originalMethod].ToArray();
             if (chain.Length == 0) return true;
@@ -94,9 +97,24 @@ namespace MonoMod.RuntimeDetour
 
         private static object Original(MethodBase method, object[] args)
         {
-            bypass = method;
-            try { return method.IsStatic ? Invoke(method, null, args) : Invoke(method, args[0], args.Skip(1).ToArray()); }
-            finally { bypass = null; }
+            MethodInfo copy;
+            lock (originals)
+                if (!originals.TryGetValue(method, out copy))
+                {
+                    // A static stand-in method of the same shape (the instance first), whose body
+                    // Harmony replaces with the original's.
+                    var types = (method.IsStatic ? new Type[0] : new[] { method.DeclaringType })
+                        .Concat(method.GetParameters().Select(p => p.ParameterType)).ToArray();
+                    var type = module.DefineType("Original" + originals.Count, TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
+                    var stand = type.DefineMethod(method.Name, MethodAttributes.Public | MethodAttributes.Static,
+                        (method as MethodInfo)?.ReturnType ?? typeof(void), types);
+                    var il = stand.GetILGenerator();
+                    il.Emit(OpCodes.Ldnull);
+                    il.Emit(OpCodes.Throw);
+                    originals[method] = copy = type.CreateType().GetMethod(method.Name);
+                    Harmony.ReversePatch(method, new HarmonyMethod(copy));
+                }
+            return Invoke(copy, null, args);
         }
 
         private static object Invoke(MethodBase method, object self, object[] args)

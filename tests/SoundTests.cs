@@ -1,0 +1,85 @@
+using System;
+using CompatShield;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+namespace CompatShield.Tests
+{
+    [Collection("Game")]
+    public class SoundTests
+    {
+        private readonly GameFixture game;
+
+        public SoundTests(GameFixture game) => this.game = game;
+
+        [Fact]
+        public void StopEventsPassAudioOverlapFixsThrottle()
+        {
+            var speaker = new GameObject("Speaker");
+            Assert.NotEqual(0u, AkSoundEngine.PostEvent("Stop_Overlap", speaker));
+            Assert.NotEqual(0u, AkSoundEngine.PostEvent("Stop_Overlap", speaker));
+            Assert.NotEqual(0u, AkSoundEngine.PostEvent("Play_Overlap", speaker));
+            Assert.Equal(0u, AkSoundEngine.PostEvent("Play_Overlap", speaker));
+            var stop = AkSoundEngine.GetIDFromString("Stop_OverlapById");
+            Assert.NotEqual(0u, AkSoundEngine.PostEvent(stop, speaker));
+            Assert.NotEqual(0u, AkSoundEngine.PostEvent(stop, speaker));
+            Assert.True(game.Log.Has("AudioOverlapFix: first stop event let through (shown once)"));
+            UnityEngine.Object.Destroy(speaker);
+        }
+
+        [Fact]
+        public void OrphanLoopGuardStopsALoopWhoseObjectIsUnregistered()
+        {
+            var flamethrower = new GameObject("Flamethrower");
+            var loop = AkSoundEngine.PostEvent("Play_Foo_loop", flamethrower);
+            HG.AkGameObjManager.UnregisterDelayed(flamethrower);
+            Assert.False(AkSoundEngine.IsPlaying(loop));
+            Assert.True(game.Log.Has("Orphan loop guard: stopped Play_Foo_loop, which 'Flamethrower' left playing as it was destroyed (shown once per sound)"));
+            UnityEngine.Object.Destroy(flamethrower);
+        }
+
+        [Fact]
+        public void OrphanLoopGuardNamesNoStopThatThrew()
+        {
+            var stop = SoundTracer.StopPlaying;
+            SoundTracer.StopPlaying = id => throw new InvalidOperationException("engine gone");
+            try
+            {
+                SoundTracer.Record("Play_Throwing_loop", null, "Drone", 4242, 7);
+                Assert.Equal(0, SoundTracer.OnObjectGone(4242, "Drone"));
+                Assert.False(game.Log.Has("stopped Play_Throwing_loop"));
+            }
+            finally { SoundTracer.StopPlaying = stop; }
+        }
+
+        [Fact]
+        public void LunarPoolHumStopsOnceWhenThePoolGoesAway()
+        {
+            var pool = new GameObject("LunarCauldron, RedToWhite Variant(Clone)");
+            pool.AddComponent<ShopTerminalBehavior>().PreStartClient();
+            var hum = Util.PlaySound(LunarPoolLoopStopFix.PlayEvent, pool);
+            var stopped = LunarPoolLoopStopFix.Stopped;
+            pool.SetActive(false);
+            UnityEngine.Object.Destroy(pool);
+            Assert.Equal(stopped + 1, LunarPoolLoopStopFix.Stopped);
+            Assert.False(AkSoundEngine.IsPlaying(hum));
+            Assert.True(game.Log.Has("Lunar Cauldron / Cleansing Pool: stopped its idle hum as the pool went away (shown once)"));
+        }
+
+        [Fact]
+        public void SoundTracerNamesLoopsLeftOnGoneObjectsAfterTheRunEnds()
+        {
+            var turret = new GameObject("Turret");
+            AkSoundEngine.PostEvent("Play_Turret_loop", turret);
+            UnityEngine.Object.Destroy(turret);
+            UnityEngine.Object.Destroy(Run.instance.gameObject);
+            for (int i = 0; i < 160; i++) EngineLoop.Frame(1f / 60f);
+            AkSoundEngine.PostEvent("Play_Lobby", null);
+            Assert.True(game.Log.Has("Sound tracer: run ended; 1 loop-type sound(s) were started on objects that are now gone and never got a Stop on that object:"));
+            Assert.True(game.Log.Has("  Play_Turret_loop on 'Turret' (last started 0.0 s before the run ended, 1x)"));
+            new GameObject("Run").AddComponent<Run>();
+            EngineLoop.Frame(1f / 60f);
+        }
+    }
+}
