@@ -72,6 +72,53 @@ namespace CompatShield.Tests
         }
 
         [Fact]
+        public void DamageChainDrainsWithinTheTickBudgetAndDropsPastTheQueueLimit()
+        {
+            var bodies = Bodies(10);
+            var hit = new List<int>();
+            double clock = 0;
+            var passesTo = Enumerable.Range(0, 10).Select(i => i < 9 ? new[] { i + 1 } : new int[0]).ToArray();
+            Action<HealthComponent, DamageInfo> passOn = (body, info) =>
+            {
+                int i = Array.IndexOf(bodies, body);
+                hit.Add(i);
+                clock += 3; // each hit takes 3 ms
+                foreach (var next in passesTo[i]) bodies[next].TakeDamage(new DamageInfo { damage = 1f });
+            };
+            var realClock = DamageChainGuard.NowMs;
+            DamageChainGuard.NowMs = () => clock;
+            HealthComponent.onDamageTaken += passOn;
+            try
+            {
+                EngineLoop.FixedStep();
+                // 4 ms a tick: the first drain runs one queued hit (with the two it nests), the
+                // rest waits for later ticks
+                bodies[0].TakeDamage(new DamageInfo { damage = 1f });
+                Assert.Equal(6, hit.Count);
+                for (int t = 0; t < 4; t++) EngineLoop.FixedStep();
+                Assert.Equal(Enumerable.Range(0, 10), hit);
+                Assert.True(fixture.Log.Has("Damage chain: a backlog of up to 1 waiting hits was spread over 3 physics ticks (0 dropped)"));
+
+                // one hit may wait: of the two hits the third level sets off, the second is dropped
+                DamageChainGuard.Configure(1, 0f);
+                hit.Clear();
+                passesTo = new[] { new[] { 1 }, new[] { 2 }, new[] { 3, 4 }, new int[0], new int[0] };
+                bodies[0].TakeDamage(new DamageInfo { damage = 1f });
+                Assert.Equal(new[] { 0, 1, 2, 3 }, hit);
+                Assert.True(fixture.Log.Has("Damage chain: too many hits waiting behind one hit (limits: 1 at once, 1024 per backlog); the rest of this chain is dropped (shown once)"));
+                Assert.True(fixture.Log.Has("Damage chain: a backlog of up to 1 waiting hits was spread over 1 physics ticks (1 dropped)"));
+            }
+            finally
+            {
+                HealthComponent.onDamageTaken -= passOn;
+                DamageChainGuard.NowMs = realClock;
+                DamageChainGuard.Configure(DamageChainGuard.DefaultQueueLimit, DamageChainGuard.DefaultDrainMs);
+                for (int t = 0; t < 3; t++) EngineLoop.FixedStep(); // pays back the time the test charged
+                Destroy(bodies);
+            }
+        }
+
+        [Fact]
         public void GasolineChainRunsOneBlastAtATime()
         {
             var bodies = Bodies(10);
