@@ -58,9 +58,11 @@ PhysicsPileupTracer = true
             StartRun();
         }
 
+        // Ends the run on, if any, and starts a fresh one.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void StartRun()
+        internal void StartRun()
         {
+            if (Run) UnityEngine.Object.Destroy(Run.gameObject);
             Run = new GameObject("Run").AddComponent<RoR2.Run>();
             EngineLoop.Frame(1f / 60f);
         }

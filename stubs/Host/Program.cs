@@ -39,6 +39,7 @@ namespace Host
             BepInEx.Preloader.Preloader.Run(root);
             Log.LogInfo("settings file: " + File.ReadAllLines(Path.Combine(Paths.ConfigPath, "CompatShield.cfg")).Length + " lines in " + Paths.ConfigPath);
             new GameObject("RoR2Application").AddComponent<RoR2.RoR2Application>();
+            new GameObject("GlobalEventManager").AddComponent<RoR2.GlobalEventManager>();
         }
 
         private static void Copy(string[] names, string folder)
