@@ -87,7 +87,7 @@ namespace CompatShield
                 if (s.StartsWith("RoR2/", StringComparison.Ordinal))
                 {
                     string file = s.Substring(s.LastIndexOf('/') + 1).ToLowerInvariant();
-                    files[file] = files.ContainsKey(file) ? null : s;
+                    files[file] = files.TryGetValue(file, out string seen) && seen != s ? null : s;
                 }
             }
             byFile = files;

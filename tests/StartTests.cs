@@ -48,7 +48,7 @@ namespace CompatShield.Tests
                 Assert.Equal(section.Length - 1, body.Split('\n').Count(l => l.Contains(" = ") && !l.StartsWith("#")));
             }
             Assert.Equal(Defaults.Length, text.Split('\n').Count(l => l.StartsWith("[")));
-            Assert.Contains("Stun duration fix", log);
+            Assert.Contains("Freeze/stun", log);
             Assert.Contains("run start", log);
             Assert.Contains("run end", log);
         }
@@ -57,7 +57,7 @@ namespace CompatShield.Tests
         public void A_JobSwitchedOffInTheFileIsNotApplied()
         {
             var log = GameFixture.RunHost(NewRoot(), "[5. Error and Crash Protection]\nStunDurationFix = false\n");
-            Assert.DoesNotContain("Stun duration fix", log);
+            Assert.DoesNotContain("Freeze/stun", log);
             Assert.Contains("Null dccs fix", log);
         }
 

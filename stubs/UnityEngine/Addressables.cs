@@ -25,6 +25,7 @@ namespace UnityEngine.AddressableAssets
     {
         internal readonly List<IResourceLocator> locators = new List<IResourceLocator>();
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal object EvaluateKey(object obj) => obj is IKeyEvaluator k ? k.RuntimeKey : obj;
 
         internal AsyncOperationHandle<T> Load<T>(object key)
