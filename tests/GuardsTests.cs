@@ -34,11 +34,12 @@ namespace CompatShield.Tests
             return go;
         }
 
-        // Three characters in a row, the middle one with no body, and the game's event manager.
+        // Three characters in a row, the middle one with no body, the game's event manager and an
+        // attacker.
         private static GameObject[] Row(string what, float x) => new[]
         {
             Character(what + " victim 1", x), Character(what + " victim without body", x + 1, body: false), Character(what + " victim 3", x + 2),
-            new GameObject("GlobalEventManager", typeof(GlobalEventManager)),
+            new GameObject("GlobalEventManager", typeof(GlobalEventManager)), new GameObject(what + " attacker"),
         };
 
         private static float Health(GameObject go) => go.GetComponent<HealthComponent>().health;
@@ -56,7 +57,7 @@ namespace CompatShield.Tests
             var row = Row("Blast", 5000);
             try
             {
-                new BlastAttack { attacker = row[3], baseDamage = 10, position = new Vector3(5001, 0, 0), radius = 5 }.Fire();
+                new BlastAttack { attacker = row[4], baseDamage = 10, position = new Vector3(5001, 0, 0), radius = 5 }.Fire();
                 Assert.Equal(new[] { 90f, 100f, 90f }, row.Take(3).Select(Health));
                 var line = Line("Blast guard: a hit failed and the blast carried on (NullReferenceException");
                 Assert.Contains("Victim Blast victim without body: body null", line);
@@ -99,7 +100,7 @@ namespace CompatShield.Tests
             var row = Row("Melee", 7000);
             try
             {
-                new OverlapAttack { attacker = row[3], damage = 10, position = new Vector3(7001, 0, 0), radius = 5 }.Fire();
+                new OverlapAttack { attacker = row[4], damage = 10, position = new Vector3(7001, 0, 0), radius = 5 }.Fire();
                 Assert.Equal(new[] { 90f, 100f, 90f }, row.Take(3).Select(Health));
                 Assert.Contains("Victim Melee victim without body: body null", Line("Overlap guard: a hit failed and the attack carried on (NullReferenceException"));
             }
@@ -132,7 +133,7 @@ namespace CompatShield.Tests
             var row = Row("Bullet", 9001);
             try
             {
-                new BulletAttack { owner = row[3], damage = 10, origin = new Vector3(9000, 0, 0), maxDistance = 5, pierce = true }.Fire();
+                new BulletAttack { owner = row[4], damage = 10, origin = new Vector3(9000, 0, 0), maxDistance = 5, pierce = true }.Fire();
                 Assert.Equal(new[] { 90f, 100f, 90f }, row.Take(3).Select(Health));
                 Assert.Contains("Victim Bullet victim without body: body null", Line("Bullet guard: a hit failed and the bullet carried on (NullReferenceException"));
             }
