@@ -128,7 +128,7 @@ namespace CompatShield
                 // x = ...currentEquipmentIndex;
                 if (!Calls(code[i], "Inventory", "get_currentEquipmentIndex")) continue;
                 var store = LoadFor(code[i + 1]);
-                if (store == null) break;                         // not stored into a plain local
+                if (store == null) continue;                      // not stored into a plain local: look on
 
                 // Scans at most 21 instructions past the store; for example, i = 10 gives j =
                 // 12..32. The bound j + 3 < Count keeps code[j + 3] in range.
