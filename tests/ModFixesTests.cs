@@ -1,0 +1,224 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
+using ItemRoulette.Core;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using MonoMod.Cil;
+using NotHypercrit;
+using RoR2;
+using RoR2.UI;
+using Sandswept.Items.Lunars;
+using ShareSuite;
+using SnoresvilleMultitudes;
+using TPDespair.ZetAspects;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace CompatShield.Tests
+{
+    // The fixes of other mods in sections 1-3 and 6, each through the started add-on and its mod's stand-in.
+    [Collection("Game")]
+    public class ModFixesTests
+    {
+        private readonly GameFixture fixture;
+
+        public ModFixesTests(GameFixture fixture) => this.fixture = fixture;
+
+        [Fact]
+        public void LinearDamageZeroesTheVanillaCountPastOtherModsCode()
+        {
+            using var game = AssemblyDefinition.ReadAssembly(typeof(HealthComponent).Assembly.Location);
+            var il = new ILContext(game.MainModule.GetType("RoR2.HealthComponent").Methods.First(m => m.Name == "NearbyDamageBonus"));
+            var other = new ILCursor(il);
+            other.GotoNext(MoveType.After, i => i.Operand is FieldReference f && f.Name == "NearbyDamageBonus");
+            other.Emit(OpCodes.Dup).Emit(OpCodes.Pop); // another mod's code between the load and the count
+            var length = il.Instrs.Count;
+
+            LinearDamage.Tweaks.Items.FocusCrystal.RemoveVanilla(il);
+
+            var count = il.Instrs.IndexOf(il.Instrs.First(i => i.Operand is MethodReference m && m.Name == "GetItemCountEffective"));
+            Assert.Equal(OpCodes.Pop, il.Instrs[count + 1].OpCode);
+            Assert.Equal(OpCodes.Ldc_I4_0, il.Instrs[count + 2].OpCode);
+            Assert.Equal(length + 2, il.Instrs.Count);
+            Assert.True(fixture.Log.Has("LinearDamage: removed vanilla Focus Crystal past other mods' code, so it no longer counts twice"));
+        }
+
+        [Fact]
+        public void DaggerOfFrenzyReturnsOnBodiesWithoutSkills()
+        {
+            var dagger = new Smite_Items.Equipment.DaggerOfFrenzy();
+            var bare = new GameObject("Bare").AddComponent<CharacterBody>();
+            var noPrimary = new GameObject("NoPrimary").AddComponent<CharacterBody>();
+            noPrimary.gameObject.AddComponent<SkillLocator>();
+            var armed = new GameObject("Armed").AddComponent<CharacterBody>();
+            var primary = armed.gameObject.AddComponent<GenericSkill>();
+            primary.skillDef = dagger.skillDef;
+            armed.gameObject.AddComponent<SkillLocator>().primary = primary;
+            try
+            {
+                dagger.ApplyDaggerAttackSpeedBuff(bare);
+                dagger.ApplyDaggerAttackSpeedBuff(noPrimary);
+                dagger.ApplyDaggerAttackSpeedBuff(armed);
+                Assert.Equal(1f, bare.attackSpeed);
+                Assert.Equal(1f, noPrimary.attackSpeed);
+                Assert.Equal(1.5f, armed.attackSpeed);
+                Assert.True(fixture.Log.Has("Smite Items: Dagger of Frenzy no longer breaks skills on bodies with no skill locator or primary skill"));
+            }
+            finally
+            {
+                foreach (var body in new[] { bare, noPrimary, armed }) Object.Destroy(body.gameObject);
+            }
+        }
+
+        [Fact]
+        public void ZetAspectsDropHookReadsTheStoredIndexOnASlotlessElite()
+        {
+            var aspect = ScriptableObject.CreateInstance<EquipmentDef>();
+            EquipmentCatalog.SetEquipmentDefs(new[] { aspect });
+            var elite = new GameObject("Elite");
+            var inventory = elite.AddComponent<Inventory>();
+            inventory.currentEquipmentIndex = aspect.equipmentIndex;
+            try
+            {
+                Assert.Equal(0.5f, DropHooks.DropChance(elite.AddComponent<CharacterBody>(), inventory, 0.5f));
+                Assert.True(fixture.Log.Has("ZetAspects: elite kills without an equipment slot no longer crash its drop hook"));
+            }
+            finally
+            {
+                Object.Destroy(elite);
+            }
+        }
+
+        // A read of the equipment index that is not kept in a local comes first here; the scan
+        // goes on to the stored read and the slot lookup after it.
+        [Fact]
+        public void ZetAspectsFixLooksPastAnUnstoredRead()
+        {
+            var aspect = ScriptableObject.CreateInstance<EquipmentDef>();
+            EquipmentCatalog.SetEquipmentDefs(new[] { aspect });
+            ZetAspectsDropFix.Apply(new Harmony("CompatShield.Tests.ZetAspects"), typeof(ModFixesTests).GetMethod(nameof(CheckedDrop), BindingFlags.NonPublic | BindingFlags.Static));
+            var elite = new GameObject("Elite");
+            var inventory = elite.AddComponent<Inventory>();
+            inventory.currentEquipmentIndex = aspect.equipmentIndex;
+            try
+            {
+                Assert.Equal(0.5f, CheckedDrop(elite.AddComponent<CharacterBody>(), inventory, 0.5f));
+            }
+            finally
+            {
+                Object.Destroy(elite);
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static float CheckedDrop(CharacterBody body, Inventory inventory, float chance)
+        {
+            if (inventory.currentEquipmentIndex == EquipmentIndex.None) return 0f;
+            EquipmentIndex held = inventory.currentEquipmentIndex;
+            EquipmentDef aspect = EquipmentCatalog.GetEquipmentDef(body.equipmentSlot.equipmentIndex);
+            return aspect != null && aspect.equipmentIndex == held ? chance : 0f;
+        }
+
+        [Fact]
+        public void HypercritCountsANullBodyAsNoCrit()
+        {
+            Assert.Equal(0f, Crit.GetEffectiveCount(250f, null, true));
+            Assert.Equal(0f, Crit.GetEffectiveCount(250f, null, true));
+            Assert.Equal(1, fixture.Log.Count("Hypercrit2: its crit roll threw on a hit; counted as no crit so the hit still lands (shown once)"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => Crit.GetEffectiveCount(-1f, null, true));
+        }
+
+        [Fact]
+        public void PrintToInventoryKeepsOnlyItsScrappersBesideShareSuite()
+        {
+            Assert.True(global::PrintToInventory.PrintToInventory.affectScrappers);
+            Assert.False(global::PrintToInventory.PrintToInventory.affectPrinters || global::PrintToInventory.PrintToInventory.affectCauldrons
+                || global::PrintToInventory.PrintToInventory.affectCleanse || global::PrintToInventory.PrintToInventory.affectWanderingChef);
+            Assert.True(fixture.Log.Has("PrintToInventory: scrappers now put scrap straight into the player's inventory"));
+        }
+
+        [Fact]
+        public void HallowedIchorLeavesTheRunTimerCountingOnAPlainHud()
+        {
+            var hud = new GameObject("Hud");
+            var text = hud.AddComponent<TimerText>();
+            hud.AddComponent<RunTimerUIController>().runStopwatchTimerTextController = text;
+            HallowedIchor.anyoneHadHallowedIchorThisRun = true;
+            try
+            {
+                EngineLoop.Frame(1f / 60f);
+                Assert.True(text.seconds > 0f);
+                Assert.Equal(RoR2.Run.instance.GetRunStopwatch(), text.seconds);
+                Assert.True(fixture.Log.Has("Hallowed Ichor: this HUD has no text effect to distort, so the run timer keeps counting normally"));
+            }
+            finally
+            {
+                HallowedIchor.anyoneHadHallowedIchorThisRun = false;
+                Object.Destroy(hud);
+            }
+        }
+
+        [Fact]
+        public void MonsterLimitRaisesTheGameLimitAndHoldsMultitudesCopiesAtIt()
+        {
+            var prefab = new GameObject("LemurianMaster");
+            prefab.AddComponent<CharacterMaster>();
+            var monsters = new System.Collections.Generic.List<GameObject> { prefab };
+            try
+            {
+                monsters.Add(new MasterSummon { masterPrefab = prefab }.Perform().gameObject);
+                Assert.Equal(60, TeamCatalog.GetTeamDef(TeamIndex.Monster).softCharacterLimit);
+                Assert.True(fixture.Log.Has("Game's enemy limit set to 60"));
+
+                while (TeamComponent.GetTeamMembers(TeamIndex.Monster).Count < 60)
+                {
+                    monsters.Add(new GameObject("Monster"));
+                    monsters[monsters.Count - 1].AddComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
+                }
+                Assert.Null(MultitudesNoPriceScale.SpawnDuplicate(new DirectorSpawnRequest()));
+                Assert.True(fixture.Log.Has("Multitudes: copies paused at 60 enemies (shown once)"));
+            }
+            finally
+            {
+                monsters.ForEach(Object.Destroy);
+            }
+        }
+
+        [Fact]
+        public void ShareSuiteSacrificeOffsetIsSetBackToOne()
+        {
+            GeneralHooks.SetSacrificeOffset(2);
+            Assert.Equal(1, typeof(GeneralHooks).GetField("_sacrificeOffset", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            Assert.True(fixture.Log.Has("ShareSuite: cancelled its extra Sacrifice credit halving on this stage"));
+        }
+
+        [Fact]
+        public void RouletteSpinIsChargedToTheSharedGoldPool()
+        {
+            var players = new[] { new GameObject("Player1"), new GameObject("Player2") };
+            foreach (var player in players)
+            {
+                player.AddComponent<CharacterMaster>().money = 500;
+                player.AddComponent<PlayerCharacterMasterController>();
+            }
+            var pool = MoneySharingHooks.SharedMoneyValue;
+            MoneySharingHooks.SharedMoneyValue = 500;
+            try
+            {
+                var spinner = players[0].GetComponent<CharacterMaster>();
+                Assert.True(ServerSpinService.ExecuteSpinOnServer(spinner, 25));
+                Assert.Equal(475u, spinner.money);
+                Assert.Equal(475, MoneySharingHooks.SharedMoneyValue);
+                Assert.True(fixture.Log.Has("Roulette: $25 charged to the shared gold pool, $475 left"));
+            }
+            finally
+            {
+                MoneySharingHooks.SharedMoneyValue = pool;
+                foreach (var player in players) Object.Destroy(player);
+            }
+        }
+    }
+}
