@@ -16,10 +16,10 @@ namespace CompatShield
     //   1. Level and Difficulty Boost (Enemy Skill Level Scaling) looked only at RoR2.Run.levelCap and
     //      skipped any level cap another mod already set - with RiskyTweaks' Raise Level Cap those
     //      enemies stayed a level low.
-    //   2. Enemy Cooldown Reduction Scaling added its per-stage bonus to allSkills.cooldownMultAdd (the
+    //   2. Enemy Cooldown Reduction Scaling added its per-stage bonus to the arguments' cooldownMultAdd (the
     //      haste pool, which makes skills cast SLOWER) instead of cooldownReductionMultAdd, so enemy
     //      cooldowns grew a little more each stage. The transpiler redirects that write to
-    //      cooldownReductionMultAdd (value copied, effect flipped).
+    //      allSkills.cooldownReductionMultAdd (value copied, effect flipped).
     public static class InfernoScalingFix
     {
         /// <summary>
@@ -168,7 +168,7 @@ namespace CompatShield
             catch (Exception ex) { CompatShieldPatcher.Log.LogError("Inferno scaling fix for cooldown scaling failed to apply: " + ex); }
         }
 
-        // The statement is "xArgs.stats.allSkills.cooldownMultAdd += <bonus>": the bonus computation
+        // The statement is "args.cooldownMultAdd += <bonus>": the bonus computation
         // lies between "Dup + Ldfld cooldownMultAdd" and the "Stfld cooldownMultAdd". If that stretch is
         // short (<=12 instructions), label-free and free of branches, an "Ldflda allSkills" goes in
         // front of the Dup and both field accesses are retyped to cooldownReductionMultAdd. If the IL

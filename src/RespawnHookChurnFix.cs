@@ -444,7 +444,9 @@ namespace CompatShield
 
         private static object Field(object obj, string name) => (obj.GetType().GetField(name, Any) ?? throw new MissingMemberException(obj.GetType().Name + "." + name)).GetValue(obj);
 
-        private static void Set(object obj, string name, object value) => ((obj.GetType().GetProperty(name, Any) ?? throw new MissingMemberException(obj.GetType().Name + "." + name)).GetSetMethod(true) ?? throw new MissingMemberException(obj.GetType().Name + "." + name + " setter")).Invoke(obj, new[] { value });
+        // The setter is taken from the property's declaring type: a private setter of a base class
+        // is not found through the derived type.
+        private static void Set(object obj, string name, object value) => ((obj.GetType().GetProperty(name, Any) ?? throw new MissingMemberException(obj.GetType().Name + "." + name)).DeclaringType.GetProperty(name, Any).GetSetMethod(true) ?? throw new MissingMemberException(obj.GetType().Name + "." + name + " setter")).Invoke(obj, new[] { value });
 
         // Injectable seams
         internal static Func<object, bool> IsAlive = o => o is UnityEngine.Object u && u;
