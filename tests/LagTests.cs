@@ -16,11 +16,13 @@ namespace CompatShield.Tests
 
         public LagTests(GameFixture fixture) { this.fixture = fixture; }
 
-        // Bodies one health each, 3 apart on a line.
+        // Characters one health each, 3 apart on a line of their own.
         private static HealthComponent[] Bodies(int count) => Enumerable.Range(0, count).Select(i =>
         {
-            var body = new GameObject("Body " + i).AddComponent<HealthComponent>();
-            body.transform.position = new Vector3(3 * i, 0, 0);
+            var go = new GameObject("Body " + i);
+            go.transform.position = new Vector3(-1000 + 3 * i, 0, 0);
+            go.AddComponent<CharacterBody>().baseMaxHealth = 1f;
+            var body = go.AddComponent<HealthComponent>();
             body.health = 1f;
             return body;
         }).ToArray();
@@ -102,6 +104,7 @@ namespace CompatShield.Tests
                 // one hit may wait: of the two hits the third level sets off, the second is dropped
                 DamageChainGuard.Configure(1, 0f);
                 hit.Clear();
+                foreach (var body in bodies) body.health = 1f;
                 passesTo = new[] { new[] { 1 }, new[] { 2 }, new[] { 3, 4 }, new int[0], new int[0] };
                 bodies[0].TakeDamage(new DamageInfo { damage = 1f });
                 Assert.Equal(new[] { 0, 1, 2, 3 }, hit);
@@ -138,15 +141,16 @@ namespace CompatShield.Tests
         public void BlastChainStopsPastTheMaxDepth()
         {
             var target = Bodies(1)[0];
+            target.health = 10f;
             var bomber = new GameObject("Bomber");
             int blasts = 0;
             // every hit sets off the same blast again, from inside the blast
             Action<BlastAttack, BlastAttack.HitPoint> again = (blast, hit) => { blasts++; blast.Fire(); };
             BlastAttack.onHit += again;
-            try { new BlastAttack { attacker = bomber, radius = 1f, baseDamage = 1f }.Fire(); }
+            try { new BlastAttack { attacker = bomber, position = target.transform.position, radius = 1f, baseDamage = 1f }.Fire(); }
             finally { BlastAttack.onHit -= again; Destroy(new Component[] { target, bomber.transform }); }
             Assert.Equal(4, blasts);
-            Assert.Equal(1f - 4f, target.health);
+            Assert.Equal(10f - 4f, target.health);
             Assert.True(fixture.Log.Has("Blast chain: stopped 1 nested blast (1 too deep, 0 too late); 3 ran, the chain took "));
             Assert.True(fixture.Log.Has("and the first one stopped came from Bomber"));
         }
@@ -154,7 +158,7 @@ namespace CompatShield.Tests
         [Fact]
         public void StatUpdatesOfADirtyBodyAreSpacedOut()
         {
-            var body = new GameObject("Dirty Body").AddComponent<CharacterBody>();
+            var body = new GameObject("Dirty Body", typeof(HealthComponent)).AddComponent<CharacterBody>();
             int rebuilt = 0;
             for (int t = 0; t < 60; t++) // one second of physics ticks, dirty on each
             {

@@ -165,11 +165,13 @@ namespace CompatShield.Tests
         public void MonsterLimitRaisesTheGameLimitAndHoldsMultitudesCopiesAtIt()
         {
             var prefab = new GameObject("LemurianMaster");
-            prefab.AddComponent<CharacterMaster>();
-            var monsters = new System.Collections.Generic.List<GameObject> { prefab };
+            prefab.AddComponent<CharacterMaster>().bodyPrefab = new GameObject("LemurianBody");
+            var monsters = new System.Collections.Generic.List<GameObject> { prefab, prefab.GetComponent<CharacterMaster>().bodyPrefab };
             try
             {
-                monsters.Add(new MasterSummon { masterPrefab = prefab }.Perform().gameObject);
+                var master = new MasterSummon { masterPrefab = prefab, teamIndexOverride = TeamIndex.Monster }.Perform();
+                monsters.Add(master.gameObject);
+                monsters.Add(master.GetBodyObject());
                 Assert.Equal(60, TeamCatalog.GetTeamDef(TeamIndex.Monster).softCharacterLimit);
                 Assert.True(fixture.Log.Has("Game's enemy limit set to 60"));
 

@@ -65,7 +65,7 @@ namespace CompatShield.Tests
             Assert.Contains(HookTimerCapture.Snapshot(), h => h.Key == "RoR2.CharacterBody::RecalculateStats" && h.Value.DeclaringType == typeof(DamageBoostMod.DamageBoostPlugin));
             Assert.Matches(@"Hook timer: timing \d+ methods after the run start \(\d+ game methods, [1-9]\d* mod hooks", string.Join("\n", fixture.Log.Lines.ToArray()));
             fixture.StartRun();
-            var body = new GameObject("LemurianBody").AddComponent<CharacterBody>();
+            var body = new GameObject("LemurianBody", typeof(HealthComponent)).AddComponent<CharacterBody>();
             body.baseDamage = 10f;
             for (int i = 0; i < 3; i++) body.RecalculateStats();
             Assert.Equal(11f, body.damage, 3);
@@ -87,7 +87,7 @@ namespace CompatShield.Tests
             player.baseNameToken = "Commando";
             player.baseMaxHealth = 400f;
             player.isPlayerControlled = true;
-            var lemurian = new GameObject("LemurianBody");
+            var lemurian = new GameObject("LemurianBody", typeof(HealthComponent));
             var attacker = lemurian.AddComponent<CharacterBody>();
             attacker.baseNameToken = "Lemurian";
             attacker.baseDamage = 10f;

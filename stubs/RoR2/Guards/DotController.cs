@@ -8,7 +8,7 @@ namespace RoR2
 {
     public partial class DotController : MonoBehaviour
     {
-        public enum DotIndex { Bleed, Burn, Count }
+        public enum DotIndex { None = -1, Bleed, Burn, Count }
 
         private class DotStack
         {

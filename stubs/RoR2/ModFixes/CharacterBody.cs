@@ -1,20 +1,10 @@
-// Stand-in for the game's bodies and their parts (RoR2.CharacterBody, RoR2.SkillLocator,
-// RoR2.GenericSkill, RoR2.Skills.SkillDef, RoR2.EquipmentSlot): the parts a body may lack.
+// Stand-in for the game's body parts (RoR2.SkillLocator, RoR2.GenericSkill, RoR2.Skills.SkillDef,
+// RoR2.EquipmentSlot): the parts a body may lack.
 using RoR2.Skills;
 using UnityEngine;
 
 namespace RoR2
 {
-    public partial class CharacterBody : MonoBehaviour
-    {
-        public float crit { get; set; }
-        public float attackSpeed { get; set; } = 1f;
-
-        public SkillLocator skillLocator => GetComponent<SkillLocator>();
-
-        public EquipmentSlot equipmentSlot => GetComponent<EquipmentSlot>();
-    }
-
     public partial class SkillLocator : MonoBehaviour
     {
         public GenericSkill primary;

@@ -44,7 +44,7 @@ namespace RoR2
 
         public EquipmentIndex currentEquipmentIndex { get; set; } = EquipmentIndex.None;
 
-        public int GetItemCountEffective(ItemDef itemDef) => itemStacks.TryGetValue(itemDef, out var count) ? count : 0;
+        public int GetItemCountEffective(ItemDef itemDef) => itemDef != null && itemStacks.TryGetValue(itemDef, out var count) ? count : 0;
     }
 
     public partial class HealthComponent : MonoBehaviour

@@ -5,5 +5,7 @@ namespace RoR2
     {
         public CharacterMaster attackerMaster;
         public CharacterMaster victimMaster;
+
+        public DamageReport() { }
     }
 }

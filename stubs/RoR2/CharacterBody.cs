@@ -1,6 +1,7 @@
 // Stand-in for the game's character bodies (RoR2.CharacterBody): the live bodies, their stats
-// recalculated from their base values whenever they are marked dirty, and what the tracers
-// read of them.
+// rebuilt from their base values on the physics tick whenever something marked them dirty, and
+// what the fixes and tracers read of them. A body with no health component (none on its
+// GameObject) fails every rebuild, which leaves it dirty.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
@@ -15,15 +16,22 @@ namespace RoR2
 
         // The stand-in has no language tables: the token is the display name.
         public string baseNameToken;
-        public float baseMaxHealth;
-        public float baseDamage;
+        public float baseMaxHealth = 100f, levelMaxHealth, baseArmor, baseDamage;
+        public float baseAttackSpeed, levelAttackSpeed;
+        public bool isChampion;
         public bool statsDirty = true;
 
         public bool isPlayerControlled { get; set; }
         public float maxHealth { get; private set; }
+        public float armor { get; private set; }
         public float damage { get; set; }
+        public float crit { get; set; }
+        public float attackSpeed { get; set; } = 1f;
         public Vector3 corePosition => transform.position;
+        public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public Inventory inventory => GetComponent<Inventory>();
+        public SkillLocator skillLocator => GetComponent<SkillLocator>();
+        public EquipmentSlot equipmentSlot => GetComponent<EquipmentSlot>();
 
         private void OnEnable() => instancesList.Add(this);
 
@@ -33,8 +41,7 @@ namespace RoR2
         private void Start()
         {
             RecalculateStats();
-            var healthComponent = GetComponent<HealthComponent>();
-            if (healthComponent) healthComponent.health = maxHealth;
+            healthComponent.health = maxHealth;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -50,7 +57,9 @@ namespace RoR2
         public void RecalculateStats()
         {
             maxHealth = baseMaxHealth;
+            armor = baseArmor;
             damage = baseDamage;
+            healthComponent.fullHealth = maxHealth;
             statsDirty = false;
         }
     }

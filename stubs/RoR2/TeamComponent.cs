@@ -1,17 +1,36 @@
-// Stand-in for the game's team membership (RoR2.TeamComponent): the team of an object and each
-// team's live members.
+// Stand-in for the game's teams (RoR2.TeamIndex, RoR2.TeamComponent, RoR2.TeamCatalog,
+// RoR2.TeamDef): who is on which team, and each team's soft limit of members alive.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using UnityEngine;
 
 namespace RoR2
 {
+    public enum TeamIndex { None = -1, Neutral, Player, Monster, Lunar, Void }
+
+    public partial class TeamDef
+    {
+        public int softCharacterLimit = 40;
+    }
+
+    public static partial class TeamCatalog
+    {
+        private static readonly Dictionary<TeamIndex, TeamDef> teamDefs = new Dictionary<TeamIndex, TeamDef>();
+
+        public static TeamDef GetTeamDef(TeamIndex teamIndex)
+        {
+            if (teamIndex == TeamIndex.None) return null;
+            if (!teamDefs.TryGetValue(teamIndex, out var def)) teamDefs[teamIndex] = def = new TeamDef();
+            return def;
+        }
+    }
+
+    // A member counts for its team from the moment it is given one until it is destroyed.
     public partial class TeamComponent : MonoBehaviour
     {
         private static readonly Dictionary<TeamIndex, List<TeamComponent>> members = new Dictionary<TeamIndex, List<TeamComponent>>();
         private TeamIndex team = TeamIndex.None;
 
-        // A member counts for its team from the moment it is given one.
         public TeamIndex teamIndex
         {
             get => team;

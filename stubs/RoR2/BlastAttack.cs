@@ -1,5 +1,6 @@
 // Stand-in for the game's RoR2.BlastAttack: a blast hits every character within its radius, one
-// PerformDamageServer per target.
+// PerformDamageServer per target, running after each hit what reacts to it (which may fire
+// another blast from inside this one).
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -8,6 +9,9 @@ namespace RoR2
 {
     public partial class BlastAttack
     {
+        // What reacts to a blast's hit, from inside the blast: item and mod effects hang off this.
+        public static event System.Action<BlastAttack, HitPoint> onHit;
+
         public GameObject attacker;
         public GameObject inflictor;
         public float baseDamage;
@@ -39,6 +43,7 @@ namespace RoR2
             {
                 var info = new BlastAttackDamageInfo { hitHealthComponent = hitPoint.healthComponent, attacker = attacker, inflictor = inflictor, damage = baseDamage };
                 PerformDamageServer(in info);
+                onHit?.Invoke(this, hitPoint);
             }
         }
 

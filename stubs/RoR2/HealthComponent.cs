@@ -1,5 +1,8 @@
-// Stand-in for the game's health (RoR2.HealthComponent): a hit takes health, the server's
-// damage report goes out, and a body left with none dies.
+// Stand-in for the game's RoR2.HealthComponent: a character's health. A hit goes in through
+// TakeDamage and is dealt by TakeDamageProcess through the body's armor (one with no body throws
+// on every hit); then the server's damage report goes out, what reacts to the hit runs (on-hit
+// and on-death effects, which may hit someone else from inside this hit), and a character left
+// with no health dies.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -8,10 +11,14 @@ namespace RoR2
 {
     public partial class HealthComponent : MonoBehaviour
     {
-        public float health;
+        // What reacts to a hit, from inside it: item and mod effects hang off this.
+        public static event Action<HealthComponent, DamageInfo> onDamageTaken;
 
         public CharacterBody body => GetComponent<CharacterBody>();
-        public float fullCombinedHealth => body.maxHealth;
+        public float health = 100f;
+        public float fullHealth = 100f;
+
+        public float fullCombinedHealth => fullHealth;
         public bool alive => health > 0f;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -22,9 +29,10 @@ namespace RoR2
         {
             if (!alive) return;
             float before = health;
-            health = Math.Max(0f, health - damageInfo.damage);
+            health = Math.Max(0f, health - damageInfo.damage * 100f / (100f + body.armor));
             var damageReport = new DamageReport(damageInfo, this, damageInfo.damage, before);
             GlobalEventManager.ServerDamageDealt(damageReport);
+            onDamageTaken?.Invoke(this, damageInfo);
             if (!alive) GlobalEventManager.instance.OnCharacterDeath(damageReport);
         }
     }
