@@ -355,7 +355,7 @@ namespace CompatShield
             MethodInfo setState = all.FirstOrDefault(m => m.Name == "SetEquipmentInternal" && m.GetParameters().Length == 2
                 && m.GetParameters().All(p => p.ParameterType.IsByRef));
             Type state = setState?.GetParameters()[0].ParameterType.GetElementType();
-            Type location = setState?.GetParameters()[1].ParameterType;
+            Type location = setState?.GetParameters()[1].ParameterType.GetElementType();
             getEquipment = all.FirstOrDefault(m => m.Name == "GetEquipment" && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == location);
             stateIndex = state?.GetField("equipmentIndex", Any);
             stateDef = state?.GetField("equipmentDef", Any);

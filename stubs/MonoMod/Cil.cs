@@ -56,6 +56,7 @@ namespace MonoMod.Cil
                 for (int p = 0; p < predicates.Length && all; p++) all = predicates[p](instrs[i + p]);
                 if (!all) continue;
                 Index = moveType == MoveType.After ? i + predicates.Length : i;
+                afterLabel = moveType == MoveType.AfterLabel;
                 return true;
             }
             return false;
@@ -67,8 +68,14 @@ namespace MonoMod.Cil
             return this;
         }
 
+        // Set by a move with MoveType.AfterLabel: the branches to Next go to what is emitted there.
+        private bool afterLabel;
+
         private ILCursor Insert(Instruction instruction)
         {
+            if (afterLabel && Next != null)
+                foreach (var i in Context.Instrs)
+                    if (i.Operand == Next) i.Operand = instruction;
             Context.Instrs.Insert(Index++, instruction);
             return this;
         }
@@ -88,5 +95,7 @@ namespace MonoMod.Cil
         public ILCursor Emit(OpCode opcode, MethodReference method) => Insert(Instruction.Create(opcode, method));
 
         public ILCursor Emit(OpCode opcode, FieldReference field) => Insert(Instruction.Create(opcode, field));
+
+        public ILCursor Emit(OpCode opcode, VariableDefinition variable) => Insert(Instruction.Create(opcode, variable));
     }
 }
