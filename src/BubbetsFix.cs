@@ -152,10 +152,10 @@ namespace CompatShield
 
             // The GotoNext call before the Ldarg_0 emit, followed by a Pop.
             int label = br - 3;
-            // E.g. br = 20: the GotoNext call is at 17, its Pop at 18, and the predicate-array
-            // loads at 8, 9 and 10.
+            // E.g. br = 20: the GotoNext call is at 17, its Pop at 18, and the MoveType and
+            // predicate-array loads at 8, 9 and 10.
             if (!IsCallNamed(code[label], "GotoNext") || code[label + 1].opcode != OpCodes.Pop) return false;
-            // Its predicate array: 2, 1, newarr.
+            // Its MoveType.After (2), then a predicate array of one: 1, newarr.
             if (!LoadsInt(code[label - 9], 2) || !LoadsInt(code[label - 8], 1) || code[label - 7].opcode != OpCodes.Newarr) return false;
             // The Ldloc and Stloc emits.
             if (!IsCallNamed(code[ld + 2], "Emit") || code[ld + 3].opcode != OpCodes.Pop) return false;
@@ -178,7 +178,8 @@ namespace CompatShield
             // body[1] still loads Cecil's Ldloc op; body[2] becomes the instruction that follows
             // the Stloc load instead of the one that follows the Ldloc load.
             body[2] = new CodeInstruction(code[st + 1].opcode, code[st + 1].operand); // Stloc
-            // The predicate array gets one entry.
+            // The move becomes MoveType.AfterLabel (1): the emits go before the matched
+            // instruction and take over the branches to it.
             code[label - 9].opcode = OpCodes.Ldc_I4_1;
             // The instruction is edited in place rather than replaced, so any labels on it stay
             // with it.
@@ -417,8 +418,8 @@ namespace CompatShield
                 // empty or unknown def gives null and skips its call.
                 object old = Lookup(stateDef.GetValue(after));
                 object @new = Lookup(stateDef.GetValue(before));
-                if (old != null) Call(onUnEquip, old, __instance, before);
-                if (@new != null) Call(onEquip, @new, __instance, after);
+                if (old != null) Call(onUnEquip, old, __instance, after);
+                if (@new != null) Call(onEquip, @new, __instance, before);
             }
             catch (Exception e) { Once("equip", "Bubbets fix: an equipment swap failed: " + e); }
         }

@@ -20,12 +20,6 @@ namespace RoR2
         public EquipmentDef equipmentDef;
 
         public static readonly EquipmentState empty = new EquipmentState { equipmentIndex = EquipmentIndex.None };
-
-        public EquipmentState(EquipmentDef equipmentDef)
-        {
-            equipmentIndex = equipmentDef.equipmentIndex;
-            this.equipmentDef = equipmentDef;
-        }
     }
 
     public struct EquipmentLocation
