@@ -17,7 +17,7 @@ namespace Host
         // Where each assembly of this folder goes in the game folder: the mods (../Mods) are
         // plug-ins.
         private static readonly string[] Patchers = { "CompatShield" };
-        private static readonly string[] Managed = { "RoR2" };
+        private static readonly string[] Managed = { "RoR2", "UnityEngine.UI" };
         private static readonly string[] Plugins = typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .First(a => a.Key == "Plugins").Value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 

@@ -73,9 +73,11 @@ namespace UnityEngine
         }
 
         // Clones the whole GameObject of a component or GameObject, children included; a
-        // component's copy is the matching component of the copied GameObject.
+        // component's copy is the matching component of the copied GameObject. A destroyed
+        // original counts as null, as in Unity.
         public static Object Instantiate(Object original)
         {
+            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             if (original is GameObject go) return go.Clone(null);
             if (original is Component c)
             {
