@@ -23,7 +23,7 @@ namespace RoR2
 
         public bool isPlayerControlled { get; set; }
         public float maxHealth { get; private set; }
-        public float armor { get; private set; }
+        public float armor { get; set; }
         public float damage { get; set; }
         public float crit { get; set; }
         public float attackSpeed { get; set; } = 1f;

@@ -16,13 +16,6 @@ namespace RoR2
         }
     }
 
-    public enum EquipmentIndex { None = -1 }
-
-    public partial class EquipmentDef : ScriptableObject
-    {
-        public EquipmentIndex equipmentIndex = EquipmentIndex.None;
-    }
-
     public static partial class EquipmentCatalog
     {
         private static EquipmentDef[] equipmentDefs = new EquipmentDef[0];

@@ -1,15 +1,10 @@
-// Stand-in for the game's body parts (RoR2.SkillLocator, RoR2.GenericSkill, RoR2.Skills.SkillDef,
-// RoR2.EquipmentSlot): the parts a body may lack.
+// Stand-in for the game's body parts (RoR2.GenericSkill, RoR2.Skills.SkillDef, RoR2.EquipmentSlot):
+// the skill a slot holds and the equipment a body carries.
 using RoR2.Skills;
 using UnityEngine;
 
 namespace RoR2
 {
-    public partial class SkillLocator : MonoBehaviour
-    {
-        public GenericSkill primary;
-    }
-
     public partial class GenericSkill : MonoBehaviour
     {
         public SkillDef skillDef { get; set; }
@@ -17,8 +12,6 @@ namespace RoR2
 
     public partial class EquipmentSlot : MonoBehaviour
     {
-        public Inventory inventory;
-
         public EquipmentIndex equipmentIndex => inventory ? inventory.currentEquipmentIndex : EquipmentIndex.None;
     }
 }
