@@ -62,7 +62,7 @@ PhysicsPileupTracer = true
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void StartRun()
         {
-            if (Run) UnityEngine.Object.Destroy(Run.gameObject);
+            if (RoR2.Run.instance) UnityEngine.Object.Destroy(RoR2.Run.instance.gameObject);
             Run = new GameObject("Run").AddComponent<RoR2.Run>();
             EngineLoop.Frame(1f / 60f);
         }

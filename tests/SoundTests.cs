@@ -78,8 +78,7 @@ namespace CompatShield.Tests
             AkSoundEngine.PostEvent("Play_Lobby", null);
             Assert.True(game.Log.Has("Sound tracer: run ended; 1 loop-type sound(s) were started on objects that are now gone and never got a Stop on that object:"));
             Assert.True(game.Log.Has("  Play_Turret_loop on 'Turret' (last started 0.0 s before the run ended, 1x)"));
-            new GameObject("Run").AddComponent<Run>();
-            EngineLoop.Frame(1f / 60f);
+            game.StartRun();
         }
     }
 }
