@@ -30,6 +30,8 @@ namespace MonoMod.RuntimeDetour
         public MethodBase Method { get; }
         public MethodBase Target { get; }
         private readonly object target;
+        // Made once: the orig delegate the target gets, which runs the next hook inward.
+        private Delegate orig;
         public bool IsApplied { get; private set; }
 
         public Hook(MethodBase from, MethodInfo to) : this(from, to, null) { }
@@ -49,6 +51,7 @@ namespace MonoMod.RuntimeDetour
         public void Apply()
         {
             if (IsApplied) return;
+            orig = orig ?? Orig(Target.GetParameters()[0].ParameterType, Next);
             lock (chains)
             {
                 if (!chains.TryGetValue(Method, out var chain))
@@ -83,16 +86,19 @@ namespace MonoMod.RuntimeDetour
             lock (chains) chain = chains[__originalMethod].ToArray();
             if (chain.Length == 0) return true;
             var all = __originalMethod.IsStatic ? __args : new[] { __instance }.Concat(__args).ToArray();
-            __result = Call(chain, chain.Length - 1, all);
+            __result = chain[chain.Length - 1].Run(all);
             return false;
         }
 
-        private static object Call(Hook[] chain, int index, object[] args)
+        private object Run(object[] args) => Invoke(Target, target, new object[] { orig }.Concat(args).ToArray());
+
+        // The hook applied before this one, or last the method's own body.
+        private object Next(object[] args)
         {
-            var hook = chain[index];
-            Func<object[], object> next = a => index > 0 ? Call(chain, index - 1, a) : Original(hook.Method, a);
-            var orig = Orig(hook.Target.GetParameters()[0].ParameterType, next);
-            return Invoke(hook.Target, hook.target, new object[] { orig }.Concat(args).ToArray());
+            Hook[] chain;
+            lock (chains) chain = chains[Method].ToArray();
+            int index = Array.IndexOf(chain, this);
+            return index > 0 ? chain[index - 1].Run(args) : Original(Method, args);
         }
 
         private static object Original(MethodBase method, object[] args)

@@ -104,7 +104,7 @@ namespace UnityEngine
         {
             routines.Add(routine);
             // Runs to its first yield at once, as Unity does.
-            Step(routine, null);
+            Step(routine);
             return new Coroutine(routine);
         }
 
@@ -112,7 +112,7 @@ namespace UnityEngine
 
         public void StopAllCoroutines() => routines.Clear();
 
-        private void Step(IEnumerator routine, Type phase)
+        private void Step(IEnumerator routine)
         {
             if (!routine.MoveNext()) routines.Remove(routine);
         }
@@ -131,7 +131,7 @@ namespace UnityEngine
                     bool endOfFrame = message == null;
                     if (message != "Update" && !endOfFrame) continue;
                     foreach (var r in b.routines.ToArray())
-                        if ((r.Current is WaitForEndOfFrame) == endOfFrame && b.routines.Contains(r)) b.Step(r, null);
+                        if ((r.Current is WaitForEndOfFrame) == endOfFrame && b.routines.Contains(r)) b.Step(r);
                 }
                 catch (Exception e) { Debug.LogException(e); }
             }
