@@ -38,6 +38,8 @@ namespace RoR2
         public EquipmentIndex currentEquipmentIndex { get; set; } = EquipmentIndex.None;
 
         public int GetItemCountEffective(ItemDef itemDef) => itemDef != null && itemStacks.TryGetValue(itemDef, out var count) ? count : 0;
+
+        public void GiveItem(ItemDef itemDef, int count = 1) => itemStacks[itemDef] = GetItemCountEffective(itemDef) + count;
     }
 
     public partial class HealthComponent : MonoBehaviour
