@@ -5,6 +5,7 @@ using HarmonyLib;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using MonoMod.Cil;
+using MonoMod.RuntimeDetour;
 using Xunit;
 
 namespace CompatShield.Tests
@@ -23,23 +24,39 @@ namespace CompatShield.Tests
             return new ILContext(module.GetType("RoR2.HealthComponent").Methods.First(m => m.Name == "DamageAfterArmor"));
         }
 
-        [Fact]
-        public void JelliedSolesSoftensTheDamageBeforeTheArmourLine()
+        // A character with 20 armour holding one of the item, after its first frame.
+        private static RoR2.HealthComponent Holder(RoR2.ItemDef item)
         {
-            var il = DamageStep();
-            var armourLine = il.Instrs.First(i => i.OpCode == OpCodes.Ldloc_0 && il.Instrs.Any(b => b.Operand == i));
-            var crit = il.Instrs.First(i => i.Operand == armourLine);
+            var go = new UnityEngine.GameObject("Holder");
+            go.SetActive(false);
+            go.AddComponent<RoR2.CharacterBody>().baseArmor = 20f;
+            go.AddComponent<RoR2.Inventory>().GiveItem(item);
+            var health = go.AddComponent<RoR2.HealthComponent>();
+            go.SetActive(true);
+            UnityEngine.EngineLoop.Frame(1f / 60f);
+            return health;
+        }
 
-            new BubbetsItems.Items.JelliedSoles().IlTakeDamage(il);
-
-            int at = il.Instrs.IndexOf(armourLine);
-            var damage = il.Body.Variables[1];
-            Assert.Equal(new[] { "ldloc:" + damage, "ldarg.0:", "ldloc:" + il.Body.Variables[0], "call:Soften", "nop:", "stloc:" + damage },
-                il.Instrs.Skip(at - 6).Take(6).Select(i => i.OpCode.Name + ":" + (i.Operand is MethodReference m ? m.Name : i.Operand)));
-            Assert.Same(il.Instrs[at - 6], crit.Operand);
-            Assert.DoesNotContain(il.Instrs, i => i.OpCode == OpCodes.Dup);
-            Assert.True(BubbetsFix.SolesRewritten);
-            Assert.True(fixture.Log.Has("Bubbets Items: Jellied Soles' damage hook now fits game 1.5.0, so it no longer breaks every later damage hook"));
+        [Fact]
+        public void JelliedSolesSoftensAHitAndTheNextDamageHookStillRuns()
+        {
+            var victim = Holder(BubbetsItems.Items.JelliedSoles.ItemDef);
+            // Another mod's damage hook after it: 10 more on every hit.
+            var later = new ILHook(typeof(RoR2.HealthComponent).GetMethod(nameof(RoR2.HealthComponent.DamageAfterArmor)), il =>
+                new ILCursor(il).GotoNext(MoveType.Before, i => i.OpCode == OpCodes.Ret).Emit(OpCodes.Ldc_I4, 10).Emit(OpCodes.Conv_R4).Emit(OpCodes.Add));
+            try
+            {
+                victim.TakeDamage(new RoR2.DamageInfo { damage = 60f });
+                // 60 softened to 48, through 20 armour to 40, and the later hook's 10.
+                Assert.Equal(50f, victim.health, 3);
+                Assert.True(BubbetsFix.SolesRewritten);
+                Assert.True(fixture.Log.Has("Bubbets Items: Jellied Soles' damage hook now fits game 1.5.0, so it no longer breaks every later damage hook"));
+            }
+            finally
+            {
+                later.Dispose();
+                UnityEngine.Object.Destroy(victim.gameObject);
+            }
         }
 
         private static class OddSoles
@@ -70,17 +87,15 @@ namespace CompatShield.Tests
         [Fact]
         public void RepulsionPlateReducesTheDamageNotTheArmour()
         {
-            var il = DamageStep();
-
-            BubbetsItems.Items.RepulsionPlateMk2.TakeDamageHook(il);
-
-            var max = il.Instrs.Where(i => i.Operand is MethodReference m && m.Name == "Max").Select(il.Instrs.IndexOf).ToArray();
-            Assert.Equal(2, max.Length);
-            Assert.Equal(OpCodes.Add, il.Instrs[max[0] + 1].OpCode);
-            Assert.Equal(OpCodes.Ldarg_0, il.Instrs[max[1] + 1].OpCode);
-            Assert.Equal("DoMk2ArmorPlates", ((MethodReference)il.Instrs[max[1] + 2].Operand).Name);
-            Assert.Equal(OpCodes.Stloc_1, il.Instrs[max[1] + 3].OpCode);
-            Assert.True(fixture.Log.Has("Bubbets Items: Repulsion Plate Mk2 now reduces the real incoming damage on game 1.5.0"));
+            var victim = Holder(BubbetsItems.Items.RepulsionPlateMk2.ItemDef);
+            try
+            {
+                // 60 through 20 armour is 50, less the plate's 5.
+                victim.TakeDamage(new RoR2.DamageInfo { damage = 60f });
+                Assert.Equal(55f, victim.health, 3);
+                Assert.True(fixture.Log.Has("Bubbets Items: Repulsion Plate Mk2 now reduces the real incoming damage on game 1.5.0"));
+            }
+            finally { UnityEngine.Object.Destroy(victim.gameObject); }
         }
 
         [Fact]

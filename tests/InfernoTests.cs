@@ -9,7 +9,6 @@ using Mono.Cecil.Cil;
 using MonoMod.Cil;
 using MonoMod.RuntimeDetour;
 using PlayerRespawnSystem;
-using R2API;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
@@ -108,27 +107,44 @@ namespace CompatShield.Tests
             StartRun(DifficultyIndex.Normal);
         }
 
+        // Another mod's level cap, as RiskyTweaks' Raise Level Cap keeps it.
+        public static class RaiseLevelCap
+        {
+            public static int levelCap = 9999;
+        }
+
         [Fact]
         public void InfernoScalingFindsAnotherModsLevelCapAndShortensCooldowns()
         {
-            using (var module = ModuleDefinition.ReadModule(typeof(Run).Assembly.Location))
+            // The other mod's IL hook has the run read its cap before Inferno's boost goes in.
+            var cap = new ILHook(typeof(Run).GetMethod("RecalculateDifficultyCoefficent", BindingFlags.Instance | BindingFlags.NonPublic), il =>
             {
-                var method = module.GetType("RoR2.Run").Methods.Single(m => m.Name == "RecalculateDifficultyCoefficent");
-                var capRead = method.Body.Instructions.Single(i => i.OpCode == OpCodes.Ldsfld && ((FieldReference)i.Operand).Name == "levelCap");
-                // Another mod's IL edit has the cap read from its own field.
-                capRead.Operand = new FieldReference("levelCap", module.TypeSystem.Int32, new TypeReference("RiskyTweaks.Tweaks", "RaiseLevelCap", module, module));
-                Hooks.Ambient(new ILContext(method));
-                Assert.Equal(nameof(Hooks.BoostLevel), ((MethodReference)capRead.Previous.Operand).Name);
-            }
-            Assert.True(fixture.Log.Has("Inferno: Level and Difficulty Boost applied in front of another mod's level cap (shown once)"));
-
-            var run = StartRun(DifficultyIndex.Normal);
+                var read = new ILCursor(il).GotoNext(MoveType.Before, i => i.OpCode == OpCodes.Ldsfld && ((FieldReference)i.Operand).Name == "levelCap").Next;
+                read.Operand = il.Module.ImportReference(typeof(RaiseLevelCap).GetField(nameof(RaiseLevelCap.levelCap)));
+            });
+            var run = StartRun(Main.InfernoDiffIndex);
             run.stageClearCount = 2;
-            var args = new RecalculateStatsAPI.StatHookEventArgs();
-            Hooks.RecalculateStatsAPI_GetStatCoefficients(null, args);
-            Assert.Equal(0f, args.cooldownMultAdd);
-            Assert.Equal(3 * Hooks.cooldownScalingPerStage, args.allSkills.cooldownReductionMultAdd, 5);
-            Assert.True(fixture.Log.Has("Inferno: Enemy Cooldown Reduction Scaling now shortens enemy cooldowns each stage (it lengthened them)"));
+            var enemy = new GameObject("Enemy", typeof(HealthComponent), typeof(SkillLocator));
+            var skill = enemy.GetComponent<SkillLocator>().primary = enemy.AddComponent<GenericSkill>();
+            skill.baseRechargeInterval = 13f;
+            enemy.AddComponent<CharacterBody>();
+            try
+            {
+                EngineLoop.Frame(1f / 60f);
+                EngineLoop.FixedStep();
+                Assert.InRange(run.ambientLevel, 1f + Hooks.levelBoost, 1.1f + Hooks.levelBoost);
+                Assert.True(fixture.Log.Has("Inferno: Level and Difficulty Boost applied in front of another mod's level cap (shown once)"));
+                // Three stages' worth of 10% off: 13 s becomes 10 s.
+                Assert.Equal(10f, skill.finalRechargeInterval, 3);
+                Assert.True(fixture.Log.Has("Inferno: Enemy Cooldown Reduction Scaling now shortens enemy cooldowns each stage (it lengthened them)"));
+            }
+            finally
+            {
+                Destroy(enemy);
+                EndRun(run);
+                StartRun(DifficultyIndex.Normal);
+                cap.Dispose();
+            }
         }
 
         [Fact]

@@ -3,9 +3,6 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using ItemRoulette.Core;
-using Mono.Cecil;
-using Mono.Cecil.Cil;
-using MonoMod.Cil;
 using NotHypercrit;
 using RoR2;
 using RoR2.UI;
@@ -30,20 +27,25 @@ namespace CompatShield.Tests
         [Fact]
         public void LinearDamageZeroesTheVanillaCountPastOtherModsCode()
         {
-            using var game = AssemblyDefinition.ReadAssembly(typeof(HealthComponent).Assembly.Location);
-            var il = new ILContext(game.MainModule.GetType("RoR2.HealthComponent").Methods.First(m => m.Name == "NearbyDamageBonus"));
-            var other = new ILCursor(il);
-            other.GotoNext(MoveType.After, i => i.Operand is FieldReference f && f.Name == "NearbyDamageBonus");
-            other.Emit(OpCodes.Dup).Emit(OpCodes.Pop); // another mod's code between the load and the count
-            var length = il.Instrs.Count;
-
-            LinearDamage.Tweaks.Items.FocusCrystal.RemoveVanilla(il);
-
-            var count = il.Instrs.IndexOf(il.Instrs.First(i => i.Operand is MethodReference m && m.Name == "GetItemCountEffective"));
-            Assert.Equal(OpCodes.Pop, il.Instrs[count + 1].OpCode);
-            Assert.Equal(OpCodes.Ldc_I4_0, il.Instrs[count + 2].OpCode);
-            Assert.Equal(length + 2, il.Instrs.Count);
-            Assert.True(fixture.Log.Has("LinearDamage: removed vanilla Focus Crystal past other mods' code, so it no longer counts twice"));
+            // Another damage mod's Focus Crystal hook went in first; the attacker holds two
+            // crystals 5 m away.
+            var attacker = new GameObject("Crystal attacker", typeof(CharacterBody));
+            attacker.AddComponent<Inventory>().GiveItem(RoR2Content.Items.NearbyDamageBonus, 2);
+            var victim = new GameObject("Crystal victim", typeof(CharacterBody), typeof(HealthComponent));
+            victim.transform.position = new Vector3(5f, 0, 0);
+            int reads = DamageBoostMod.DamageBoostPlugin.crystalReads;
+            try
+            {
+                victim.GetComponent<HealthComponent>().TakeDamage(new DamageInfo { attacker = attacker, damage = 50f });
+                Assert.Equal(50f, victim.GetComponent<HealthComponent>().health, 3);
+                Assert.Equal(reads + 1, DamageBoostMod.DamageBoostPlugin.crystalReads);
+                Assert.True(fixture.Log.Has("LinearDamage: removed vanilla Focus Crystal past other mods' code, so it no longer counts twice"));
+            }
+            finally
+            {
+                Object.Destroy(attacker);
+                Object.Destroy(victim);
+            }
         }
 
         [Fact]

@@ -59,7 +59,7 @@ namespace CompatShield.Tests
         }
 
         [Fact]
-        public void HookTimerNamesTheModHookOnRecalculateStats()
+        public void HookTimerNamesTheModHooksOnRecalculateStats()
         {
             // Captured from the mod's Awake, before the game ran, and timed from the first run start.
             Assert.Contains(HookTimerCapture.Snapshot(), h => h.Key == "RoR2.CharacterBody::RecalculateStats" && h.Value.DeclaringType == typeof(DamageBoostMod.DamageBoostPlugin));
@@ -75,6 +75,7 @@ namespace CompatShield.Tests
             var lines = Since(mark);
             Assert.Contains(lines, l => l.StartsWith("Info: Hook timer: whole run, ") && l.Contains(" inside the watched game methods and events"));
             Assert.Contains(lines, l => l.Contains(". DamageBoostMod:DamageBoostPlugin.OnRecalculateStats (hook on CharacterBody.RecalculateStats): "));
+            Assert.Contains(lines, l => l.Contains(". CharacterBody.RecalculateStats: ") && l.EndsWith("; IL hooks (counted as game code) by R2API.RecalculateStats"));
         }
 
         [Fact]

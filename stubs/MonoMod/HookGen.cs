@@ -1,9 +1,11 @@
-// Stand-in for MonoMod.RuntimeDetour.HookGen's HookEndpointManager: what the generated On.*
-// hook events call. Each added handler becomes a Hook on the method; removing a handler undoes
-// the latest Hook made for an equal delegate, and removing one that is not there does nothing.
+// Stand-in for MonoMod.RuntimeDetour.HookGen's HookEndpointManager: what the generated On.* and
+// IL.* hook events call. Each added handler becomes a Hook (an ILHook for a manipulator) on the
+// method; removing a handler undoes the latest one made for an equal delegate, and removing one
+// that is not there does nothing.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using MonoMod.Cil;
 
 namespace MonoMod.RuntimeDetour.HookGen
 {
@@ -13,15 +15,20 @@ namespace MonoMod.RuntimeDetour.HookGen
         {
             public MethodBase Method;
             public Delegate Handler;
-            public Hook Hook;
+            public IDisposable Hook;
         }
 
         private static readonly List<Entry> entries = new List<Entry>();
 
-        public static void Add(MethodBase method, Delegate hookDelegate)
+        public static void Add(MethodBase method, Delegate hookDelegate) => Keep(method, hookDelegate, new Hook(method, hookDelegate));
+
+        public static void Modify(MethodBase method, Delegate callback) => Keep(method, callback, new ILHook(method, (ILContext.Manipulator)callback));
+
+        public static void Unmodify(MethodBase method, Delegate callback) => Remove(method, callback);
+
+        private static void Keep(MethodBase method, Delegate handler, IDisposable hook)
         {
-            var hook = new Hook(method, hookDelegate);
-            lock (entries) entries.Add(new Entry { Method = method, Handler = hookDelegate, Hook = hook });
+            lock (entries) entries.Add(new Entry { Method = method, Handler = handler, Hook = hook });
         }
 
         public static void Remove(MethodBase method, Delegate hookDelegate)
@@ -32,7 +39,7 @@ namespace MonoMod.RuntimeDetour.HookGen
                 for (int i = entries.Count - 1; i >= 0 && found == null; i--)
                     if (entries[i].Method == method && Equals(entries[i].Handler, hookDelegate)) { found = entries[i]; entries.RemoveAt(i); }
             }
-            if (found != null && found.Hook.IsApplied) found.Hook.Dispose();
+            found?.Hook.Dispose();
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for MonoMod.RuntimeDetour: Hook and ILHook, as other mods install them on game
 // methods. Each Hook announces itself through the static OnDetour event, then sends every call
 // of its method to its target, with an orig delegate that runs the next hook inward or, last, the
-// method's own body. Harmony does the detouring here.
+// method's own body. Each ILHook edits a copy of that body, which then stands in for it. Harmony
+// does the detouring here.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,6 +12,7 @@ using System.Reflection.Emit;
 using System.Runtime.ExceptionServices;
 using HarmonyLib;
 using MonoMod.Cil;
+using MonoMod.Utils;
 
 namespace MonoMod.RuntimeDetour
 {
@@ -22,6 +24,7 @@ namespace MonoMod.RuntimeDetour
 
         private static readonly Harmony harmony = new Harmony("MonoMod.RuntimeDetour");
         private static readonly Dictionary<MethodBase, List<Hook>> chains = new Dictionary<MethodBase, List<Hook>>();
+        private static readonly HashSet<MethodBase> routed = new HashSet<MethodBase>();
         // Copies of the hooked methods' own bodies, without any patch or hook, for the last orig.
         private static readonly Dictionary<MethodBase, MethodInfo> originals = new Dictionary<MethodBase, MethodInfo>();
         private static readonly ModuleBuilder module = AssemblyBuilder.DefineDynamicAssembly(
@@ -54,15 +57,19 @@ namespace MonoMod.RuntimeDetour
             orig = orig ?? Orig(Target.GetParameters()[0].ParameterType, Next);
             lock (chains)
             {
-                if (!chains.TryGetValue(Method, out var chain))
-                {
-                    chains[Method] = chain = new List<Hook>();
-                    var returns = Method is MethodInfo m && m.ReturnType != typeof(void);
-                    harmony.Patch(Method, prefix: new HarmonyMethod(typeof(Hook).GetMethod(returns ? nameof(Prefix) : nameof(VoidPrefix), BindingFlags.NonPublic | BindingFlags.Static)));
-                }
+                if (!chains.TryGetValue(Method, out var chain)) chains[Method] = chain = new List<Hook>();
                 chain.Add(this);
             }
+            Route(Method);
             IsApplied = true;
+        }
+
+        // Sends the method's calls through Prefix, once for each method.
+        internal static void Route(MethodBase method)
+        {
+            lock (routed) if (!routed.Add(method)) return;
+            var returns = method is MethodInfo m && m.ReturnType != typeof(void);
+            harmony.Patch(method, prefix: new HarmonyMethod(typeof(Hook).GetMethod(returns ? nameof(Prefix) : nameof(VoidPrefix), BindingFlags.NonPublic | BindingFlags.Static)));
         }
 
         public void Undo()
@@ -79,14 +86,14 @@ namespace MonoMod.RuntimeDetour
             return Prefix(__originalMethod, __instance, __args, ref result);
         }
 
-        // The newest hook runs first.
+        // The newest hook runs first; with no hook, the body the IL hooks made, if any.
         private static bool Prefix(MethodBase __originalMethod, object __instance, object[] __args, ref object __result)
         {
             Hook[] chain;
-            lock (chains) chain = chains[__originalMethod].ToArray();
-            if (chain.Length == 0) return true;
+            lock (chains) chain = chains.TryGetValue(__originalMethod, out var hooks) ? hooks.ToArray() : new Hook[0];
+            if (chain.Length == 0 && ILHook.Made(__originalMethod) == null) return true;
             var all = __originalMethod.IsStatic ? __args : new[] { __instance }.Concat(__args).ToArray();
-            __result = chain[chain.Length - 1].Run(all);
+            __result = chain.Length > 0 ? chain[chain.Length - 1].Run(all) : Original(__originalMethod, all);
             return false;
         }
 
@@ -103,9 +110,9 @@ namespace MonoMod.RuntimeDetour
 
         private static object Original(MethodBase method, object[] args)
         {
-            MethodInfo copy;
+            MethodInfo copy = ILHook.Made(method);
             lock (originals)
-                if (!originals.TryGetValue(method, out copy))
+                if (copy == null && !originals.TryGetValue(method, out copy))
                 {
                     // A static stand-in method of the same shape (the instance first), whose body
                     // Harmony replaces with the original's.
@@ -143,6 +150,16 @@ namespace MonoMod.RuntimeDetour
 
     public class ILHook : IDisposable
     {
+        // One IL-hooked method: its IL hooks in the order they came and, while the edited body is
+        // in place, the method made from it.
+        private sealed class Hooks
+        {
+            public readonly List<ILHook> Chain = new List<ILHook>();
+            public MethodInfo Detour;
+        }
+
+        private static readonly Dictionary<MethodBase, Hooks> _Map = new Dictionary<MethodBase, Hooks>();
+
         public MethodBase Method { get; }
         public ILContext.Manipulator Manipulator { get; }
         public bool IsApplied { get; private set; }
@@ -151,9 +168,56 @@ namespace MonoMod.RuntimeDetour
         {
             Method = from;
             Manipulator = manipulator;
-            IsApplied = true;
+            Apply();
         }
 
-        public void Dispose() => IsApplied = false;
+        // A manipulator that throws leaves the hook out, and the exception goes to the caller.
+        public void Apply()
+        {
+            if (IsApplied) return;
+            lock (_Map)
+            {
+                if (!_Map.TryGetValue(Method, out var hooks)) _Map[Method] = hooks = new Hooks();
+                hooks.Chain.Add(this);
+            }
+            IsApplied = true;
+            try { Refresh(Method); }
+            catch { Undo(); throw; }
+        }
+
+        public void Undo()
+        {
+            if (!IsApplied) return;
+            lock (_Map) _Map[Method].Chain.Remove(this);
+            IsApplied = false;
+            Refresh(Method);
+        }
+
+        public void Dispose() => Undo();
+
+        // Runs each applied manipulator in turn over a fresh copy of the method's own body, makes
+        // the method from the result and sends the calls to it.
+        private static void Refresh(MethodBase method)
+        {
+            Hooks hooks;
+            ILHook[] chain;
+            lock (_Map) chain = (hooks = _Map[method]).Chain.ToArray();
+            MethodInfo made = null;
+            if (chain.Length > 0)
+                using (var dmd = new DynamicMethodDefinition(method))
+                {
+                    var il = new ILContext(dmd.Definition);
+                    foreach (var hook in chain) il.Invoke(hook.Manipulator);
+                    made = dmd.Generate();
+                }
+            hooks.Detour = made;
+            Hook.Route(method);
+        }
+
+        // The method the IL hooks made for this one, or null.
+        internal static MethodInfo Made(MethodBase method)
+        {
+            lock (_Map) return _Map.TryGetValue(method, out var hooks) ? hooks.Detour : null;
+        }
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for MonoMod.Utils' DynamicMethodDefinition: a Cecil method definition to fill, and
+// Stand-in for MonoMod.Utils' DynamicMethodDefinition: a Cecil method definition to fill (or a
+// method's own body to edit), and
 // Generate() to turn it into a runnable method: each Cecil instruction is emitted again through an
 // ILGenerator, with its locals, labels and exception blocks, and its type, field and method
 // references resolved against the loaded assemblies.
@@ -39,6 +40,15 @@ namespace MonoMod.Utils
             Definition = new MethodDefinition(name, Mono.Cecil.MethodAttributes.Public | Mono.Cecil.MethodAttributes.Static, Module.ImportReference(returnType));
             foreach (var p in parameterTypes) Definition.Parameters.Add(new ParameterDefinition(Module.ImportReference(p)));
             type.Methods.Add(Definition);
+        }
+
+        // The method's own body, read from its assembly's file; the instance, if any, comes first.
+        public DynamicMethodDefinition(MethodBase method)
+        {
+            returnType = (method as MethodInfo)?.ReturnType ?? typeof(void);
+            parameterTypes = (method.IsStatic ? new Type[0] : new[] { method.DeclaringType }).Concat(method.GetParameters().Select(p => p.ParameterType)).ToArray();
+            Module = ModuleDefinition.ReadModule(method.Module.Assembly.Location);
+            Definition = (MethodDefinition)Module.LookupToken(method.MetadataToken);
         }
 
         public MethodInfo Generate()
@@ -86,7 +96,7 @@ namespace MonoMod.Utils
                 case Instruction[] table: il.Emit(op, table.Select(t => labels[t]).ToArray()); break;
                 case VariableDefinition v: il.Emit(op, locals[v.Index]); break;
                 case ParameterDefinition p:
-                    if (op.OperandType == OperandType.ShortInlineVar) il.Emit(op, (byte)p.Index); else il.Emit(op, (short)p.Index);
+                    if (op.OperandType == OperandType.ShortInlineVar) il.Emit(op, (byte)p.Sequence); else il.Emit(op, (short)p.Sequence);
                     break;
                 case sbyte v: il.Emit(op, v); break;
                 case byte v: il.Emit(op, v); break;

@@ -1,6 +1,7 @@
 // Stand-in for the game's RoR2.HealthComponent: a character's health. A hit goes in through
-// TakeDamage and is dealt by TakeDamageProcess through the body's armor (one with no body throws
-// on every hit); then the server's damage report goes out, what reacts to the hit runs (on-hit
+// TakeDamage and is dealt by TakeDamageProcess through the attacker's Focus Crystals
+// (NearbyDamageBonus) and the body's armor (DamageAfterArmor; one with no body throws on every
+// hit); then the server's damage report goes out, what reacts to the hit runs (on-hit
 // and on-death effects, which may hit someone else from inside this hit), and a character left
 // with no health dies.
 using System;
@@ -29,7 +30,10 @@ namespace RoR2
         {
             if (!alive) return;
             float before = health;
-            health = Math.Max(0f, health - damageInfo.damage * 100f / (100f + body.armor));
+            float damage = damageInfo.damage;
+            CharacterBody attacker = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
+            if (attacker && attacker.inventory) damage = NearbyDamageBonus(attacker.inventory, damage, Vector3.Distance(attacker.corePosition, body.corePosition));
+            health = Math.Max(0f, health - DamageAfterArmor(damage, damageInfo.crit));
             var damageReport = new DamageReport(damageInfo, this, damageInfo.damage, before);
             GlobalEventManager.ServerDamageDealt(damageReport);
             onDamageTaken?.Invoke(this, damageInfo);

@@ -30,7 +30,11 @@ namespace BubbetsItems.Items
         // The damage was local 0 before 1.5.0.
         private bool LoadsDamage(Instruction x) => x.OpCode == OpCodes.Ldloc_0;
 
-        public static float Soften(float damage, HealthComponent healthComponent, CharacterBody body) => damage * 0.8f;
+        public static ItemDef ItemDef = UnityEngine.ScriptableObject.CreateInstance<ItemDef>();
+
+        // A body holding the soles takes 20% less.
+        public static float Soften(float damage, HealthComponent healthComponent, CharacterBody body) =>
+            body.inventory && body.inventory.GetItemCountEffective(ItemDef) > 0 ? damage * 0.8f : damage;
     }
 
     public class RepulsionPlateMk2
@@ -47,8 +51,15 @@ namespace BubbetsItems.Items
             c.Emit(OpCodes.Call, typeof(RepulsionPlateMk2).GetMethod(nameof(DoMk2ArmorPlates)));
         }
 
-        // Each hit is reduced by 5, to no less than 1.
-        public static float DoMk2ArmorPlates(float damage, HealthComponent healthComponent) => UnityEngine.Mathf.Max(damage - 5f, 1f);
+        public static ItemDef ItemDef = UnityEngine.ScriptableObject.CreateInstance<ItemDef>();
+
+        // Each hit is reduced by 5 a plate held, to no less than 1.
+        public static float DoMk2ArmorPlates(float damage, HealthComponent healthComponent)
+        {
+            Inventory inventory = healthComponent.body.inventory;
+            int plates = inventory ? inventory.GetItemCountEffective(ItemDef) : 0;
+            return plates > 0 ? UnityEngine.Mathf.Max(damage - 5f * plates, 1f) : damage;
+        }
     }
 
     public class VoidJunkToScrapTier1

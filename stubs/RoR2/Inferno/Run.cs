@@ -13,6 +13,10 @@ namespace RoR2
 
         public float ambientLevel;
 
+        // The run's physics tick recomputes the ambient level as the run goes on.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void FixedUpdate() => RecalculateDifficultyCoefficent();
+
         // Inferno's Level and Difficulty Boost edits this method's IL.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void RecalculateDifficultyCoefficent() => ambientLevel = Mathf.Min(1f + GetRunStopwatch() / 60f, levelCap);

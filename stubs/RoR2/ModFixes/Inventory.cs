@@ -45,6 +45,7 @@ namespace RoR2
     public partial class HealthComponent : MonoBehaviour
     {
         // Focus Crystal: a hit from within 13 m deals 20% more per crystal the attacker holds.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static float NearbyDamageBonus(Inventory attackerInventory, float damage, float distance)
         {
             int crystals = attackerInventory.GetItemCountEffective(RoR2Content.Items.NearbyDamageBonus);
