@@ -62,6 +62,15 @@ namespace CompatShield.Tests
         }
 
         [Fact]
+        public void A_PlugInThatFailsToWakeIsLoggedAndTheStartGoesOn()
+        {
+            var log = GameFixture.RunHost(NewRoot(), "[7. Enemy and Survivor Mod Fixes]\nShamanModelFix = false\n");
+            Assert.Contains("Error loading [ShamanMod.ShamanPlugin] : Field not found: 'RoR2.CharacterModel.invisibilityCount'.", log);
+            Assert.Contains("Artifact of Genetics: hidden from the lobby (2 choice(s))", log);
+            Assert.Contains("run end", log);
+        }
+
+        [Fact]
         public void OldFileIsMigratedBeforeItsValuesAreRead()
         {
             var root = NewRoot();

@@ -1,6 +1,7 @@
 // Stand-in for BepInEx's preloader and chainloader: the one start sequence the host and the
 // tests share. Patchers first (each one's Initialize), then the game's assemblies, then the
-// plug-ins, whose BaseUnityPlugin components are made as the chainloader makes them.
+// plug-ins, whose BaseUnityPlugin components are made as the chainloader makes them; one that
+// fails to load or wake is logged and the next one goes on.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,6 +43,7 @@ namespace BepInEx.Preloader
     public static class Preloader
     {
         private const BindingFlags Static = BindingFlags.Public | BindingFlags.Static;
+        private static readonly Logging.ManualLogSource Log = Logging.Logger.CreateLogSource("BepInEx");
 
         public static void Run(string gameRoot)
         {
@@ -56,7 +58,11 @@ namespace BepInEx.Preloader
             // another (a soft dependency) were sorted after it.
             foreach (var meta in plugins.Select(t => t.GetCustomAttribute<BepInPlugin>()).Where(m => m != null))
                 Bootstrap.Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
-            foreach (var type in plugins) new GameObject(type.FullName).AddComponent(type);
+            foreach (var type in plugins)
+            {
+                try { new GameObject(type.FullName).AddComponent(type); }
+                catch (Exception e) { Log.LogError("Error loading [" + type.FullName + "] : " + (e.InnerException ?? e).Message); }
+            }
         }
 
         private static Assembly[] Load(string folder) =>
