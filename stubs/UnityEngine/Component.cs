@@ -142,7 +142,16 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponent<Rigidbody>() ?? transform.parent?.GetComponentInChildren<Rigidbody>();
+        // The nearest rigidbody on the collider's own object or an ancestor.
+        public Rigidbody attachedRigidbody
+        {
+            get
+            {
+                for (var t = transform; t != null; t = t.parent)
+                    if (t.GetComponent<Rigidbody>() is Rigidbody body) return body;
+                return null;
+            }
+        }
     }
 
     public class Rigidbody : Component
