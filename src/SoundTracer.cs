@@ -334,8 +334,8 @@ namespace CompatShield
                 if (name.StartsWith("Play_", StringComparison.OrdinalIgnoreCase))
                 {
                     // The key joins instance id and event name, so the same event on two objects
-                    // makes two entries. A repeat on one object updates its entry. Every start
-                    // without an object shares instance id 0.
+                    // makes two entries. A repeat on one object updates its own entry, not the
+                    // one in recent. Every start without an object shares instance id 0.
                     string key = instanceId + ":" + name;
                     if (plays.TryGetValue(key, out Entry prev))
                     {
@@ -351,7 +351,7 @@ namespace CompatShield
                     }
                     else
                     {
-                        plays[key] = e;
+                        plays[key] = new Entry { name = name, objectName = objectName, instanceId = instanceId, target = target, lastTime = now, count = 1, playingId = playingId };
                     }
                     // Past 4000 entries a hard prune runs, which can cut the table down to 500.
                     if (plays.Count > 4000)

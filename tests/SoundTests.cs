@@ -29,14 +29,13 @@ namespace CompatShield.Tests
         }
 
         [Fact]
-        public void OrphanLoopGuardStopsALoopWhoseObjectIsUnregistered()
+        public void OrphanLoopGuardStopsALoopWhoseObjectIsDestroyed()
         {
             var flamethrower = new GameObject("Flamethrower");
             var loop = AkSoundEngine.PostEvent("Play_Foo_loop", flamethrower);
-            HG.AkGameObjManager.UnregisterDelayed(flamethrower);
+            UnityEngine.Object.Destroy(flamethrower);
             Assert.False(AkSoundEngine.IsPlaying(loop));
             Assert.True(game.Log.Has("Orphan loop guard: stopped Play_Foo_loop, which 'Flamethrower' left playing as it was destroyed (shown once per sound)"));
-            UnityEngine.Object.Destroy(flamethrower);
         }
 
         [Fact]
@@ -67,17 +66,21 @@ namespace CompatShield.Tests
             Assert.True(game.Log.Has("Lunar Cauldron / Cleansing Pool: stopped its idle hum as the pool went away (shown once)"));
         }
 
+        // The guard stops the loops of destroyed objects, so the one left is started with none.
         [Fact]
-        public void SoundTracerNamesLoopsLeftOnGoneObjectsAfterTheRunEnds()
+        public void SoundTracerNamesLoopsLeftAfterTheRunEndsAndEachStartAroundIt()
         {
-            var turret = new GameObject("Turret");
-            AkSoundEngine.PostEvent("Play_Turret_loop", turret);
-            UnityEngine.Object.Destroy(turret);
+            void Frames(int count) { for (int i = 0; i < count; i++) EngineLoop.Frame(1f / 60f); }
+            AkSoundEngine.PostEvent("Play_Turret_loop", null);
+            Frames(30);
+            AkSoundEngine.PostEvent("Play_Turret_loop", null);
+            Frames(90);
             UnityEngine.Object.Destroy(Run.instance.gameObject);
-            for (int i = 0; i < 160; i++) EngineLoop.Frame(1f / 60f);
+            Frames(160);
             AkSoundEngine.PostEvent("Play_Lobby", null);
             Assert.True(game.Log.Has("Sound tracer: run ended; 1 loop-type sound(s) were started on objects that are now gone and never got a Stop on that object:"));
-            Assert.True(game.Log.Has("  Play_Turret_loop on 'Turret' (last started 0.0 s before the run ended, 1x)"));
+            Assert.True(game.Log.Has("  Play_Turret_loop on '(no object)' (last started 1.5 s before the run ended, 2x)"));
+            Assert.True(game.Log.Has(" Play_Turret_loop@'(no object)'(-2.0s), Play_Turret_loop@'(no object)'(-1.5s)"));
             game.StartRun();
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for Wwise's AkSoundEngine. There is no sound device here: it keeps the events
 // playing on each object, gives each start a playing id and ends them on a matching Stop_ event,
-// StopPlayingID or StopAll.
+// StopPlayingID or StopAll. An object a sound is posted on gets an emitter (AkGameObj).
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -33,6 +33,7 @@ public static class AkSoundEngine
     private static uint Start(string in_pszEventName, GameObject in_gameObjectID)
     {
         var id = ++lastPlayingId;
+        if (in_gameObjectID && !in_gameObjectID.GetComponent<AkGameObj>()) in_gameObjectID.AddComponent<AkGameObj>();
         if (in_pszEventName.StartsWith("Play_")) playing[id] = new KeyValuePair<string, GameObject>(in_pszEventName, in_gameObjectID);
         else if (in_pszEventName.StartsWith("Stop_"))
             foreach (var stopped in playing.Where(p => p.Value.Key == "Play_" + in_pszEventName.Substring(5) && p.Value.Value == in_gameObjectID).ToList())
