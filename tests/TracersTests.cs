@@ -1,7 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using EntityStates;
 using RoR2;
+using RoR2.CharacterAI;
+using RoR2.Projectile;
+using RoR2.UI;
 using UnityEngine;
 using Xunit;
 
@@ -123,6 +127,25 @@ namespace CompatShield.Tests
             UnityEngine.Object.Destroy(crate);
             UnityEngine.Object.Destroy(copy);
             Assert.Contains(Since(mark), l => l.StartsWith("Info: Physics pile-up: 600 ms frame in ") && l.Contains("Crate: 3 colliders on 2 objects, 3 in one spot"));
+        }
+
+        [Fact]
+        public void LagTracerTimesTheHotPathsAsTheGameRunsThem()
+        {
+            var lemurian = new GameObject("LemurianBody", typeof(Inventory), typeof(HealthComponent), typeof(CharacterBody),
+                typeof(BaseAI), typeof(CharacterModel), typeof(EntityStateMachine));
+            lemurian.GetComponent<CharacterBody>().regen = 1f;
+            var hud = new GameObject("HUD", typeof(HUD));
+            var fireball = new GameObject("Fireball", typeof(ProjectileController));
+            fixture.StartRun();
+            Frames(1, 1f / 60f); // the run's first lag window opens
+            lemurian.GetComponent<Inventory>().GiveItem(RoR2Content.Items.NearbyDamageBonus);
+            lemurian.GetComponent<EntityStateMachine>().SetNextState(new GenericProjectileBaseState { projectilePrefab = fireball });
+            Frames(3, 1f / 60f);
+            foreach (var path in new[] { "InventoryChanged", "FireProjectile", "Heal", "AI", "Overlays", "HUD" })
+                Assert.True(LagTracer.Sinks.Single(s => s.Name == path).WinCalls > 0, path);
+            Assert.True(fixture.Log.Has("Lag tracer: timing 15 hot paths from here on"));
+            foreach (var o in new[] { lemurian, hud, fireball, InstanceTracker.GetInstancesList<ProjectileController>().Last().gameObject }) UnityEngine.Object.Destroy(o);
         }
     }
 }

@@ -40,6 +40,7 @@ namespace Host
             Log.LogInfo("settings file: " + File.ReadAllLines(Path.Combine(Paths.ConfigPath, "CompatShield.cfg")).Length + " lines in " + Paths.ConfigPath);
             new GameObject("RoR2Application").AddComponent<RoR2.RoR2Application>();
             new GameObject("GlobalEventManager").AddComponent<RoR2.GlobalEventManager>();
+            new GameObject("ProjectileManager").AddComponent<RoR2.Projectile.ProjectileManager>();
         }
 
         private static void Copy(string[] names, string folder)

@@ -1,6 +1,7 @@
 // Stand-in for the game's items and equipment (RoR2.Inventory, RoR2.ItemDef, RoR2.RoR2Content,
 // RoR2.EquipmentIndex, RoR2.EquipmentDef, RoR2.EquipmentCatalog) and the Focus Crystal step of
-// its damage code (RoR2.HealthComponent).
+// its damage code (RoR2.HealthComponent). An inventory tells of each change it takes.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -39,7 +40,13 @@ namespace RoR2
 
         public int GetItemCountEffective(ItemDef itemDef) => itemDef != null && itemStacks.TryGetValue(itemDef, out var count) ? count : 0;
 
-        public void GiveItem(ItemDef itemDef, int count = 1) => itemStacks[itemDef] = GetItemCountEffective(itemDef) + count;
+        public event Action onInventoryChanged;
+
+        public void GiveItem(ItemDef itemDef, int count = 1)
+        {
+            itemStacks[itemDef] = GetItemCountEffective(itemDef) + count;
+            onInventoryChanged?.Invoke();
+        }
     }
 
     public partial class HealthComponent : MonoBehaviour
