@@ -134,12 +134,23 @@ namespace CompatShield.Tests
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SacrificeDropChanceIsDoubled()
         {
-            var killer = Make("Killer").AddComponent<CharacterMaster>();
-            killer.teamIndex = TeamIndex.Player;
-            var victim = Make("Victim").AddComponent<CharacterMaster>();
-            victim.teamIndex = TeamIndex.Monster;
+            var sacrifice = Make("RunArtifactManager").AddComponent<RunArtifactManager>();
+            sacrifice.SetArtifactEnabledServer(RoR2Content.Artifacts.Sacrifice, newEnabled: true);
+            var master = Make("LemurianMaster").AddComponent<CharacterMaster>();
+            master.teamIndex = TeamIndex.Monster;
+            master.bodyPrefab = Make("LemurianBody");
+            master.bodyPrefab.AddComponent<HealthComponent>();
+            master.bodyPrefab.AddComponent<CharacterBody>();
+            master.SpawnBody(Vector3.zero);
+            var victim = master.GetBodyObject().GetComponent<HealthComponent>();
+            made.Add(victim.gameObject);
+            // the same Lemurian killed 2000 times
             for (int i = 0; i < 2000; i++)
-                SacrificeArtifactManager.OnServerCharacterDeath(new DamageReport { attackerMaster = killer, victimMaster = victim });
+            {
+                victim.health = 1f;
+                victim.TakeDamage(new DamageInfo { damage = 1f });
+            }
+            sacrifice.SetArtifactEnabledServer(RoR2Content.Artifacts.Sacrifice, newEnabled: false);
             var drops = Object.FindObjectsOfType<PickupDropletController>();
             // 10% of 2000 kills; 5% would give about 100
             Assert.InRange(drops.Length, 160, 240);
@@ -157,7 +168,11 @@ namespace CompatShield.Tests
             var barrel = new DirectorCard { spawnCard = Isc("iscBarrel1"), selectionWeight = 1 };
             var selection = Selection(new Category { name = "Chests", selectionWeight = 2, cards = new[] { chest, casino } },
                 new Category { name = "Barrels", selectionWeight = 8, cards = new[] { barrel } });
-            SacrificeArtifactManager.OnGenerateInteractableCardSelection(null, selection);
+            var sacrifice = Make("RunArtifactManager").AddComponent<RunArtifactManager>();
+            sacrifice.SetArtifactEnabledServer(RoR2Content.Artifacts.Sacrifice, newEnabled: true);
+            Make("SceneDirector").AddComponent<SceneDirector>().GenerateInteractableCardSelection(selection);
+            sacrifice.SetArtifactEnabledServer(RoR2Content.Artifacts.Sacrifice, newEnabled: false);
+            Clean();
             Assert.Equal(new[] { chest }, selection.categories[0].cards);
             Assert.Equal(4f, selection.categories[0].selectionWeight);
             Assert.True(fixture.Log.Has("Sacrifice: category Chests keeps some cards and loses others, weight 2 now 4, about 33% of this stage's picks"));

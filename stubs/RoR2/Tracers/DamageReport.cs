@@ -1,5 +1,5 @@
 // Stand-in for the game's damage report (RoR2.DamageReport): one hit as the server tells it,
-// worked out from the hit and its victim.
+// worked out from the hit and its victim, with the masters of both bodies.
 using UnityEngine;
 
 namespace RoR2
@@ -24,6 +24,8 @@ namespace RoR2
             victimBody = victim.body;
             attacker = damageInfo.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
+            victimMaster = victimBody ? victimBody.master : null;
+            attackerMaster = attackerBody ? attackerBody.master : null;
             var team = attacker ? attacker.GetComponent<TeamComponent>() : null;
             if (team) attackerTeamIndex = team.teamIndex;
             dotType = damageInfo.dotIndex;

@@ -1,5 +1,5 @@
 // Stand-in for the game's character master (RoR2.CharacterMaster): the controller of a body,
-// with its team and luck, which spawns a body of its bodyPrefab on that team.
+// with its team and luck, which spawns a body of its bodyPrefab on that team, as its master.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -18,6 +18,8 @@ namespace RoR2
         {
             bodyInstance = Object.Instantiate(bodyPrefab);
             bodyInstance.transform.position = position;
+            var body = bodyInstance.GetComponent<CharacterBody>();
+            if (body) body.masterObject = gameObject;
             var team = bodyInstance.GetComponent<TeamComponent>();
             if (team) team.teamIndex = teamIndex;
         }

@@ -1,5 +1,6 @@
 // Stand-in for the game's run artifacts (RoR2.RunArtifactManager): which artifacts the server
-// has switched on for the run.
+// has switched on for the run, told to every listener as each one goes on or off.
+using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -8,13 +9,16 @@ namespace RoR2
 {
     public partial class RunArtifactManager : MonoBehaviour
     {
+        public static event Action<RunArtifactManager, ArtifactDef> onArtifactEnabledGlobal;
+        public static event Action<RunArtifactManager, ArtifactDef> onArtifactDisabledGlobal;
+
         private readonly HashSet<ArtifactDef> enabledArtifacts = new HashSet<ArtifactDef>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetArtifactEnabledServer(ArtifactDef artifactDef, bool newEnabled)
         {
-            if (newEnabled) enabledArtifacts.Add(artifactDef);
-            else enabledArtifacts.Remove(artifactDef);
+            bool changed = newEnabled ? enabledArtifacts.Add(artifactDef) : enabledArtifacts.Remove(artifactDef);
+            if (changed) (newEnabled ? onArtifactEnabledGlobal : onArtifactDisabledGlobal)?.Invoke(this, artifactDef);
         }
 
         public bool IsArtifactEnabled(ArtifactDef artifactDef) => enabledArtifacts.Contains(artifactDef);

@@ -1,12 +1,47 @@
-// Stand-in for Artifact of Sacrifice (RoR2.Artifacts.SacrificeArtifactManager): it keeps the
-// flagged interactables off each stage, and a kill rolls for an item drop.
+// Stand-in for Artifact of Sacrifice (RoR2.Artifacts.SacrificeArtifactManager,
+// RoR2.RoR2Content.Artifacts.Sacrifice): while it is on for a run, it keeps the flagged
+// interactables off each stage, and a kill rolls for an item drop.
 using System.Linq;
 using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace RoR2
+{
+    public static partial class RoR2Content
+    {
+        public static partial class Artifacts
+        {
+            public static ArtifactDef Sacrifice = ScriptableObject.CreateInstance<ArtifactDef>();
+        }
+    }
+}
 
 namespace RoR2.Artifacts
 {
     public static partial class SacrificeArtifactManager
     {
+        // As the game starts: from then on, switching the artifact on or off for a run hooks it to
+        // the stage's card selection and to character deaths, or unhooks it.
+        internal static void Init()
+        {
+            RunArtifactManager.onArtifactEnabledGlobal += OnArtifactEnabled;
+            RunArtifactManager.onArtifactDisabledGlobal += OnArtifactDisabled;
+        }
+
+        private static void OnArtifactEnabled(RunArtifactManager runArtifactManager, ArtifactDef artifactDef)
+        {
+            if (artifactDef != RoR2Content.Artifacts.Sacrifice) return;
+            SceneDirector.onGenerateInteractableCardSelection += OnGenerateInteractableCardSelection;
+            GlobalEventManager.onCharacterDeathServer += OnServerCharacterDeath;
+        }
+
+        private static void OnArtifactDisabled(RunArtifactManager runArtifactManager, ArtifactDef artifactDef)
+        {
+            if (artifactDef != RoR2Content.Artifacts.Sacrifice) return;
+            SceneDirector.onGenerateInteractableCardSelection -= OnGenerateInteractableCardSelection;
+            GlobalEventManager.onCharacterDeathServer -= OnServerCharacterDeath;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void OnGenerateInteractableCardSelection(SceneDirector sceneDirector, DirectorCardCategorySelection dccs)
         {
