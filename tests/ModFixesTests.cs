@@ -164,9 +164,13 @@ namespace CompatShield.Tests
         [Fact]
         public void MonsterLimitRaisesTheGameLimitAndHoldsMultitudesCopiesAtIt()
         {
-            var prefab = new GameObject("LemurianMaster");
-            prefab.AddComponent<CharacterMaster>().bodyPrefab = new GameObject("LemurianBody");
-            var monsters = new System.Collections.Generic.List<GameObject> { prefab, prefab.GetComponent<CharacterMaster>().bodyPrefab };
+            var prefab = new GameObject("TitanMaster");
+            prefab.AddComponent<CharacterMaster>().bodyPrefab = new GameObject("TitanBody", typeof(TeamComponent), typeof(HealthComponent), typeof(CharacterBody));
+            prefab.GetComponent<CharacterMaster>().bodyPrefab.GetComponent<CharacterBody>().isChampion = true;
+            var card = ScriptableObject.CreateInstance<SpawnCard>();
+            card.prefab = prefab;
+            var director = new GameObject("Director").AddComponent<DirectorCore>();
+            var monsters = new System.Collections.Generic.List<GameObject> { prefab, prefab.GetComponent<CharacterMaster>().bodyPrefab, director.gameObject };
             try
             {
                 var master = new MasterSummon { masterPrefab = prefab, teamIndexOverride = TeamIndex.Monster }.Perform();
@@ -175,12 +179,17 @@ namespace CompatShield.Tests
                 Assert.Equal(60, TeamCatalog.GetTeamDef(TeamIndex.Monster).softCharacterLimit);
                 Assert.True(fixture.Log.Has("Game's enemy limit set to 60"));
 
-                while (TeamComponent.GetTeamMembers(TeamIndex.Monster).Count < 60)
+                while (TeamComponent.GetTeamMembers(TeamIndex.Monster).Count < 59)
                 {
                     monsters.Add(new GameObject("Monster"));
                     monsters[monsters.Count - 1].AddComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
                 }
-                Assert.Null(MultitudesNoPriceScale.SpawnDuplicate(new DirectorSpawnRequest()));
+                // the teleporter boss is the 60th enemy, so Multitudes' copy of it waits
+                var boss = new DirectorSpawnRequest { spawnCard = card, ignoreTeamMemberLimit = true };
+                master = director.TrySpawnObject(boss).GetComponent<CharacterMaster>();
+                monsters.Add(master.gameObject);
+                monsters.Add(master.GetBodyObject());
+                Assert.Equal(60, TeamComponent.GetTeamMembers(TeamIndex.Monster).Count);
                 Assert.True(fixture.Log.Has("Multitudes: copies paused at 60 enemies (shown once)"));
             }
             finally
