@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using GeneticArtifact;
 using RoR2;
-using RoR2.Artifacts;
 using UnityEngine;
 using Xunit;
 using Category = RoR2.DirectorCardCategorySelection.Category;
