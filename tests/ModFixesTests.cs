@@ -8,7 +8,6 @@ using RoR2;
 using RoR2.UI;
 using Sandswept.Items.Lunars;
 using ShareSuite;
-using SnoresvilleMultitudes;
 using TPDespair.ZetAspects;
 using UnityEngine;
 using Xunit;
