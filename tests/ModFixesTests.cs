@@ -200,10 +200,22 @@ namespace CompatShield.Tests
         }
 
         [Fact]
-        public void ShareSuiteSacrificeOffsetIsSetBackToOne()
+        public void ShareSuiteLeavesAStageHalfItsCreditsUnderSacrifice()
         {
-            GeneralHooks.SetSacrificeOffset(2);
-            Assert.Equal(1, typeof(GeneralHooks).GetField("_sacrificeOffset", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            var artifacts = new GameObject("RunArtifactManager").AddComponent<RunArtifactManager>();
+            int Populate()
+            {
+                var director = new GameObject("SceneDirector").AddComponent<SceneDirector>();
+                director.interactableCredit = 400;
+                EngineLoop.Frame(1f / 60f);
+                Object.Destroy(director.gameObject);
+                return director.interactableCredit;
+            }
+            Assert.Equal(400, Populate());
+            artifacts.SetArtifactEnabledServer(RoR2Content.Artifacts.Sacrifice, newEnabled: true);
+            Assert.Equal(200, Populate());
+            artifacts.SetArtifactEnabledServer(RoR2Content.Artifacts.Sacrifice, newEnabled: false);
+            Object.Destroy(artifacts.gameObject);
             Assert.True(fixture.Log.Has("ShareSuite: cancelled its extra Sacrifice credit halving on this stage"));
         }
 

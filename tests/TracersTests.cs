@@ -116,6 +116,21 @@ namespace CompatShield.Tests
         }
 
         [Fact]
+        public void BigHitTracerCountsWhatACritDealt()
+        {
+            fixture.StartRun();
+            var commando = new GameObject("CommandoBody", typeof(HealthComponent));
+            var player = commando.AddComponent<CharacterBody>();
+            player.baseMaxHealth = 500f;
+            player.isPlayerControlled = true;
+            EngineLoop.Frame(1f / 60f);
+            int mark = Mark();
+            commando.GetComponent<HealthComponent>().TakeDamage(new DamageInfo { damage = 65f, crit = true });
+            UnityEngine.Object.Destroy(commando);
+            Assert.Contains(Since(mark), l => l.Contains(" lost 26% of full health in one hit (130 of 500; had 500) in "));
+        }
+
+        [Fact]
         public void PhysicsPileupTracerNamesWhatPilesUpAfterASlowFrame()
         {
             fixture.StartRun();
@@ -147,6 +162,19 @@ namespace CompatShield.Tests
                 Assert.True(LagTracer.Sinks.Single(s => s.Name == path).WinCalls > 0, path);
             Assert.True(fixture.Log.Has("Lag tracer: timing 15 hot paths from here on"));
             foreach (var o in new[] { lemurian, hud, fireball, InstanceTracker.GetInstancesList<ProjectileController>().Last().gameObject }) UnityEngine.Object.Destroy(o);
+        }
+
+        [Fact]
+        public void LagTracerTimesTheStatHandlersInsideRecalculateStats()
+        {
+            R2API.RecalculateStatsAPI.StatHookEventHandler slow = (body, args) => Thread.Sleep(20);
+            fixture.StartRun();
+            R2API.RecalculateStatsAPI.GetStatCoefficients += slow;
+            var lemurian = new GameObject("LemurianBody", typeof(HealthComponent), typeof(CharacterBody));
+            Frames(1, 1f / 60f);
+            R2API.RecalculateStatsAPI.GetStatCoefficients -= slow;
+            UnityEngine.Object.Destroy(lemurian);
+            Assert.InRange(LagTracer.TicksToMs(LagTracer.Sinks.Single(s => s.Name == "RecalculateStats").WinTicks), 20, 1000);
         }
     }
 }

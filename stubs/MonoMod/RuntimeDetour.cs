@@ -64,12 +64,13 @@ namespace MonoMod.RuntimeDetour
             IsApplied = true;
         }
 
-        // Sends the method's calls through Prefix, once for each method.
+        // Sends the method's calls through Prefix, once for each method. Prefix comes last, so the
+        // other Harmony patches on the method stay in force around the call it makes.
         internal static void Route(MethodBase method)
         {
             lock (routed) if (!routed.Add(method)) return;
             var returns = method is MethodInfo m && m.ReturnType != typeof(void);
-            harmony.Patch(method, prefix: new HarmonyMethod(typeof(Hook).GetMethod(returns ? nameof(Prefix) : nameof(VoidPrefix), BindingFlags.NonPublic | BindingFlags.Static)));
+            harmony.Patch(method, prefix: new HarmonyMethod(typeof(Hook).GetMethod(returns ? nameof(Prefix) : nameof(VoidPrefix), BindingFlags.NonPublic | BindingFlags.Static), Priority.Last));
         }
 
         public void Undo()

@@ -33,8 +33,9 @@ namespace RoR2
             float damage = damageInfo.damage;
             CharacterBody attacker = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             if (attacker && attacker.inventory) damage = NearbyDamageBonus(attacker.inventory, damage, Vector3.Distance(attacker.corePosition, body.corePosition));
-            health = Math.Max(0f, health - DamageAfterArmor(damage, damageInfo.crit));
-            var damageReport = new DamageReport(damageInfo, this, damageInfo.damage, before);
+            float dealt = DamageAfterArmor(damage, damageInfo.crit);
+            health = Math.Max(0f, health - dealt);
+            var damageReport = new DamageReport(damageInfo, this, dealt, before);
             GlobalEventManager.ServerDamageDealt(damageReport);
             onDamageTaken?.Invoke(this, damageInfo);
             if (!alive) GlobalEventManager.instance.OnCharacterDeath(damageReport);

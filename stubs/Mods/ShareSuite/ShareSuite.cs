@@ -1,6 +1,7 @@
 // Stand-in for ShareSuite (its plug-in, ShareSuite.GeneralHooks and ShareSuite.MoneySharingHooks):
-// a Sacrifice offset that halves interactable credits a second time, and a shared gold pool that
-// paid spins of other mods do not reach.
+// as it loads it hooks the stage's population, where with Artifact of Sacrifice on a Sacrifice
+// offset halves interactable credits a second time, and a shared gold pool that paid spins of
+// other mods do not reach.
 using System.Runtime.CompilerServices;
 using BepInEx;
 using RoR2;
@@ -11,6 +12,8 @@ namespace ShareSuite
     public class ShareSuitePlugin : BaseUnityPlugin
     {
         public static bool MoneyIsShared = true;
+
+        private void Awake() => SceneDirector.onPrePopulateSceneServer += GeneralHooks.OnPrePopulateSceneServer;
     }
 
     public static class GeneralHooks
@@ -20,6 +23,13 @@ namespace ShareSuite
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SetSacrificeOffset(int offset) => _sacrificeOffset = offset;
+
+        internal static void OnPrePopulateSceneServer(SceneDirector sceneDirector)
+        {
+            if (!RunArtifactManager.instance || !RunArtifactManager.instance.IsArtifactEnabled(RoR2Content.Artifacts.Sacrifice)) return;
+            SetSacrificeOffset(2);
+            sceneDirector.interactableCredit /= _sacrificeOffset;
+        }
 
         public static bool IsMultiplayer() => PlayerCharacterMasterController.instances.Count > 1;
     }

@@ -12,7 +12,11 @@ namespace RoR2
         public static event Action<RunArtifactManager, ArtifactDef> onArtifactEnabledGlobal;
         public static event Action<RunArtifactManager, ArtifactDef> onArtifactDisabledGlobal;
 
+        public static RunArtifactManager instance { get; private set; }
+
         private readonly HashSet<ArtifactDef> enabledArtifacts = new HashSet<ArtifactDef>();
+
+        private void Awake() => instance = this;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetArtifactEnabledServer(ArtifactDef artifactDef, bool newEnabled)

@@ -1,6 +1,6 @@
 // Stand-in for Artifact of Sacrifice (RoR2.Artifacts.SacrificeArtifactManager,
-// RoR2.RoR2Content.Artifacts.Sacrifice): while it is on for a run, it keeps the flagged
-// interactables off each stage, and a kill rolls for an item drop.
+// RoR2.RoR2Content.Artifacts.Sacrifice): while it is on for a run, it halves each stage's
+// interactable credits and keeps the flagged interactables off it, and a kill rolls for an item drop.
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -31,6 +31,7 @@ namespace RoR2.Artifacts
         private static void OnArtifactEnabled(RunArtifactManager runArtifactManager, ArtifactDef artifactDef)
         {
             if (artifactDef != RoR2Content.Artifacts.Sacrifice) return;
+            SceneDirector.onPrePopulateSceneServer += OnPrePopulateSceneServer;
             SceneDirector.onGenerateInteractableCardSelection += OnGenerateInteractableCardSelection;
             GlobalEventManager.onCharacterDeathServer += OnServerCharacterDeath;
         }
@@ -38,9 +39,12 @@ namespace RoR2.Artifacts
         private static void OnArtifactDisabled(RunArtifactManager runArtifactManager, ArtifactDef artifactDef)
         {
             if (artifactDef != RoR2Content.Artifacts.Sacrifice) return;
+            SceneDirector.onPrePopulateSceneServer -= OnPrePopulateSceneServer;
             SceneDirector.onGenerateInteractableCardSelection -= OnGenerateInteractableCardSelection;
             GlobalEventManager.onCharacterDeathServer -= OnServerCharacterDeath;
         }
+
+        private static void OnPrePopulateSceneServer(SceneDirector sceneDirector) => sceneDirector.interactableCredit /= 2;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void OnGenerateInteractableCardSelection(SceneDirector sceneDirector, DirectorCardCategorySelection dccs)
