@@ -101,6 +101,9 @@ namespace CompatShield
             }
             catch (Exception e)
             {
+                // The transpiler may have matched before the patch failed; the hook is then
+                // switched off below.
+                SolesRewritten = false;
                 CompatShieldPatcher.Log.LogError("Bubbets fix: the Jellied Soles rewrite failed: " + e);
             }
 

@@ -57,14 +57,17 @@ namespace CompatShield
                         return null;
                     }
 
-                    var dmd = new DynamicMethodDefinition(
+                    // The copy is static, so an instance method's instance comes first.
+                    var parameters = original.GetParameters().Select(p => p.ParameterType);
+                    using (var dmd = new DynamicMethodDefinition(
                         original.DeclaringType.Name + "_" + original.Name + "_reemit",
                         original.ReturnType,
-                        original.GetParameters().Select(p => p.ParameterType).ToArray());
+                        (original.IsStatic ? parameters : new[] { original.DeclaringType }.Concat(parameters)).ToArray()))
+                    {
+                        CopyBody(method, dmd, typeFullName, fieldName, setter);
 
-                    CopyBody(method, dmd, typeFullName, fieldName, setter);
-
-                    return dmd.Generate();
+                        return dmd.Generate();
+                    }
                 }
             }
             catch (Exception e)
@@ -146,7 +149,9 @@ namespace CompatShield
                         break;
 
                     case ParameterDefinition param:
-                        copy.Operand = dmd.Definition.Parameters[param.Index];
+                        // The instance (index -1) and the parameters after it move one place up
+                        // when the copy takes the instance first.
+                        copy.Operand = dmd.Definition.Parameters[param.Index + (src.HasThis ? 1 : 0)];
                         break;
 
                     case Instruction target:

@@ -191,7 +191,13 @@ namespace CompatShield
                 stageName = SafeScene();
                 stagePart = 0;
                 // New methods get timed at the next stage, without waiting out the next report interval
+                long passStart = Now();
                 Pass("a stage change");
+                // The pass's pause is taken out of the timed calls it ran inside, as a call of theirs
+                // would be, and out of the new stage's seconds.
+                long took = Now() - passStart;
+                if (depth > 0) child[depth - 1] += took;
+                stageStart += took;
             }
             catch (Exception ex)
             {

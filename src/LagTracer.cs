@@ -630,7 +630,8 @@ namespace CompatShield
             // Only the first frame over a second within 20 s of a scene change is dropped, because
             // clearing loadPendingUntil disarms the check. Dropped frames are not counted in the
             // window.
-            if (ms > 1000f && now < loadPendingUntil) { loadPendingUntil = -1f; return; } // a frame over a second right after a scene change is the stage load
+            // Its update time is cleared too, so its end of frame adds nothing to update->eof.
+            if (ms > 1000f && now < loadPendingUntil) { loadPendingUntil = -1f; lastUpdateAt = -1f; return; } // a frame over a second right after a scene change is the stage load
             float rt = Realtime();
             // eof->update time accrues only when both timestamps exist and real time has not gone
             // backwards.

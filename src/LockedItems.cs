@@ -73,6 +73,8 @@ public static class LockedItems
             Ready = () => (bool)available.GetValue(avail.GetValue(null), null);
             Rules = () => all.GetValue(null) as IEnumerable;
             Action handler = Tick;
+            // A repeated Apply takes the earlier handler off first, so only one stays subscribed.
+            try { Unsubscribe?.Invoke(); } catch { }
             // This removes the same handler instance that is added below.
             Unsubscribe = () => tick.RemoveEventHandler(null, handler);
             // A repeated Apply starts polling from scratch.

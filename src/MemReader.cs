@@ -108,8 +108,8 @@ namespace CompatShield
         {
             LagTracer.Mem m = new LagTracer.Mem();
             // Once a cheap query has failed it is not tried again; every later line goes without
-            // those numbers.
-            if (cheapBroken) return new LagTracer.Mem();
+            // those numbers, but keeps the disk and hard-fault counts.
+            if (!cheapBroken)
             try
             {
                 MemoryStatus ms = new MemoryStatus();
@@ -139,7 +139,7 @@ namespace CompatShield
             {
                 // One failed query marks both broken, so neither reading is printed alone.
                 Broke(e);
-                return new LagTracer.Mem();
+                m = new LagTracer.Mem();
             }
             if (!diskBroken)
             {
@@ -200,8 +200,8 @@ namespace CompatShield
         }
 
         /// <summary>
-        /// After this, Read and Faults return early, so the message is written once and TakeProblem
-        /// hands it out once.
+        /// After this, Read skips the cheap queries and Faults returns early, so the message is
+        /// written once and TakeProblem hands it out once.
         /// </summary>
         private static void Broke(Exception e)
         {

@@ -122,6 +122,14 @@ namespace CompatShield.Tests
             Assert.True(fixture.Log.Has("Shaman: registered its 'AcolyteBody' as 'ShamanAcolyteBody'"));
             Assert.True(fixture.Log.Has("Shaman: its character-model setup now sets invisibilityCount through game 1.5.0's property"));
             Object.Destroy(prefab);
+
+            // an instance method is rebuilt with its instance first, its arguments after it
+            var store = typeof(Counter).GetMethod(nameof(Counter.Store));
+            var rebuilt = FieldToPropertyReEmit.Build(store, store.Module.Assembly.Location, typeof(Counter).FullName, "count", typeof(Counter).GetProperty("Count").SetMethod, out string why);
+            Assert.True(rebuilt != null, why);
+            var counter = new Counter();
+            rebuilt.Invoke(null, new object[] { counter, 1, 2, 3, 4 });
+            Assert.Equal((0, 4), (counter.count, counter.Count));
         }
 
         [Fact]
@@ -161,5 +169,13 @@ namespace CompatShield.Tests
             Assert.True(fixture.Log.Has("ExtraSkillSlots: built the extra icons for this HUD (parent SkillIconContainer, layout group yes, icon 64x64, key label yes)"));
             Object.Destroy(hud);
         }
+    }
+
+    // a field and the property that took its place, on the instance that stores it
+    public class Counter
+    {
+        public int count;
+        public int Count { get; set; }
+        public void Store(int a, int b, int c, int value) => count = value;
     }
 }
