@@ -139,7 +139,6 @@ namespace CompatShield
             {
                 // One failed query marks both broken, so neither reading is printed alone.
                 Broke(e);
-                m = new LagTracer.Mem();
             }
             if (!diskBroken)
             {
