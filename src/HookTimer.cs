@@ -72,14 +72,14 @@ namespace CompatShield
         private static bool hooked;
         private static bool ticking;
         private static bool calibrated;
-        private static bool cut;
+        private static bool overBudget;
         private static bool capHit;
         private static bool saidStart;
         private static bool stopped;     // adding the timer left a method broken; the timer stays off for the session
         private static double overheadNs = -1;
         private static int depth;
-        private static readonly long[] child = new long[MaxDepth];   // time taken by the calls made since each level opened
-        private static readonly int[] kids = new int[MaxDepth];      // timed calls made since each level opened
+        private static readonly long[] childTicks = new long[MaxDepth];   // time taken by the calls made since each level opened
+        private static readonly int[] childCalls = new int[MaxDepth];     // timed calls made since each level opened
         private static int frames;
         private static long misses;       // timed calls whose method isn't in byMethod
         private static int skipCount;
@@ -196,7 +196,7 @@ namespace CompatShield
                 // The pass's pause is taken out of the timed calls it ran inside, as a call of theirs
                 // would be, and out of the new stage's seconds.
                 long took = Now() - passStart;
-                if (depth > 0) child[depth - 1] += took;
+                if (depth > 0) childTicks[depth - 1] += took;
                 stageStart += took;
             }
             catch (Exception ex)
@@ -264,8 +264,8 @@ namespace CompatShield
             if (!Running || Thread.CurrentThread.ManagedThreadId != mainThread) return m;
             int d = depth;
             if (d >= MaxDepth) return m;          // deeper than the stack arrays; this call's time counts toward its caller
-            child[d] = 0;
-            kids[d] = 0;
+            childTicks[d] = 0;
+            childCalls[d] = 0;
             depth = d + 1;
             m.Depth = d;
             return m;
@@ -278,7 +278,7 @@ namespace CompatShield
             // reset, are ignored.
             if (d < 0 || mark.Start == 0 || d >= depth) return;
             long total = now - mark.Start;
-            long direct = 0;
+            long nested = 0;
             int made = 0;
             // Levels above this one belong to frames whose postfix never ran, for example because
             // an exception skipped it. Their timed calls still ran beneath this call, so all of
@@ -286,18 +286,18 @@ namespace CompatShield
             // to this level.
             for (int i = d; i < depth; i++)
             {
-                direct += child[i];
-                made += kids[i];
+                nested += childTicks[i];
+                made += childCalls[i];
             }
-            long self = total - direct;
+            long self = total - nested;
             if (self < 0) self = 0;
             depth = d;
             if (d > 0)
             {
                 // This runs before the lookup below. A caller's own time therefore leaves out this
                 // call even when this call is a first call or has no entry.
-                child[d - 1] += total;     // the caller's count includes this time
-                kids[d - 1]++;
+                childTicks[d - 1] += total;     // the caller's count includes this time
+                childCalls[d - 1]++;
             }
             if (method == null || !byMethod.TryGetValue(method, out var e))
             {
@@ -337,8 +337,8 @@ namespace CompatShield
         {
             var timer = Stopwatch.StartNew();
             int before = byMethod.Count;
-            // cut applies to one pass only; capHit stays set once reached.
-            cut = false;
+            // overBudget applies to one pass only; capHit stays set once reached.
+            overBudget = false;
             var work = new List<KeyValuePair<MethodBase, string>>();
             foreach (string p in HookTimerCapture.Paths)
             {
@@ -364,14 +364,14 @@ namespace CompatShield
             // something.
             if (added == 0 && saidStart) return;
             saidStart = true;
-            Func<string, int> kind = k => entries.Count(e => e.Kind == k);
+            Func<string, int> countOf = k => entries.Count(e => e.Kind == k);
             CompatShieldPatcher.Log.LogInfo($"Hook timer: timing {byMethod.Count} methods after {when} " +
-                                            $"({kind("game")} game methods, {kind("hook")} mod hooks, {kind("patch")} Harmony patches, " +
-                                            $"{kind("handler")} event handlers); {added} added in {timer.ElapsedMilliseconds} ms" +
+                                            $"({countOf("game")} game methods, {countOf("hook")} mod hooks, {countOf("patch")} Harmony patches, " +
+                                            $"{countOf("handler")} event handlers); {added} added in {timer.ElapsedMilliseconds} ms" +
                                             (hooks.Length == 0 ? "; no mod hook was seen being added, so hooks are not timed (another mod may have replaced the listener)" : "") +
                                             (skipCount > 0 ? $"; {skipCount} can't be timed (generated, generic or framework code: their time counts toward the method that calls them)" : "") +
                                             (failCount > 0 ? $"; {failCount} refused the timer and were left alone" : "") +
-                                            (cut ? "; out of time for this pass, the rest are added at the next stage" : "") +
+                                            (overBudget ? "; out of time for this pass, the rest are added at the next stage" : "") +
                                             (capHit ? $"; the limit of {MaxTimed} is reached, the rest are not timed" : ""));
         }
 
@@ -409,7 +409,7 @@ namespace CompatShield
             if (kind != "game")
             {
                 if (byMethod.Count >= MaxTimed) { capHit = true; return; }
-                if (clock != null && clock.Elapsed.TotalMilliseconds > PassBudgetMs) { cut = true; return; }
+                if (clock != null && clock.Elapsed.TotalMilliseconds > PassBudgetMs) { overBudget = true; return; }
             }
             try
             {
@@ -884,10 +884,10 @@ namespace CompatShield
             }
 
             n = 0;
-            foreach (Entry t in seen.Where(e => e.Kind != "game").OrderByDescending(T).Take(hookLines))
+            foreach (Entry hook in seen.Where(e => e.Kind != "game").OrderByDescending(T).Take(hookLines))
             {
-                lines.Add($"Hook timer:   hook {++n}. {t.Label} ({t.Kind} on {t.Where()}): {Ms(T(t)):0} ms, " +
-                          $"{Ms(T(t)) / C(t):0.0000} ms a call, {C(t)} calls, slowest {Ms(M(t)):0.00} ms");
+                lines.Add($"Hook timer:   hook {++n}. {hook.Label} ({hook.Kind} on {hook.Where()}): {Ms(T(hook)):0} ms, " +
+                          $"{Ms(T(hook)) / C(hook):0.0000} ms a call, {C(hook)} calls, slowest {Ms(M(hook)):0.00} ms");
             }
             if (stage) return lines;
 
@@ -906,14 +906,14 @@ namespace CompatShield
                               })
                               .OrderByDescending(g => g.Ticks)
                               .Take(8);
-            foreach (var y in methods)
+            foreach (var method in methods)
             {
-                string il = ilOwners.TryGetValue(y.Path, out var owners) && owners.Count > 0
+                string il = ilOwners.TryGetValue(method.Path, out var owners) && owners.Count > 0
                     ? "; IL hooks (counted as game code) by " + string.Join(", ", owners)
                     : "";
-                lines.Add($"Hook timer:   method {++n}. {y.Path}: {Ms(y.Ticks):0} ms in {y.Calls} calls " +
-                          $"({(y.Calls > 0 ? Ms(y.Ticks) / y.Calls : 0):0.0000} ms a call), " +
-                          $"game code {Ms(y.Game):0} ms, mod hooks and patches {Ms(y.Ticks - y.Game):0} ms{il}");
+                lines.Add($"Hook timer:   method {++n}. {method.Path}: {Ms(method.Ticks):0} ms in {method.Calls} calls " +
+                          $"({(method.Calls > 0 ? Ms(method.Ticks) / method.Calls : 0):0.0000} ms a call), " +
+                          $"game code {Ms(method.Game):0} ms, mod hooks and patches {Ms(method.Ticks - method.Game):0} ms{il}");
             }
 
             List<Entry> shared = seen.Where(e => e.Kind != "handler" && e.Also != null).OrderByDescending(T).ToList();
@@ -939,7 +939,7 @@ namespace CompatShield
             failCount = 0;
             stagePart = 0;
             frames = 0;
-            stopped = saidStart = capHit = cut = false;
+            stopped = saidStart = capHit = overBudget = false;
             overheadNs = -1;
             insideTicks = outsideTicks = 0;
             firstCalls = firstTicks = stageFirstCalls = stageFirstTicks = 0;

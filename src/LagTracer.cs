@@ -297,7 +297,7 @@ namespace CompatShield
         // The first frame in the stack worth naming: the first mod frame is the answer; detour pass-throughs name the game method they wrap; otherwise the first game frame.
         internal static string DirtySource(IEnumerable<MethodBase> frames, string target = null)
         {
-            MethodBase rov = null; // first game frame, the fallback answer
+            MethodBase firstGame = null; // first game frame, the fallback answer
             string via = null; // a detour pass-through, named after the game method it wraps
             var walked = new List<string>(); // frames walked past so far, for naming a detour pass-through below
             foreach (var f in frames)
@@ -316,18 +316,18 @@ namespace CompatShield
                     if (asm == "RoR2") walked.Add(m.DeclaringType.FullName + "::" + m.Name);
                     // The target method on CharacterBody is the patched call itself, so it never
                     // becomes the fallback answer. An earlier game frame does.
-                    if (rov == null && asm == "RoR2" && (target == null || m.Name != target || m.DeclaringType.Name != "CharacterBody")) rov = m;
+                    if (firstGame == null && asm == "RoR2" && (target == null || m.Name != target || m.DeclaringType.Name != "CharacterBody")) firstGame = m;
                     continue;
                 }
                 if (IsChainHook(m, target)) continue;
-                var published = PassThroughOf(m, walked);
+                var passThrough = PassThroughOf(m, walked);
                 // Only the first pass-through is kept, and it wins over the first game frame. A
                 // later plain mod frame still wins over both.
-                if (published != null) { if (via == null) via = "game:" + published; continue; }
+                if (passThrough != null) { if (via == null) via = "game:" + passThrough; continue; }
                 return ModName(m);
             }
             if (via != null) return via;
-            return rov == null ? "game" : "game:" + rov.DeclaringType.Name + "." + rov.Name;
+            return firstGame == null ? "game" : "game:" + firstGame.DeclaringType.Name + "." + firstGame.Name;
         }
         // The part between the first '<' and the last '>' of a wrapper frame's name, or the name itself.
         internal static string WrappedMethod(string name)
@@ -411,7 +411,7 @@ namespace CompatShield
                 // If GetBuffDef does not return a UnityEngine.Object, the name is null and the log
                 // falls back to the buff's index number.
                 if (getDef != null) buffNameOf = i => (getDef.Invoke(null, new object[] { Enum.ToObject(buffIndex, i) }) as UnityEngine.Object)?.name;
-                var up = new[] {
+                var watched = new[] {
                     cb.GetMethod("MarkAllStatsDirty", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null),
                     buffIndex == null ? null : cb.GetMethod("SetBuffCount", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new[] { buffIndex, typeof(int) }, null),
                     buffDef == null ? null : cb.GetMethod("AddTimedBuffInternal", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new[] { buffDef, typeof(float), typeof(float) }, null),
@@ -420,7 +420,7 @@ namespace CompatShield
                     cb.GetMethod("OnTeamLevelChanged", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null),
                 };
                 int n = 0;
-                foreach (var u in up)
+                foreach (var u in watched)
                 {
                     if (u == null) continue;
                     try { harmony.Patch(u, prefix: DirtyPatches.Method("DirtyPrefix"), postfix: DirtyPatches.Method("DirtyPostfix")); n++; }
@@ -609,7 +609,7 @@ namespace CompatShield
             // The subtraction is done on the low 32 bits, so a counter that wraps still yields the
             // forward count: 4294967290 then 5 gives 11. The result is -1 when either reading is
             // missing, including the first frame after a reset.
-            long d = faults >= 0 && lastFaults >= 0 ? unchecked((long)((uint)faults - (uint)lastFaults)) : -1;
+            long frameFaults = faults >= 0 && lastFaults >= 0 ? unchecked((long)((uint)faults - (uint)lastFaults)) : -1;
             lastFaults = faults;
             string scene = null;
             try { scene = Scene(); } catch { }
@@ -644,7 +644,7 @@ namespace CompatShield
                 winSum += ms;
                 // winMaxFaults holds the fault count of the frame that set winMax, or -1 if it had
                 // no reading.
-                if (ms > winMax) { winMax = ms; winMaxFaults = d; }
+                if (ms > winMax) { winMax = ms; winMaxFaults = frameFaults; }
                 if (ms > HitchMs) winOver++;
                 var ft = FrameTimes();
                 if (ft.Ok) { winCpu += ft.CpuMs; winGpu += ft.GpuMs; winTimed++; }
@@ -655,7 +655,7 @@ namespace CompatShield
                     lastBigHitch = now;
                     var m = SafeMemory();
                     CompatShieldPatcher.Log.LogInfo($"Lag: {ms:0} ms frame in {scene} ({RunClock()}); {Fmt(Counts())}" +
-                        (d >= 0 ? $"; game page faults in this frame {d}" : "") +
+                        (frameFaults >= 0 ? $"; game page faults in this frame {frameFaults}" : "") +
                         (m.Ok ? $"; RAM {Gb(m.FreeMb)} of {Gb(m.TotalMb)} GB free" : ""));
                 }
             }
@@ -724,7 +724,7 @@ namespace CompatShield
             // The window's lines are formatted from WinCalls/WinTicks before those are folded into
             // the run totals on the next line. OpenWindow zeroes them afterwards, so this order
             // must hold.
-            string top = string.Join(", ", Sinks.Select(s => s.Name + " " + s.WinCalls + "x " + TicksToMs(s.WinTicks).ToString("0") + " ms"));
+            string paths = string.Join(", ", Sinks.Select(s => s.Name + " " + s.WinCalls + "x " + TicksToMs(s.WinTicks).ToString("0") + " ms"));
             foreach (var s in Sinks) { s.Calls += s.WinCalls; s.Ticks += s.WinTicks; }
             // The three busiest per-frame subscribers of this window.
             var subs = SubSinks.Where(s => s.WinTicks > 0).OrderByDescending(s => s.WinTicks)
@@ -753,7 +753,7 @@ namespace CompatShield
             // shows an average of window averages, not of frames.
             if (winTimed > 0) { runCpu += winCpu / winTimed; runGpu += winGpu / winTimed; runTimed++; }
             return $"Lag: {scene} ({clock}){(paused ? " (paused)" : "")} | {fps:0} fps avg, worst frame {winMax:0} ms, {winOver} frame(s) over {HitchMs:0} ms | {Fmt(l)}" +
-                (top.Length > 0 ? " | " + top : "") +
+                (paths.Length > 0 ? " | " + paths : "") +
                 $" | GC {gen0} collection(s), heap {Heap() >> 20} MB" + timing +
                 $" | fixed steps {winFixed} ({winFixed / (float)winFrames:0.0}/frame)" + phases + dirty + projs + subTop +
                 MemorySegment(scene, clock);
@@ -856,9 +856,9 @@ namespace CompatShield
                 // A null team list counts as 0 here, while the bodies and projectiles counts fall
                 // back to -1 and show as "?".
                 monsters = () => enemyTeams.Sum(a => (getTeamMembers.Invoke(null, a) as System.Collections.ICollection)?.Count ?? 0);
-                var list = asm.GetType("RoR2.CharacterBody")
+                var instancesField = asm.GetType("RoR2.CharacterBody")
                     .GetField("readOnlyInstancesList", BindingFlags.Static | BindingFlags.Public);
-                bodies = () => (list.GetValue(null) as System.Collections.ICollection)?.Count ?? -1;
+                bodies = () => (instancesField.GetValue(null) as System.Collections.ICollection)?.Count ?? -1;
                 var pctrl = asm.GetType("RoR2.Projectile.ProjectileController");
                 var getList = asm.GetType("RoR2.InstanceTracker")
                     .GetMethod("GetInstancesList", BindingFlags.Static | BindingFlags.Public).MakeGenericMethod(pctrl);

@@ -169,7 +169,7 @@ namespace CompatShield
             // With StaleSeconds 6 and a 10 MHz Stopwatch, a stamp over 60,000,000 ticks old is
             // ignored, so a stopped worker shows n/a, not an old count.
             if (stamp != 0
-                    && Stopwatch.GetTimestamp() - stamp < (long)Stopwatch.Frequency * StaleSeconds)
+                    && Stopwatch.GetTimestamp() - stamp < Stopwatch.Frequency * StaleSeconds)
             {
                 // Read after the stamp: the worker writes the value before the stamp, so a fresh
                 // stamp has a value at least as new.
