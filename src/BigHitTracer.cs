@@ -134,7 +134,7 @@ namespace CompatShield
                         typeof(BigHitTracer).GetMethod(pair.M, BindingFlags.Static | BindingFlags.NonPublic)));
                 }
                 CompatShieldPatcher.Log.LogInfo("Big-hit tracer: during a run, logs who and what dealt any hit that takes " +
-                    Num(CompatShield.BigHitTracer.ShareOfFullHealth * 100f, "0") + "% or more of a player's full health, or " +
+                    Num(ShareOfFullHealth * 100f, "0") + "% or more of a player's full health, or " +
                     "the last of it, and every player death (up to " + PerSourceLines +
                     " lines per source, " + PerRunLines + " per run, then a summary)");
             }
@@ -225,9 +225,9 @@ namespace CompatShield
             if (!Running || broken || report == null) return;
             try
             {
-                Type report_t = report.GetType();
+                Type reportType = report.GetType();
                 // Cached by the report type.
-                if (report_t != filterType) { filter = BuildPlayerFilter(report_t); filterType = report_t; }
+                if (reportType != filterType) { filter = BuildPlayerFilter(reportType); filterType = reportType; }
                 if (!filter(report)) return;
 
                 Hit hit = Light(report);
@@ -315,8 +315,8 @@ namespace CompatShield
             {
                 return report =>
                 {
-                    object victimBody_v = victimBody.GetValue(report);
-                    return victimBody_v != null && (bool)player.GetValue(victimBody_v);
+                    object body = victimBody.GetValue(report);
+                    return body != null && (bool)player.GetValue(body);
                 };
             }
         }
@@ -379,10 +379,10 @@ namespace CompatShield
             text.Append(h.Victim ?? "?").Append(" (").Append(h.VictimBody ?? "?").Append(')');
             // For example, 140 dealt of 400 full health prints "35". Without full health the share
             // prints "?".
-            string hit = h.Full > 0f ? Num(h.Dealt / h.Full * 100f, "0") : "?";
+            string share = h.Full > 0f ? Num(h.Dealt / h.Full * 100f, "0") : "?";
             if (h.Death)
             {
-                text.Append(" died to a hit of " + Num(h.Dealt, "0") + " (" + hit + "% of " +
+                text.Append(" died to a hit of " + Num(h.Dealt, "0") + " (" + share + "% of " +
                     Num(h.Full, "0") + " full health; had " + Num(h.Before, "0") + ")");
             }
             else
@@ -390,7 +390,7 @@ namespace CompatShield
                 // Must match the second clause of Qualifies, so that a hit which qualified as the
                 // last of it is worded that way.
                 bool took_last = h.Before > 0f && h.Dealt >= h.Before - 0.01f;
-                text.Append(" lost " + hit + "% of full health in one hit (" + Num(h.Dealt, "0") + " of " + Num(h.Full, "0") +
+                text.Append(" lost " + share + "% of full health in one hit (" + Num(h.Dealt, "0") + " of " + Num(h.Full, "0") +
                     "; had " + Num(h.Before, "0"));
                 text.Append(took_last ? ", which took the last of it)" : ")");
             }
@@ -434,7 +434,7 @@ namespace CompatShield
             if (seen.Count == 0) return null;
             // This sum includes hits past both ceilings.
             int hits = seen.Values.Sum();
-            IEnumerable<string> remaining = seen
+            IEnumerable<string> top = seen
                 .OrderByDescending(p => p.Value)
                 .ThenBy(p => p.Key, StringComparer.Ordinal)
                 .Take(SummarySources)
@@ -445,7 +445,7 @@ namespace CompatShield
                     return parts[0] + " via " + (parts.Length > 1 ? parts[1] : "?") + " (" + (parts.Length > 2 ? parts[2] : "?") + ") x" + p.Value;
                 });
             return "Big hits this run: " + hits + " from " + seen.Count + " source(s), most first: " +
-                string.Join("; ", remaining) + (seen.Count > SummarySources ? "; ..." : "");
+                string.Join("; ", top) + (seen.Count > SummarySources ? "; ..." : "");
         }
 
         /// <summary>
@@ -570,13 +570,13 @@ namespace CompatShield
                 if (t != null)
                 {
                     if (parts[2] == "event")
-                        m = t.GetEvent(parts[1], BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance);
+                        m = t.GetEvent(parts[1], Any);
                     else if (parts[2] == "field")
-                        m = t.GetField(parts[1], BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance);
+                        m = t.GetField(parts[1], Any);
                     else if (parts[2] == "property")
-                        m = t.GetProperty(parts[1], BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance);
+                        m = t.GetProperty(parts[1], Any);
                     else if (parts[2] == "method")
-                        m = t.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic)
+                        m = t.GetMethods(Any)
                             .FirstOrDefault(x => x.Name == parts[1] && x.GetParameters().Length == 1 &&
                                 x.GetParameters()[0].ParameterType.Name == parts[3]);
                 }
@@ -595,7 +595,7 @@ namespace CompatShield
             // "Foo".
             while (name != null && name.EndsWith("(Clone)", StringComparison.Ordinal))
                 name = name.Substring(0, name.Length - 7);
-            return name?.Trim() ?? null;
+            return name?.Trim();
         }
 
         // The report's members, resolved together by name on first use.

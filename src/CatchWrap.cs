@@ -49,16 +49,16 @@ namespace CompatShield
                     ci.opcode == OpCodes.Nop || ci.opcode == OpCodes.Ret)) return "no code to guard";
 
             // Labels on the instructions before start.
-            var inSlice = new HashSet<object>(code.Take(start).SelectMany(ci => LabelsOf(ci).Cast<object>()));
+            var labelsBefore = new HashSet<object>(code.Take(start).SelectMany(ci => LabelsOf(ci).Cast<object>()));
             // Labels on the instructions from start on.
-            var outside = new HashSet<object>(code.Skip(start).SelectMany(ci => LabelsOf(ci).Cast<object>()));
+            var labelsInSlice = new HashSet<object>(code.Skip(start).SelectMany(ci => LabelsOf(ci).Cast<object>()));
             // IL allows entering a try block only at its start and leaving it only through leave.
             // So any branch across start is refused, switch tables included.
             for (int i = 0; i < code.Count; i++)
                 foreach (var t in Targets(code[i]))
                 {
-                    if (i >= start && inSlice.Contains(t)) return "a jump back out of the guarded code";
-                    if (i < start && outside.Contains(t)) return "a jump into the guarded code";
+                    if (i >= start && labelsBefore.Contains(t)) return "a jump back out of the guarded code";
+                    if (i < start && labelsInSlice.Contains(t)) return "a jump into the guarded code";
                 }
 
             var after = generator.DefineLabel();

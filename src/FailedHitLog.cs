@@ -31,7 +31,7 @@ namespace CompatShield
         {
             var go = attacker as UnityEngine.GameObject;
             // The UnityEngine.Object comparison also rejects a destroyed GameObject.
-            if (go == null || (UnityEngine.Object)go == (UnityEngine.Object)null || bodyType == null) return null;
+            if (go == null || bodyType == null) return null;
             return go.GetComponent(bodyType);
         };
 
@@ -60,11 +60,11 @@ namespace CompatShield
         /// </summary>
         internal void Count() => total++;
 
-        internal void CouldNotDescribe(Exception f)
+        internal void CouldNotDescribe(Exception e)
         {
             if (describeFailed) return;
             describeFailed = true;
-            try { CompatShieldPatcher.Log.LogWarning(label + ": couldn't describe a failed hit (logged once): " + f); }
+            try { CompatShieldPatcher.Log.LogWarning(label + ": couldn't describe a failed hit (logged once): " + e); }
             catch { }
         }
 

@@ -197,11 +197,11 @@ namespace CompatShield
             }
             // Ties on collider count go by ordinal name, so one census always lists the same
             // groups.
-            IEnumerable<string> top = byName.Values.OrderByDescending(g2 => g2.Colliders
-                    ).ThenBy(g2 => g2.Name, StringComparer.Ordinal).Take(TopGroups
-                    ).Select(g2 => string.Format("{0}: {1} colliders on {2} objects", g2.Name, g2.Colliders, g2.Owners.Count)
-                    + (g2.Triggers > 0 ? string.Format(", {0} triggers", g2.Triggers) : "")
-                    + string.Format(", {0} in one spot", g2.Cells.Values.Max()));
+            IEnumerable<string> top = byName.Values.OrderByDescending(g => g.Colliders
+                    ).ThenBy(g => g.Name, StringComparer.Ordinal).Take(TopGroups
+                    ).Select(g => string.Format("{0}: {1} colliders on {2} objects", g.Name, g.Colliders, g.Owners.Count)
+                    + (g.Triggers > 0 ? string.Format(", {0} triggers", g.Triggers) : "")
+                    + string.Format(", {0} in one spot", g.Cells.Values.Max()));
             // Max over an empty collection throws, hence 0 when nothing moves.
             int densest = overall.Count == 0 ? 0 : overall.Values.Max();
             return string.Format("Physics pile-up: {0:0} ms frame {1}; {2} moving colliders of {3} kinds,"

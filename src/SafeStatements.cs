@@ -85,7 +85,7 @@ namespace CompatShield
         // that doesn't end with an empty stack has no safe cut.
         private static List<(int, int)> Split(List<CodeInstruction> list)
         {
-            var cuts = new List<(int, int)>();
+            var segments = new List<(int, int)>();
             int depth = 0, segmentStart = 0;
             for (int i = 0; i < list.Count; i++)
             {
@@ -98,12 +98,12 @@ namespace CompatShield
                 // For example, ldstr then a static void call taking one string goes 1, then 0, so
                 // the two form one segment.
                 if (depth != 0) continue;
-                cuts.Add((segmentStart, i));
+                segments.Add((segmentStart, i));
                 segmentStart = i + 1;
             }
             // A tail that never returns to zero has nowhere to close a try. An empty list gives no
             // segments.
-            return segmentStart == list.Count ? cuts : null;
+            return segmentStart == list.Count ? segments : null;
         }
 
         // How many stack words one instruction pops and then pushes. Branches

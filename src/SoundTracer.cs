@@ -39,14 +39,14 @@ namespace CompatShield
         /// Anything that is not a Unity object counts as gone, null included. So a start without an
         /// object is always treated as orphaned and is removed on every prune.
         /// </summary>
-        internal static Func<object, bool> IsGone = o => !(o is UnityEngine.Object u) || u == (UnityEngine.Object)null;
+        internal static Func<object, bool> IsGone = o => !(o is UnityEngine.Object u) || u == null;
         internal static Func<float> Now = () => Time.unscaledTime;
         internal static Action<uint> StopPlaying;
         internal static bool Report = true;
         internal static bool Guard;
         internal static int GuardStopped;
         private static readonly HashSet<string> guardLogged = new HashSet<string>();
-        private static int stopAllLogged;
+        private static int stopAllCalls;
         private static float runEndTime = -1f;
         private static float dumpAt = -1f;
         private static bool runHooked;
@@ -156,7 +156,7 @@ namespace CompatShield
             {
                 // Unity's == on a destroyed object compares equal to null, so an object that is
                 // already destroyed is skipped too.
-                if (!Guard || gameObject == (UnityEngine.Object)null)
+                if (!Guard || gameObject == null)
                 {
                     return;
                 }
@@ -171,7 +171,7 @@ namespace CompatShield
         internal static int OnObjectGone(int instanceId, string objectName)
         {
             int stopped = 0;
-            List<string> called = new List<string>();
+            List<string> stoppedNames = new List<string>();
             lock (sync)
             {
                 // Only what the object itself was doing counts: the unregister that the guard is
@@ -189,27 +189,26 @@ namespace CompatShield
                         {
                             if (StopPlaying != null)
                             {
-                                uint id = e.playingId;
-                                try { StopPlaying(id); stopped++; } catch { continue; }
+                                try { StopPlaying(e.playingId); stopped++; } catch { continue; }
                                 // Each distinct sound name is logged at most once, and no more
                                 // than 8 names are ever logged.
                                 if (guardLogged.Count < 8 && guardLogged.Add(e.name))
                                 {
-                                    called.Add(e.name);
+                                    stoppedNames.Add(e.name);
                                 }
                             }
                         }
                     }
                 }
-                foreach (string id in gone)
+                foreach (string key in gone)
                 {
-                    plays.Remove(id);
+                    plays.Remove(key);
                 }
                 // Only confirmed stops count.
                 GuardStopped += stopped;
             }
             // Logging happens after the lock is released.
-            foreach (string n in called)
+            foreach (string n in stoppedNames)
             {
                 CompatShieldPatcher.Log.LogInfo("Orphan loop guard: stopped " + n + ", which '" + objectName + "' left playing as it was destroyed (shown once per sound)");
             }
@@ -386,12 +385,11 @@ namespace CompatShield
                             cleared.Add(kv.Key);
                         }
                     }
-                    foreach (string id in cleared)
+                    foreach (string key in cleared)
                     {
-                        plays.Remove(id);
+                        plays.Remove(key);
                     }
                     // Stop events never enter plays. Names with neither prefix only reach recent.
-                    return;
                 }
             }
         }
@@ -524,7 +522,7 @@ namespace CompatShield
             {
                 // Because of the post-increment, only the first three calls are logged, while the
                 // counter keeps climbing.
-                if (stopAllLogged++ >= 3)
+                if (stopAllCalls++ >= 3)
                 {
                     return;
                 }

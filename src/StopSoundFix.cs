@@ -35,16 +35,16 @@ namespace CompatShield
             try
             {
                 MethodInfo gate = audioOverlapFix.GetType("AudioOverlapFix.SoundEnginePatcher")?.GetMethod("shouldPostEvent", Any, null, new Type[] { typeof(string) }, null);
-                MethodInfo take = audioOverlapFix.GetType("AudioOverlapFix.Main")?.GetMethod("tryPlaySound", Any, null, new Type[] { typeof(uint) }, null);
+                MethodInfo tryPlay = audioOverlapFix.GetType("AudioOverlapFix.Main")?.GetMethod("tryPlaySound", Any, null, new Type[] { typeof(uint) }, null);
                 MethodInfo getId = wwise == null ? null : wwise.GetType("AkSoundEngine")?.GetMethod("GetIDFromString", Any, null, new Type[] { typeof(string) }, null);
-                if (gate == null || take == null || getId == null)
+                if (gate == null || tryPlay == null || getId == null)
                 {
                     CompatShieldPatcher.Log.LogWarning("AudioOverlapFix stop fix: expected members not found, not applied");
                     return;
                 }
                 h.Patch(getId, postfix: Method("RecordStopId"));
                 h.Patch(gate, prefix: Method("ByNamePrefix"));
-                h.Patch(take, prefix: Method("ByIdPrefix"));
+                h.Patch(tryPlay, prefix: Method("ByIdPrefix"));
                 CompatShieldPatcher.Log.LogInfo("AudioOverlapFix: stop events always go through now, so looping sounds can end");
             }
             catch (Exception e)
