@@ -143,23 +143,23 @@ namespace CompatShield
         /// </summary>
         internal static bool RewriteSoles(List<CodeInstruction> code)
         {
-            int br = FindCecilOpCode(code, "Ldarg_0");
+            int ldarg = FindCecilOpCode(code, "Ldarg_0");
             int ld = FindCecilOpCode(code, "Ldloc");
             int dup = FindCecilOpCode(code, "Dup");
             int st = FindCecilOpCode(code, "Stloc");
-            // With br at least 13, label - 9 (br - 12) stays at 1 or more and ld - 1 stays in
+            // With ldarg at least 13, gotoNext - 9 (ldarg - 12) stays at 1 or more and ld - 1 stays in
             // range. The last two checks keep code[st + 2] and code[ld + 3] in range. A -1 from
             // FindCecilOpCode always fails one of these checks. Every check runs before the first
             // edit, so a false result leaves the IL untouched.
-            if (br < 13 || ld < br || dup < ld || st < dup || st + 2 >= code.Count || ld + 3 >= code.Count) return false;
+            if (ldarg < 13 || ld < ldarg || dup < ld || st < dup || st + 2 >= code.Count || ld + 3 >= code.Count) return false;
 
             // The GotoNext call before the Ldarg_0 emit, followed by a Pop.
-            int label = br - 3;
-            // E.g. br = 20: the GotoNext call is at 17, its Pop at 18, and the MoveType and
+            int gotoNext = ldarg - 3;
+            // E.g. ldarg = 20: the GotoNext call is at 17, its Pop at 18, and the MoveType and
             // predicate-array loads at 8, 9 and 10.
-            if (!IsCallNamed(code[label], "GotoNext") || code[label + 1].opcode != OpCodes.Pop) return false;
+            if (!IsCallNamed(code[gotoNext], "GotoNext") || code[gotoNext + 1].opcode != OpCodes.Pop) return false;
             // Its MoveType.After (2), then a predicate array of one: 1, newarr.
-            if (!LoadsInt(code[label - 9], 2) || !LoadsInt(code[label - 8], 1) || code[label - 7].opcode != OpCodes.Newarr) return false;
+            if (!LoadsInt(code[gotoNext - 9], 2) || !LoadsInt(code[gotoNext - 8], 1) || code[gotoNext - 7].opcode != OpCodes.Newarr) return false;
             // The Ldloc and Stloc emits.
             if (!IsCallNamed(code[ld + 2], "Emit") || code[ld + 3].opcode != OpCodes.Pop) return false;
             if (!IsCallNamed(code[st + 2], "Emit")) return false;
@@ -183,17 +183,17 @@ namespace CompatShield
             body[2] = new CodeInstruction(code[st + 1].opcode, code[st + 1].operand); // Stloc
             // The move becomes MoveType.AfterLabel (1): the emits go before the matched
             // instruction and take over the branches to it.
-            code[label - 9].opcode = OpCodes.Ldc_I4_1;
+            code[gotoNext - 9].opcode = OpCodes.Ldc_I4_1;
             // The instruction is edited in place rather than replaced, so any labels on it stay
             // with it.
-            code[label - 9].operand = null;
+            code[gotoNext - 9].operand = null;
             // Nop is emitted in place of Dup.
             code[dup].operand = nop;
 
-            // The insert comes after every edit made by index. dup lies after br - 1 and would
-            // move five places if the copy went in first. E.g. br = 20 puts the copy at 19 to 23
+            // The insert comes after every edit made by index. dup lies after ldarg - 1 and would
+            // move five places if the copy went in first. E.g. ldarg = 20 puts the copy at 19 to 23
             // and moves the old Ldarg_0 load to 25.
-            code.InsertRange(br - 1, body);
+            code.InsertRange(ldarg - 1, body);
             return true;
         }
 
@@ -409,20 +409,20 @@ namespace CompatShield
         {
             try
             {
-                object before = __args[0];
+                object incoming = __args[0];
                 // This prefix runs before the set. So getEquipment returns what the location holds
-                // now (kept in after), and __args[0] is the state about to be written (kept in
-                // before).
-                object after = getEquipment.Invoke(__instance, new[] { __args[1] });
+                // now (kept in current), and __args[0] is the state about to be written (kept in
+                // incoming).
+                object current = getEquipment.Invoke(__instance, new[] { __args[1] });
                 // Same equipmentIndex is not a swap, and neither OnUnEquip nor OnEquip runs.
-                if (Convert.ToInt32(stateIndex.GetValue(after)) == Convert.ToInt32(stateIndex.GetValue(before))) return;
+                if (Convert.ToInt32(stateIndex.GetValue(current)) == Convert.ToInt32(stateIndex.GetValue(incoming))) return;
 
                 // The outgoing equipment is unequipped before the incoming one is equipped. An
                 // empty or unknown def gives null and skips its call.
-                object old = Lookup(stateDef.GetValue(after));
-                object @new = Lookup(stateDef.GetValue(before));
-                if (old != null) Call(onUnEquip, old, __instance, after);
-                if (@new != null) Call(onEquip, @new, __instance, before);
+                object old = Lookup(stateDef.GetValue(current));
+                object @new = Lookup(stateDef.GetValue(incoming));
+                if (old != null) Call(onUnEquip, old, __instance, current);
+                if (@new != null) Call(onEquip, @new, __instance, incoming);
             }
             catch (Exception e) { Once("equip", "Bubbets fix: an equipment swap failed: " + e); }
         }
@@ -604,9 +604,9 @@ namespace CompatShield
         private static object SlugStyle(object data)
         {
             // A missing or destroyed bar gives a default style.
-            if (!(barField.GetValue(data) is UnityEngine.Object aux) || aux == null) return Activator.CreateInstance(barStyleType);
+            if (!(barField.GetValue(data) is UnityEngine.Object bar) || bar == null) return Activator.CreateInstance(barStyleType);
 
-            object vanilla = styleProperty.GetValue(aux, null);
+            object vanilla = styleProperty.GetValue(bar, null);
             object style = barrierStyle.GetValue(vanilla);
             // When the style is a struct, GetValue returns a boxed copy, so this write changes
             // only the returned style, not the vanilla bar's.

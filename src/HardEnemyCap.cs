@@ -222,7 +222,7 @@ namespace CompatShield
                     // stack within the same frame counts as a retry.
                     if (AskingAgainInsideItself(frames.Count, Frame())) { Bump(letThrough, "summons that keep retrying when refused"); return true; }
                 }
-                else if (stopped % 8 == 0) // only a sample of ordinary summons has its caller read
+                else if (stopped % CallerSample == 0) // only a sample of ordinary summons has its caller read
                 {
                     frames = Frames();
                 }
@@ -240,10 +240,10 @@ namespace CompatShield
             // Example: calls in one frame at depths 40, 55, 70 and 85 give nested 0, 1, 2, 3. The
             // first three are refused and the fourth goes through. A new frame or a depth that
             // doesn't grow starts again at 0.
-            var nested_ = frame == lastFrame && depth > lastDepth;
+            var deeper = frame == lastFrame && depth > lastDepth;
             lastFrame = frame;
             lastDepth = depth;
-            nested = nested_ ? nested + 1 : 0;
+            nested = deeper ? nested + 1 : 0;
             if (nested < MaxNestedRefusals) return false;
             // Reset, so the next let-through needs another run of deeper retries.
             nested = 0;
@@ -266,12 +266,12 @@ namespace CompatShield
                 if (__instance == lastDestroyed) return false;      // the master already destroyed
                 // Instantiated names end in "(Clone)", and Tidy strips it so they match
                 // DirectDeathSpawns.
-                var body = Tidy(MasterName(__instance));
+                var name = Tidy(MasterName(__instance));
                 // Only the masters named in DirectDeathSpawns are checked; every other body spawn
                 // goes ahead.
-                if (!DirectDeathSpawns.Contains(body) || !MasterHostile(__instance) || Alive() < Cap) return true;
+                if (!DirectDeathSpawns.Contains(name) || !MasterHostile(__instance) || Alive() < Cap) return true;
                 // A fixed caller label, since this path doesn't read the stack.
-                Stop(body, "game:death effects");
+                Stop(name, "game:death effects");
                 // Recorded before destroying, so a repeat call in the same frame returns at the
                 // first check.
                 lastDestroyed = __instance;

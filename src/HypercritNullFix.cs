@@ -14,16 +14,16 @@ public static class HypercritNullFix
     /// <summary>
     /// Counts swallowed errors; only the first one is logged.
     /// </summary>
-    static int logged;
+    static int swallowed;
 
     public static void Apply(Harmony h, System.Reflection.Assembly asm)
     {
         try
         {
-            var patcherType = asm.GetType("NotHypercrit.Crit");
+            var critType = asm.GetType("NotHypercrit.Crit");
             // The second parameter's type is not checked, only the count, the float first, the
             // bool third and the float return.
-            var target = patcherType?.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+            var target = critType?.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
                 .FirstOrDefault(x => x.Name == "GetEffectiveCount" && x.ReturnType == typeof(float)
                     && x.GetParameters().Length == 3 && x.GetParameters()[0].ParameterType == typeof(float)
                     && x.GetParameters()[2].ParameterType == typeof(bool));
@@ -46,7 +46,7 @@ public static class HypercritNullFix
         if (!(__exception is NullReferenceException)) return __exception;
         // Zero crits; returning null then swallows the exception.
         __result = 0f;
-        if (logged++ == 0) CompatShieldPatcher.Log.LogInfo("Hypercrit2: its crit roll threw on a hit; counted as no crit so the hit still lands (shown once)");
+        if (swallowed++ == 0) CompatShieldPatcher.Log.LogInfo("Hypercrit2: its crit roll threw on a hit; counted as no crit so the hit still lands (shown once)");
         return null;
     }
 }

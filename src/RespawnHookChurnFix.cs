@@ -95,7 +95,7 @@ namespace CompatShield
         {
             try
             {
-                var controller = mod.GetType("PlayerRespawnSystem.UIDeathTimerController")?.GetMethod("CmdUpdateAllDeathTimers", Any, null, Type.EmptyTypes, null);
+                var updateTimers = mod.GetType("PlayerRespawnSystem.UIDeathTimerController")?.GetMethod("CmdUpdateAllDeathTimers", Any, null, Type.EmptyTypes, null);
                 // Type.GetType returns null when the UNet assembly or type is absent, and the null
                 // check below then skips the heal.
                 var clientScene = Type.GetType("UnityEngine.Networking.ClientScene, com.unity.multiplayer-hlapi.Runtime");
@@ -107,7 +107,7 @@ namespace CompatShield
                 var find = idType == null ? null : clientScene?.GetMethod("FindLocalObject", BindingFlags.Public | BindingFlags.Static, null, new[] { idType }, null);
                 var set = idType == null ? null : clientScene?.GetMethod("SetLocalObject", BindingFlags.Public | BindingFlags.Static, null, new[] { idType, typeof(GameObject) }, null);
                 var localActive = server?.GetProperty("localClientActive", BindingFlags.Public | BindingFlags.Static);
-                if (controller == null || netId == null || isEmpty == null || find == null || set == null || localActive == null)
+                if (updateTimers == null || netId == null || isEmpty == null || find == null || set == null || localActive == null)
                 {
                     CompatShieldPatcher.Log.LogWarning("Respawn hook churn fix: death-timer self-heal not applied (UIDeathTimerController.CmdUpdateAllDeathTimers or the UNet ClientScene API not found)");
                     return;
@@ -118,7 +118,7 @@ namespace CompatShield
                 NetIdEmpty = id => (bool)isEmpty.Invoke(id, null);
                 FindLocal = id => find.Invoke(null, new[] { id }) as GameObject;
                 SetLocal = (id, go) => set.Invoke(null, new object[] { id, go });
-                h.Patch(controller, prefix: M(nameof(DeathTimerPrefix)));
+                h.Patch(updateTimers, prefix: M(nameof(DeathTimerPrefix)));
                 CompatShieldPatcher.Log.LogInfo("PlayerRespawnSystem: if the host's own client loses track of the death-timer object, it is registered again before the next timer update");
             }
             catch (Exception e) { CompatShieldPatcher.Log.LogError("Respawn hook churn fix: death-timer self-heal failed to apply: " + e); }
