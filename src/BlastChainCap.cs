@@ -76,7 +76,7 @@ namespace CompatShield
         internal static Func<object, string> AttackerName = blast =>
         {
             var owner = attackerField?.GetValue(blast) as UnityEngine.Object;
-            return owner != null && owner ? owner.name : "no attacker";
+            return owner != null ? owner.name : "no attacker";
         };
 
         public static void Apply(Harmony h, Assembly ror2)

@@ -176,20 +176,20 @@ namespace CompatShield
             // newline.
             var stack = (ex.StackTrace ?? "").Split('\n')
                 .Select(l => l.Trim()).Where(l => l.Length > 0).Take(StackFrames).ToArray();
-            string victim = Name(target), owner = Name(attacker);
+            string victimName = Name(target), attackerName = Name(attacker);
             string type = ex.GetType().Name;
             // One throwing site can carry every victim a blast hits, so it gets its own cap.
             string site = type + "|" + (stack.Length > 0 ? stack[0] : "no stack trace");
             // The Count check comes first so a full set is never grown. A line is written when
             // either the site or the victim, attacker and site combination is new.
             bool newSite = sites.Count < MaxSites && sites.Add(site);
-            bool newKind = kinds.Count < MaxKinds && kinds.Add(victim + "|" + owner + "|" + site);
+            bool newKind = kinds.Count < MaxKinds && kinds.Add(victimName + "|" + attackerName + "|" + site);
             if (!newSite && !newKind) return;
             // Bodies are read only from live objects. The victim's body is read by member name,
             // and the attacker's through GetComponent, since the attacker is a GameObject.
             var victimBody = Alive(target) ? Read(target, "body") : null;
-            var ownerBody = Alive(attacker) ? BodyOf(attacker) : null;
-            CompatShieldPatcher.Log.LogWarning("Blast guard: a hit failed and the blast carried on (" + type + ": " + ex.Message + "). Victim " + victim + ": body " + Has(target, "body") + ", inventory " + Has(victimBody, "inventory") + ", master " + Has(victimBody, "master") + ", shield " + Num(target, "shield") + "/" + Num(target, "fullShield") + ", barrier " + Num(target, "barrier") + ", health " + Num(target, "health") + "/" + Num(target, "fullHealth") + ". Attacker " + owner + ": body " + (Alive(ownerBody) ? "ok" : Alive(attacker) ? "null" : "unknown") + ", inventory " + Has(ownerBody, "inventory") + ", input bank " + Has(ownerBody, "inputBank") + ". Inflictor " + Name(inflictor) + ". Failed hit " + total + " this session. " +
+            var attackerBody = Alive(attacker) ? BodyOf(attacker) : null;
+            CompatShieldPatcher.Log.LogWarning("Blast guard: a hit failed and the blast carried on (" + type + ": " + ex.Message + "). Victim " + victimName + ": body " + Has(target, "body") + ", inventory " + Has(victimBody, "inventory") + ", master " + Has(victimBody, "master") + ", shield " + Num(target, "shield") + "/" + Num(target, "fullShield") + ", barrier " + Num(target, "barrier") + ", health " + Num(target, "health") + "/" + Num(target, "fullHealth") + ". Attacker " + attackerName + ": body " + (Alive(attackerBody) ? "ok" : Alive(attacker) ? "null" : "unknown") + ", inventory " + Has(attackerBody, "inventory") + ", input bank " + Has(attackerBody, "inputBank") + ". Inflictor " + Name(inflictor) + ". Failed hit " + total + " this session. " +
                 (newKind && kinds.Count == MaxKinds ? $"That is {MaxKinds} kinds, so from here only a new throw site gets a line; the count carries on. " : "") + (newSite && sites.Count == MaxSites ? $"That is {MaxSites} throw sites, the last new one logged. " : "") + "Thrown at: " + (stack.Length > 0 ? string.Join(" | ", stack) : "no stack trace"));
         }
 

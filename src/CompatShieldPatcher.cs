@@ -69,11 +69,11 @@ namespace CompatShield
 
             var catchUp = cfg.Bind(Cat.Lag, "PhysicsCatchUpCap", 0f, "The most physics catch-up one frame runs, in seconds (0: off).").Value;
             var damageChain = cfg.Bind(Cat.Lag, "DamageChainGuard", true, "Runs deep chains of hits one after another instead of inside each other.").Value;
-            var queueLimit = cfg.Bind(Cat.Lag, "DamageChainQueueLimit", 256, "The most hits a damage chain may hold back.").Value;
-            var drainMs = cfg.Bind(Cat.Lag, "DamageChainDrainMs", 4f, "Milliseconds per physics tick spent on held-back hits.").Value;
+            var queueLimit = cfg.Bind(Cat.Lag, "DamageChainQueueLimit", DamageChainGuard.DefaultQueueLimit, "The most hits a damage chain may hold back.").Value;
+            var drainMs = cfg.Bind(Cat.Lag, "DamageChainDrainMs", DamageChainGuard.DefaultDrainMs, "Milliseconds per physics tick spent on held-back hits.").Value;
             var blastChain = cfg.Bind(Cat.Lag, "BlastChainCap", true, "Stops blasts nested too deep or running too long.").Value;
-            var blastDepth = cfg.Bind(Cat.Lag, "BlastChainMaxDepth", 4, "The most blasts that may run inside one another.").Value;
-            var blastBudget = cfg.Bind(Cat.Lag, "BlastChainBudgetMs", 100f, "Milliseconds nested blasts may take.").Value;
+            var blastDepth = cfg.Bind(Cat.Lag, "BlastChainMaxDepth", BlastChainCap.DefaultMaxDepth, "The most blasts that may run inside one another.").Value;
+            var blastBudget = cfg.Bind(Cat.Lag, "BlastChainBudgetMs", BlastChainCap.DefaultBudgetMs, "Milliseconds nested blasts may take.").Value;
             var statLimit = cfg.Bind(Cat.Lag, "StatUpdateLimit", 0f, "Seconds between a body's automatic stat updates (0: off).").Value;
 
             var errorGuards = cfg.Bind(Cat.Errors, "ErrorLoopGuards", true, "Lets blasts, stat updates, melee, damage over time and bullets carry on past a failing hit.").Value;

@@ -82,10 +82,10 @@ namespace CompatShield
 
                 moved++;
                 // move[3] renames the key; an empty one keeps the old key name.
-                var newSection = move[3].Length > 0 ? move[3] : move[1];
+                var newKey = move[3].Length > 0 ? move[3] : move[1];
                 // Five Fixes rows share ErrorLoopGuards, so their values merge: true, false, true
                 // gives false. Any text other than "false", in any case, counts as on.
-                var target = move[2] + "\0" + newSection;
+                var target = move[2] + "\0" + newKey;
                 // Two settings landing on one keep the off: an off the player
                 // wrote should hold.
                 if (incoming.TryGetValue(target, out var current))
@@ -94,7 +94,7 @@ namespace CompatShield
                 {
                     // The first value for a target sets its text and its place in the output.
                     incoming[target] = value;
-                    layout.Add(new[] { move[2], newSection, target });
+                    layout.Add(new[] { move[2], newKey, target });
                 }
             }
 

@@ -155,7 +155,7 @@ namespace CompatShield
                         break;
 
                     case Instruction target:
-                        copy.Operand = instruction.Operand; // a branch of THIS method: re-pointed below
+                        copy.Operand = target; // a branch of THIS method: re-pointed below
                         pending.Add(copy);
                         break;
 

@@ -134,8 +134,7 @@ public static class LockedItems
         foreach (object rule in rules)
         {
             if (rule == null) continue;
-            object global = Field(rule, "globalName")?.GetValue(rule);
-            string n = global as string;
+            string n = Field(rule, "globalName")?.GetValue(rule) as string;
             if (n == null) continue;
             // The game's names are matched case-sensitively, and rules under neither prefix are
             // skipped. For example, "Items.Hoof" becomes "Hoof".
@@ -192,7 +191,7 @@ public static class LockedItems
             || !typeof(Delegate).IsAssignableFrom(g.FieldType)) return false;
         // NameOf is closed over the field's own argument type, so the delegate matches the field's
         // Func type exactly.
-        var locked = (Delegate)Delegate.CreateDelegate(g.FieldType, typeof(LockedItems).GetMethod("NameOf", Any).MakeGenericMethod(a[0]));
+        var locked = Delegate.CreateDelegate(g.FieldType, typeof(LockedItems).GetMethod("NameOf", Any).MakeGenericMethod(a[0]));
         // The game's callback is stored before the field is overwritten, so NameOf finds the
         // original title and never itself.
         Originals[choice] = g.GetValue(choice) as Delegate;

@@ -43,7 +43,7 @@ namespace CompatShield
         internal static Func<object, object> BodyOf = attacker =>
         {
             var go = attacker as UnityEngine.GameObject;
-            if (go == null || (UnityEngine.Object)go == (UnityEngine.Object)null || bodyType == null) return null;
+            if (go == null || bodyType == null) return null;
             return go.GetComponent(bodyType);
         };
         internal static int Total { get { return total; } }
@@ -79,9 +79,9 @@ namespace CompatShield
         // toolbox it needs is in a build.
         internal static bool PatchGuard(HarmonyLib.Harmony h, Type overlap)
         {
-            var message = overlap != null ? overlap.GetNestedType("OverlapAttackMessage", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static) : null;
-            var info = overlap != null ? overlap.GetNestedType("OverlapInfo", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static) : null;
-            var perform = message == null || info == null ? null : overlap.GetMethod("PerformDamageServer", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+            var message = overlap != null ? overlap.GetNestedType("OverlapAttackMessage", Any) : null;
+            var info = overlap != null ? overlap.GetNestedType("OverlapInfo", Any) : null;
+            var perform = message == null || info == null ? null : overlap.GetMethod("PerformDamageServer", Any,
                 null, new[] { message, typeof(List<>).MakeGenericType(info) }, null);
             // The method must be static and void, because in a static method Ldarg_0 is the
             // message, which the handler passes to Caught as attackData.
@@ -90,8 +90,8 @@ namespace CompatShield
                 CompatShieldPatcher.Log.LogWarning("Overlap guard: OverlapAttack.PerformDamageServer(OverlapAttackMessage, List<OverlapInfo>) not found (game updated?), not applied");
                 return false;
             }
-            attackerField = message.GetField("attacker", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
-            inflictorField = message.GetField("inflictor", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
+            attackerField = message.GetField("attacker", Any);
+            inflictorField = message.GetField("inflictor", Any);
             bodyType = overlap.Assembly.GetType("RoR2.CharacterBody");
             // Transpiler sets this to null on success, so it stays set if Harmony never calls the
             // transpiler.
@@ -169,9 +169,9 @@ namespace CompatShield
                 return "the damage calls aren't the expected shape";
             if (takeDamage < 3 || steps[takeDamage - 1] != "local" || steps[takeDamage - 2] != "local")
                 return "the TakeDamage arguments aren't the expected shape";
-            int checkStarts = takeDamage - 3;
-            while (checkStarts >= 0 && steps[checkStarts] == "nop") checkStarts--;
-            if (checkStarts < 0 || !steps[checkStarts].StartsWith("void:"))
+            int callBefore = takeDamage - 3;
+            while (callBefore >= 0 && steps[callBefore] == "nop") callBefore--;
+            if (callBefore < 0 || !steps[callBefore].StartsWith("void:"))
                 return "the code before TakeDamage isn't the expected shape";
             // Control may enter a protected block only at its start and leave it only by a leave,
             // so any jump inside the range refuses the patch.

@@ -33,7 +33,7 @@ namespace CompatShield
             var methods = type == null ? new MethodInfo[0] : type.GetMethods(Any);
 
             ApplyRename(h, methods);
-            ApplyReEmit(h, shaman, type, methods);
+            ApplyReEmit(h, shaman, methods);
         }
 
         // Bodies whose names clash with the game's own are renamed to Shaman<name>
@@ -77,7 +77,7 @@ namespace CompatShield
         internal static MethodInfo Original; // the method rebuilt above, the calls to which are redirected
         internal static int Redirected;
 
-        private static void ApplyReEmit(Harmony h, Assembly shaman, Type prefabs, MethodInfo[] methods)
+        private static void ApplyReEmit(Harmony h, Assembly shaman, MethodInfo[] methods)
         {
             try
             {
@@ -104,7 +104,7 @@ namespace CompatShield
 
                 var path = shaman.Location;
                 // Location is empty when an assembly was loaded from bytes. In that case the first
-                // ShamanModelFix.dll found under the plugin folder is used.
+                // ShamanMod.dll found under the plugin folder is used.
                 if (string.IsNullOrEmpty(path) || !File.Exists(path))
                 {
                     path = Directory.GetFiles(Paths.PluginPath, "ShamanMod.dll", SearchOption.AllDirectories).FirstOrDefault();

@@ -57,9 +57,7 @@ namespace CompatShield
                 }
 
                 // the landing part patches DeathState.FixedUpdate, where the impact effect spawns
-                var fixedUpdate = state.GetMethod("FixedUpdate", BindingFlags.DeclaredOnly | BindingFlags.Instance
-                                                  | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static,
-                                                  null, Type.EmptyTypes, null);
+                var fixedUpdate = state.GetMethod("FixedUpdate", Any | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 if (fixedUpdate == null)
                 {
                     CompatShieldPatcher.Log.LogWarning("Swift impact fix: DeathState.FixedUpdate not found (mod updated?), landing part not applied");
@@ -105,8 +103,7 @@ namespace CompatShield
         {
             var matches = new List<MethodInfo>();
             foreach (var type in state.GetNestedTypes(BindingFlags.NonPublic | BindingFlags.Public))
-            foreach (var m in type.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance
-                                              | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static))
+            foreach (var m in type.GetMethods(Any | BindingFlags.DeclaredOnly))
             {
                 var ps = m.GetParameters();
                 // Static methods are skipped. Only instance methods taking exactly one GameObject
