@@ -94,9 +94,9 @@ public static class AcolyteTweak
         string swap = "";
         if (swapBody != null)
         {
-            float sb = (float)swapSpeedField.GetValue(swapBody);
-            swapSpeedField.SetValue(swapBody, sb * mult);
-            swap = ", transformed form " + sb + " -> " + (sb * mult);
+            float swapBefore = (float)swapSpeedField.GetValue(swapBody);
+            swapSpeedField.SetValue(swapBody, swapBefore * mult);
+            swap = ", transformed form " + swapBefore + " -> " + (swapBefore * mult);
         }
         else
         {

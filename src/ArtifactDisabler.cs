@@ -31,9 +31,9 @@ public static class ArtifactDisabler
         try
         {
             ror2Asm = ror2;
-            var def = ror2.GetType("RoR2.ArtifactDef");
-            var set = def == null ? null : ror2.GetType("RoR2.RunArtifactManager")?.GetMethod("SetArtifactEnabledServer", Any,
-                null, new[] { def, typeof(bool) }, null);
+            var artifactDefType = ror2.GetType("RoR2.ArtifactDef");
+            var set = artifactDefType == null ? null : ror2.GetType("RoR2.RunArtifactManager")?.GetMethod("SetArtifactEnabledServer", Any,
+                null, new[] { artifactDefType, typeof(bool) }, null);
             var catalogInit = ror2.GetType("RoR2.RuleCatalog")?.GetMethod("Init",
                 System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static, null, Type.EmptyTypes, null);
             // SetPrefix takes artifactDef and newEnabled, which Harmony matches to the game
@@ -86,8 +86,8 @@ public static class ArtifactDisabler
             var asm = ror2Asm;
             var choices = asm.GetType("RoR2.RuleCatalog").GetField("allChoicesDefs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.GetValue(null) as System.Collections.IEnumerable;
             var rcType = asm.GetType("RoR2.RuleChoiceDef");
-            var indexField = rcType?.GetField("artifactIndex", Any | System.Reflection.BindingFlags.Instance);
-            var excludeField = rcType?.GetField("excludeByDefault", Any | System.Reflection.BindingFlags.Instance);
+            var indexField = rcType?.GetField("artifactIndex", Any);
+            var excludeField = rcType?.GetField("excludeByDefault", Any);
             var getDef = asm.GetType("RoR2.ArtifactCatalog")?.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
                 .FirstOrDefault(m => m.Name == "GetArtifactDef" && m.GetParameters().Length == 1);
             if (choices == null || indexField == null || excludeField == null || getDef == null)

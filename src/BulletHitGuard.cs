@@ -71,8 +71,7 @@ public static class BulletHitGuard
 
     internal static bool PatchGuard(Harmony h, Type bullet)
     {
-        var hit = bullet == null ? null : bullet.GetNestedType("BulletHit",
-            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static);
+        var hit = bullet == null ? null : bullet.GetNestedType("BulletHit", Any);
         var method = hit == null ? null : bullet.GetMethod("DefaultHitCallbackImplementation", Any, null,
             new[] { bullet, hit.MakeByRefType() }, null);
         // The signature must match exactly. If it doesn't, nothing is patched and the caller gets

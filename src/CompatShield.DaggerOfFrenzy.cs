@@ -116,20 +116,20 @@ namespace CompatShield
             object bail = code[hit + 6].operand;
 
             // when skillLocator is not null, continue to the primary lookup
-            object nullNext = generator.DefineLabel();
+            Label locatorNext = generator.DefineLabel();
             // when primary is not null, continue to get_skillDef
-            object mismatchNext = generator.DefineLabel();
+            Label primaryNext = generator.DefineLabel();
 
             // The labels go on the original primary load and get_skillDef before any insertion.
             // Each guard's brtrue then lands back on the untouched instruction it was placed in
             // front of.
-            LabelsOf(code[hit + 1]).Add((Label)nullNext);
-            LabelsOf(code[hit + 2]).Add((Label)mismatchNext);
+            LabelsOf(code[hit + 1]).Add(locatorNext);
+            LabelsOf(code[hit + 2]).Add(primaryNext);
 
             // The higher index is inserted first, so hit + 1 still points at the primary load when
             // the second guard goes in.
-            code.InsertRange(hit + 2, Guard(mismatchNext, bail));
-            code.InsertRange(hit + 1, Guard(nullNext, bail));
+            code.InsertRange(hit + 2, Guard(primaryNext, bail));
+            code.InsertRange(hit + 1, Guard(locatorNext, bail));
 
             matched = true;
             return code;

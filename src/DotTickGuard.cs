@@ -51,8 +51,8 @@ namespace CompatShield
         // toolbox it needs is in a build, and so it can be run again.
         internal static bool PatchGuard(HarmonyLib.Harmony h, Type controller)
         {
-            var dotIndex = controller != null ? controller.GetNestedType("DotIndex", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static) : null;
-            var evaluate = dotIndex == null ? null : controller.GetMethod("EvaluateDotStacksForType", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+            var dotIndex = controller != null ? controller.GetNestedType("DotIndex", Any) : null;
+            var evaluate = dotIndex == null ? null : controller.GetMethod("EvaluateDotStacksForType", Any,
                 null, new[] { dotIndex, typeof(float), typeof(int).MakeByRefType() }, null);
             // It must be an instance void method, because the handler loads this as the controller
             // and Ldarg_1 as the DotIndex argument.

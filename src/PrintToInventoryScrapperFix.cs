@@ -108,8 +108,8 @@ namespace CompatShield
                 {
                     announced = true;
                     // The message depends on affectScrappers, which this class never changes.
-                    bool printers = (bool)plugin.GetField("affectScrappers", Static).GetValue(null);
-                    CompatShieldPatcher.Log.LogInfo(printers
+                    bool scrappers = (bool)plugin.GetField("affectScrappers", Static).GetValue(null);
+                    CompatShieldPatcher.Log.LogInfo(scrappers
                         ? "PrintToInventory: scrappers now put scrap straight into the player's inventory; printers, cauldrons, cleansing pools and the Wandering Chef stay as ShareSuite handles them"
                         : "PrintToInventory: loaded alongside ShareSuite, but its own config has Scrapper = false, so nothing changes");
                 }

@@ -127,15 +127,15 @@ namespace CompatShield
             {
                 // x = ...currentEquipmentIndex;
                 if (!Calls(code[i], "Inventory", "get_currentEquipmentIndex")) continue;
-                var store = LoadFor(code[i + 1]);
-                if (store == null) continue;                      // not stored into a plain local: look on
+                var load = LoadFor(code[i + 1]);
+                if (load == null) continue;                      // not stored into a plain local: look on
 
                 // Scans at most 21 instructions past the store; for example, i = 10 gives j =
                 // 12..32. The bound j + 3 < Count keeps code[j + 3] in range.
                 for (int j = i + 2; j + 3 < code.Count && j <= i + 22; j++)
                 {
                     // GetEquipmentDef(x): this version already looks up the inventory's index, don't patch it
-                    if (code[j].opcode == store.Value.op && SameLocal(code[j].operand, store.Value.operand)
+                    if (code[j].opcode == load.Value.op && SameLocal(code[j].operand, load.Value.operand)
                         && Calls(code[j + 1], "EquipmentCatalog", "GetEquipmentDef"))
                     {
                         // This break only ends the inner scan, and the outer loop goes on to later
@@ -150,11 +150,11 @@ namespace CompatShield
                     {
                         // Load x instead of the body and drop the two slot calls, so GetEquipmentDef gets the inventory's index.
                         // The instruction count stays the same, so no label moves.
-                        code[j].opcode = store.Value.op;
+                        code[j].opcode = load.Value.op;
                         // Stack check: the body load, get_equipmentSlot and get_equipmentIndex
                         // together leave one value. One local load plus two Nops also leave one,
                         // so GetEquipmentDef still finds exactly one argument.
-                        code[j].operand = store.Value.operand;
+                        code[j].operand = load.Value.operand;
                         code[j + 1].opcode = OpCodes.Nop; code[j + 1].operand = null;
                         code[j + 2].opcode = OpCodes.Nop; code[j + 2].operand = null;
                         fixedAt = j;
