@@ -149,23 +149,23 @@ public static class InfernoMithrixFix
     {
         var code = instructions.ToList();
 
-        // 1) Replace the ProjectileController.ghostPrefab read, the transform getter and the
-        //    localScale setter that follow it with guarded helpers.
-        int slot = code.FindIndex(ci => ci.opcode == OpCodes.Ldfld &&
+        // Replace the ProjectileController.ghostPrefab read, the transform getter and the
+        // localScale setter that follow it with guarded helpers.
+        int readAt = code.FindIndex(ci => ci.opcode == OpCodes.Ldfld &&
             ci.operand is FieldInfo f && f.Name == "ghostPrefab" && f.DeclaringType?.Name == "ProjectileController");
-        if (slot < 0) ghostRead = GhostRead.Absent;
-        else if (slot + 4 < code.Count)
+        if (readAt < 0) ghostRead = GhostRead.Absent;
+        else if (readAt + 4 < code.Count)
         {
-            var load = LoadFor(code[slot + 1]); // the field value stored to a local
+            var load = LoadFor(code[readAt + 1]); // the field value stored to a local
             int get = -1, set = -1;
-            if (load != null && code[slot + 2].opcode == load.opcode &&
-                SameLocal(code[slot + 2].operand, load.operand) && Calls(code[slot + 3], "get_transform"))
+            if (load != null && code[readAt + 2].opcode == load.opcode &&
+                SameLocal(code[readAt + 2].operand, load.operand) && Calls(code[readAt + 3], "get_transform"))
             { // stored, loaded again, then .transform
-                get = slot + 3;
+                get = readAt + 3;
             }
-            else if (Calls(code[slot + 1], "get_transform"))
+            else if (Calls(code[readAt + 1], "get_transform"))
             { // .transform read straight off the stack
-                get = slot + 1;
+                get = readAt + 1;
             }
             // get > 0 skips the search when no transform getter matched. For example, with get =
             // 20 the setter is looked for in 21..27.
@@ -173,35 +173,35 @@ public static class InfernoMithrixFix
                 if (Calls(code[i], "set_localScale")) { set = i; break; }
             if (set > 0)
             {
-                var type = ((FieldInfo)code[slot].operand).FieldType;
+                var type = ((FieldInfo)code[readAt].operand).FieldType;
                 getTransform = (MethodInfo)code[get].operand;
                 setLocalScale = (MethodInfo)code[set].operand;
-                code[slot].opcode = OpCodes.Call;
-                code[slot].operand = typeof(InfernoMithrixFix).GetMethod(nameof(GhostOf));
+                code[readAt].opcode = OpCodes.Call;
+                code[readAt].operand = typeof(InfernoMithrixFix).GetMethod(nameof(GhostOf));
                 code[get].opcode = OpCodes.Call;
                 code[get].operand = typeof(InfernoMithrixFix).GetMethod(nameof(TransformOf));
                 code[set].opcode = OpCodes.Call;
                 code[set].operand = typeof(InfernoMithrixFix).GetMethod(nameof(SetLocalScale));
-                // This insert is done last because it shifts every index after slot. GhostOf
+                // This insert is done last because it shifts every index after readAt. GhostOf
                 // returns object, so the cast gives the next instruction the field's own type
                 // again.
-                code.Insert(slot + 1, new CodeInstruction(OpCodes.Castclass, type));
+                code.Insert(readAt + 1, new CodeInstruction(OpCodes.Castclass, type));
                 ghostRead = GhostRead.Guarded;
             }
         }
 
-        // 2) Call OrigReached right before the single orig delegate call, so the finalizer
-        //    knows whether the hook got that far.
+        // Call OrigReached right before the single orig delegate call, so the finalizer
+        // knows whether the hook got that far.
         if (code.Count(IsOrigInvoke) == 1)
         {
             int i = code.FindIndex(IsOrigInvoke);
             // The orig call's arguments are already on the stack and OrigReached takes none, so
             // the stack stays unchanged. Any branch labels stay on this instruction and now land
             // on OrigReached first.
-            var projector = new CodeInstruction(code[i].opcode, code[i].operand);
+            var origCall = new CodeInstruction(code[i].opcode, code[i].operand);
             code[i].opcode = OpCodes.Call;
             code[i].operand = typeof(InfernoMithrixFix).GetMethod(nameof(OrigReached));
-            code.Insert(i + 1, projector);
+            code.Insert(i + 1, origCall);
             origMarked = true;
         }
         return code;
@@ -214,20 +214,20 @@ public static class InfernoMithrixFix
     static IEnumerable<CodeInstruction> UndoTranspiler(IEnumerable<CodeInstruction> instructions)
     {
         var code = instructions.ToList();
-        var adds2 = code.Where(ci => OnSlideIntroAccessor(ci, "add_OnEnter")).ToList();
-        adds = adds2.Count;
+        var addCalls = code.Where(ci => OnSlideIntroAccessor(ci, "add_OnEnter")).ToList();
+        adds = addCalls.Count;
         removes = code.Count(ci => OnSlideIntroAccessor(ci, "remove_OnEnter"));
-        // 3a) A single add_OnEnter on SlideIntroState becomes the matching remove_OnEnter.
-        if (adds == 1 && RemoveFor((MethodInfo)adds2[0].operand) is MethodInfo slideRemove) { adds2[0].operand = slideRemove; swapped = 1; }
-        // 3b) A static On.* hook add whose handler is a Cleanup... method of Hooks first
-        //     removes that handler, so it is hooked at most once.
+        // A single add_OnEnter on SlideIntroState becomes the matching remove_OnEnter.
+        if (adds == 1 && RemoveFor((MethodInfo)addCalls[0].operand) is MethodInfo slideRemove) { addCalls[0].operand = slideRemove; swapped = 1; }
+        // A static On.* hook add whose handler is a Cleanup... method of Hooks first
+        // removes that handler, so it is hooked at most once.
         for (int i = code.Count - 1; i > 0; i--)
         {
             if (code[i].opcode != OpCodes.Call || !(code[i].operand is MethodInfo add) || !add.IsStatic || !add.Name.StartsWith("add_"))
                 continue;
             var owner = add.DeclaringType;
             if (owner == null || owner.FullName?.StartsWith("On.") != true) continue;
-            bool fresh = false;
+            bool cleanupHandler = false;
             // Look back at most 8 instructions, so i = 50 checks 49 down to 42. Stop at an earlier
             // add_ or remove_ so that call's handler isn't credited to this one.
             for (int j = i - 1; j >= 0 && j >= i - 8; j--)
@@ -238,10 +238,10 @@ public static class InfernoMithrixFix
                         break;
                 if (code[j].opcode == OpCodes.Ldftn && code[j].operand is MethodInfo ep && ep.Name.StartsWith("Cleanup"))
                 {
-                    if (ep.DeclaringType?.FullName == "Inferno.Skill_Misc.Hooks") { fresh = true; break; }
+                    if (ep.DeclaringType?.FullName == "Inferno.Skill_Misc.Hooks") { cleanupHandler = true; break; }
                 }
             }
-            var remove = fresh ? RemoveFor(add) : null;
+            var remove = cleanupHandler ? RemoveFor(add) : null;
             if (remove == null) continue;
             // the handler is duplicated: removed once, then added again
             code[i].opcode = OpCodes.Dup; code[i].operand = null;
@@ -278,10 +278,10 @@ public static class InfernoMithrixFix
                 addressField = t.GetField("ghostPrefabAddress", Any);
                 fieldsOf = t;
             }
-            var cast = ghostField?.GetValue(controller);
+            var fieldGhost = ghostField?.GetValue(controller);
             // A destroyed UnityEngine.Object is treated like null here, so the address fallback is
             // used.
-            if (!IsMissing(cast)) return cast;
+            if (!IsMissing(fieldGhost)) return fieldGhost;
             // Only the most recent controller is cached. A different controller triggers a fresh
             // load.
             if (controller == cachedFor && !IsMissing(cachedGhost)) return cachedGhost;
@@ -338,12 +338,12 @@ public static class InfernoMithrixFix
         {
             // Pop on every exit, including success, so each Prefix push is matched and the stack
             // stays balanced.
-            bool mid = frames != null && frames.Count > 0 && frames.Pop();
+            bool reached = frames != null && frames.Count > 0 && frames.Pop();
             if (__exception == null || __exception is StackOverflowException) return __exception;
             // Rerun orig only if the hook threw before reaching it. If orig had already been
             // called, running it again would start the slam twice. __args[0] is the orig delegate
             // and __args[1] is self, which is why PatchSlamHook requires exactly two parameters.
-            if (!mid && __originalMethod != null && marked.Contains(Key(__originalMethod)) &&
+            if (!reached && __originalMethod != null && marked.Contains(Key(__originalMethod)) &&
                 __args != null && __args.Length >= 2 && __args[0] is Delegate orig)
             {
                 Note(Key(__originalMethod), $"Inferno: Hooks.{__originalMethod.Name} crashed before Mithrix's slam started, started it anyway (shown once): {__exception}");

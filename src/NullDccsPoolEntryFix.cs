@@ -115,7 +115,7 @@ namespace CompatShield
         internal static bool PatchPools(Harmony h, Type stage)
         {
             poolField = stage != null
-                ? stage.GetField("interactableDccsPool", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
+                ? stage.GetField("interactableDccsPool", Any)
                 : null;
             MethodInfo awake = stage?.GetMethod("Awake", Any, null, Type.EmptyTypes, null);
             // The element type of the poolCategories array. It is null if the field is absent or

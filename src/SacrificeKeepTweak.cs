@@ -29,8 +29,7 @@ namespace CompatShield {
             // Null reads as empty. Commas, semicolons, spaces and tabs all separate entries. Empty
             // entries and case-insensitive duplicates are dropped, keeping the first spelling, so
             // "a, A;b" gives ["a", "b"].
-            var s = raw ?? "";
-            return s.Split(new[] { ',', ';', ' ', '\t' },
+            return (raw ?? "").Split(new[] { ',', ';', ' ', '\t' },
                     StringSplitOptions.RemoveEmptyEntries)
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         }
@@ -143,7 +142,7 @@ namespace CompatShield {
             var cats = categories.GetValue(selection) as Array;
             if (cats == null) return;
             var keptAdded = new List<string>();
-            var clearedAdded = new List<string>();
+            var blockedAdded = new List<string>();
             var boostedCats = new List<(string cat, float from, float to)>();
             // Summed weight of the categories that can still spawn something;
             // each boosted category's share of it is logged.
@@ -153,7 +152,7 @@ namespace CompatShield {
                 string catN = catName.GetValue(cat) as string ?? "?";
                 var cards = catCards.GetValue(cat) as Array;
                 if (cards == null) continue;
-                bool sawKept = false, sawCleared = false, sawAny = false;
+                bool sawKept = false, sawBlocked = false, canSpawn = false;
                 float origWeight, newWeight;
                 foreach (var card in cards) {
                     if (card == null) continue;
@@ -161,7 +160,7 @@ namespace CompatShield {
                     if (spawnCard == null || !spawnCardType.IsInstanceOfType(spawnCard)) {
                         // Another card kind (e.g. a direct spawn card): we
                         // don't know what skipping it does, leave it alone.
-                        sawAny = true;
+                        canSpawn = true;
                         continue;
                     }
                     string cardName = NameOf(spawnCard) ?? "?";
@@ -173,14 +172,14 @@ namespace CompatShield {
                             if ((float)weightScalar.GetValue(spawnCard) <= 0f)
                                 weightScalar.SetValue(spawnCard, 1f);
                             cleared.Add(cardName);
-                            sawKept = sawAny = true;
+                            sawKept = canSpawn = true;
                             if (logged.Add(cardName)) keptAdded.Add(catN + "/" + cardName);
                         } else {
-                            sawCleared = true;
-                            if (logged.Add(cardName)) clearedAdded.Add(catN + "/" + cardName);
+                            sawBlocked = true;
+                            if (logged.Add(cardName)) blockedAdded.Add(catN + "/" + cardName);
                         }
                     } else {
-                        sawAny = true;
+                        canSpawn = true;
                         // A card this class unflagged on an earlier stage now reads as unflagged,
                         // and the cleared set still counts it as kept so its category is boosted
                         // again.
@@ -189,7 +188,7 @@ namespace CompatShield {
                 }
                 origWeight = (float)catWeight.GetValue(cat);
                 newWeight = origWeight;
-                if (sawKept && sawCleared) {
+                if (sawKept && sawBlocked) {
                     // A factor within 0.001 of 1 leaves the weight unwritten, but the category is
                     // still logged with equal old and new values.
                     if (Math.Abs(keptWeight - 1f) > 0.001f) {
@@ -209,7 +208,7 @@ namespace CompatShield {
                 // Only categories that can still spawn something are counted, so one whose every
                 // card is flagged and unlisted adds nothing. For example, a boosted weight of 6
                 // plus other counted weights of 14 gives a total of 20, logged as 30%.
-                if (sawAny) total += newWeight;
+                if (canSpawn) total += newWeight;
             }
             // These are logged after the loop because total is complete only once every category
             // has been summed.
@@ -222,10 +221,10 @@ namespace CompatShield {
             if (keptAdded.Count > 0)
                 CompatShieldPatcher.Log.LogInfo(
                     "Sacrifice: kept (first seen this stage): " + string.Join(", ", keptAdded));
-            if (clearedAdded.Count > 0)
+            if (blockedAdded.Count > 0)
                 CompatShieldPatcher.Log.LogInfo(
                     "Sacrifice: still blocked (first seen this stage; add a name "
-                    + "to KeepInteractables to keep it): " + string.Join(", ", clearedAdded));
+                    + "to KeepInteractables to keep it): " + string.Join(", ", blockedAdded));
         }
     }
 
@@ -309,25 +308,25 @@ namespace CompatShield {
             if (!ok) return code;
             int at = rolls[0];
             var roll = (MethodInfo)code[at].operand;
-            var chanceLocal = generator.DeclareLocal(typeof(float));
+            var luckLocal = generator.DeclareLocal(typeof(float));
             // This local takes the third parameter's own declared type, so the stored value is
             // pushed back unchanged.
-            var victimLocal = generator.DeclareLocal(roll.GetParameters()[2].ParameterType);
-            var load = new CodeInstruction(code[at].opcode, roll);
+            var masterLocal = generator.DeclareLocal(roll.GetParameters()[2].ParameterType);
+            var call = new CodeInstruction(code[at].opcode, roll);
             // The call instruction is rewritten in place rather than replaced, so any labels or
             // exception blocks attached to it stay on the first instruction of the new sequence,
             // where the stack still holds all three arguments.
             code[at].opcode = OpCodes.Stloc;
-            code[at].operand = victimLocal;
+            code[at].operand = masterLocal;
             // The stack here is (first float, second float, master). Master is already in one
             // local and the second float goes into the other. Scale then multiplies the first
             // float left on top, and both locals are pushed back for the original call.
             code.InsertRange(at + 1, new[] {
-                new CodeInstruction(OpCodes.Stloc, chanceLocal),
+                new CodeInstruction(OpCodes.Stloc, luckLocal),
                 new CodeInstruction(OpCodes.Call, typeof(SacrificeDropTweak).GetMethod("Scale")),
-                new CodeInstruction(OpCodes.Ldloc, chanceLocal),
-                new CodeInstruction(OpCodes.Ldloc, victimLocal),
-                load,
+                new CodeInstruction(OpCodes.Ldloc, luckLocal),
+                new CodeInstruction(OpCodes.Ldloc, masterLocal),
+                call,
             });
             return code;
         }

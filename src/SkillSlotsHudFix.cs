@@ -124,11 +124,11 @@ namespace CompatShield
             {
                 // The RectTransform casts throw for a non-UI slot. The catch below then removes
                 // the half-built copy, and Prefix falls back to the original.
-                var layoutParent = Place((RectTransform)copy, (RectTransform)source, source.parent);
+                var underLayout = Place((RectTransform)copy, (RectTransform)source, source.parent);
                 var connectedKey = WireKey(copy, actionName, container.GetType().Assembly);
                 var size = ((RectTransform)source).rect;
                 Once("done", "ExtraSkillSlots: built the extra icons for this HUD (parent "
-                    + source.parent.name + ", layout group " + (layoutParent ? "yes" : "no")
+                    + source.parent.name + ", layout group " + (underLayout ? "yes" : "no")
                     + ", icon " + size.width.ToString("0") + "x" + size.height.ToString("0")
                     + ", key label " + (connectedKey ? "yes" : "no") + ")");
 
@@ -265,16 +265,12 @@ namespace CompatShield
 
         private static void LogPlaced(PlacedIcon icon, Vector2 size)
         {
-            const System.Reflection.BindingFlags All = System.Reflection.BindingFlags.Public
-                | System.Reflection.BindingFlags.NonPublic
-                | System.Reflection.BindingFlags.Instance
-                | System.Reflection.BindingFlags.Static;
             // Fields are read by name. When one is missing, the picture reports 0x0 and the skill
             // reports "none" instead of failing.
             var displayType = icon.Icon.GetType();
-            var image = displayType.GetField("iconImage", All)?.GetValue(icon.Icon) as Component;
+            var image = displayType.GetField("iconImage", Any)?.GetValue(icon.Icon) as Component;
             var picture = image != null ? ((RectTransform)image.transform).rect : new Rect();
-            var target = displayType.GetField("targetSkill", All)?.GetValue(icon.Icon) as UnityEngine.Object;
+            var target = displayType.GetField("targetSkill", Any)?.GetValue(icon.Icon) as UnityEngine.Object;
             // The same "placed" key that Align checks, so counting stops once this has logged.
             if (logged.Add("placed"))
             {

@@ -164,10 +164,10 @@ namespace CompatShield
                 why = "statsDirty or RecalculateStats is missing";
                 return code;
             }
-            // reads keeps the last match, which is the only one once found is 1.
-            int reads = -1, found = 0;
+            // readAt keeps the last match, which is the only one once found is 1.
+            int readAt = -1, found = 0;
             for (int i = 0; i < code.Count; i++)
-                if (code[i].opcode == OpCodes.Ldfld && Equals(code[i].operand, dirty)) { reads = i; found++; }
+                if (code[i].opcode == OpCodes.Ldfld && Equals(code[i].operand, dirty)) { readAt = i; found++; }
             if (found != 1)
             {
                 why = $"expected one read of statsDirty, found {found}";
@@ -175,19 +175,19 @@ namespace CompatShield
             }
             // load the flag, decide on it, call the recalculation: bail out to the game's
             // own code if the compiler laid it out any other way
-            if (reads + 3 >= code.Count
-                || (code[reads + 1].opcode != OpCodes.Brfalse && code[reads + 1].opcode != OpCodes.Brfalse_S)
-                || code[reads + 2].opcode != OpCodes.Ldarg_0
-                || (code[reads + 3].opcode != OpCodes.Call && code[reads + 3].opcode != OpCodes.Callvirt)
-                || !Equals(code[reads + 3].operand, recalc))
+            if (readAt + 3 >= code.Count
+                || (code[readAt + 1].opcode != OpCodes.Brfalse && code[readAt + 1].opcode != OpCodes.Brfalse_S)
+                || code[readAt + 2].opcode != OpCodes.Ldarg_0
+                || (code[readAt + 3].opcode != OpCodes.Call && code[readAt + 3].opcode != OpCodes.Callvirt)
+                || !Equals(code[readAt + 3].operand, recalc))
             {
                 why = "the read isn't followed by a branch and a RecalculateStats call";
                 return code;
             }
             // between the read and the branch, the flag and the body go through the gate,
             // and its answer decides the branch in place of the flag
-            code.Insert(reads + 1, new CodeInstruction(OpCodes.Ldarg_0));
-            code.Insert(reads + 2, new CodeInstruction(OpCodes.Call, gate));
+            code.Insert(readAt + 1, new CodeInstruction(OpCodes.Ldarg_0));
+            code.Insert(readAt + 2, new CodeInstruction(OpCodes.Call, gate));
             return code;
         }
 
