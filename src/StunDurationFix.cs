@@ -21,7 +21,7 @@ namespace CompatShield {
         static Array ComponentsOf(object setStateOnHurt) {
             var o = setStateOnHurt as UnityEngine.Component;
             // Unity's bool check also rejects a destroyed component whose reference is not null.
-            return o != null && o ? (Array)getComponents.Invoke(o, null) : null;
+            return o ? (Array)getComponents.Invoke(o, null) : null;
         }
 
         // resolved by name at Apply, since the game isn't referenced
